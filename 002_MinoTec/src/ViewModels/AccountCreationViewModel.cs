@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.Reactive;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using MinoTec.Models.ApplicationState;
+using MinoTec.Services;
+using MinoTec;
+
+namespace MinoTec.ViewModels
+{
+    public class AccountCreationViewModel : ReactiveObject
+    {
+        [Reactive] public string ServerName { get; set; }
+        [Reactive] public string UserLogin { get; set; }
+        [Reactive] public string UserPassword { get; set; }
+        [Reactive] public bool IsRememberDetails { get; set; }
+        [Reactive] public bool IsEnableSTUN { get; set; }
+
+        public List<string> TransportTypes { get; set; } 
+
+        [Reactive] public string SelectedTransport { get; set; }
+        [Reactive] public bool IsPBX { get; set; }
+
+        public ReactiveCommand<Unit, Unit> Save { get; set; }
+
+        private IApplicationState _applicationState;
+        private ISipUriCoder _sipUriCoder;
+
+        private void HandleSave()
+        {
+            var accountManager = _applicationState.AccountManager;
+            var userLogin = UserLogin;
+            var userPassword = UserPassword;
+            var serverName = ServerName;
+            var isRememberToken = IsRememberDetails;
+            // Only the exact string "UDP" selects UDP; null, any other transport name or different
+            // casing falls back to TCP.
+            var transport = SelectedTransport == "UDP" ? "PJSIP_TRANSPORT_UDP" : "PJSIP_TRANSPORT_TCP";
+            // True only while the endpoint has no current account, so creating the first account
+            // tells the manager to initialise pjsua2.
+            var isPjsipInit = _applicationState.ApplicationEndpoint.CurrentAccount == null;
+            accountManager.CreateAccount(userLogin, userPassword, serverName, isRememberToken, transport,
+                IsEnableSTUN, isPjsipInit, null);
+        }
+
+        private bool IsNumberPBXType(string userLogin)
+        {
+            return _sipUriCoder.IsNumberPBXType(userLogin);
+        }
+
+        private void ChangePBXViewState(bool isPBX)
+
+        {
+            // The PBX flag picks one of two fixed hosts and overwrites whatever server the user
+            // typed.
+            ServerName = isPBX ? "pbx.win.voip-provider.example" : "sip.win.voip-provider.example";
+        }
+    }
+}
