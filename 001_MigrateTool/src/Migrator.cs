@@ -7,6 +7,7 @@ using System.Xml;
 using MinoTec;
 using MinoTec.dto;
 using MinoTec.Models;
+using MinoTec.Services.impl;
 using MinoTec.util;
 
 namespace MigrateTool
@@ -129,22 +130,20 @@ namespace MigrateTool
                 // "100;Bob;1;<secs>;42" gives an incoming call from Bob lasting 42.
                 var data = firstSplit[1].Split(new[] { ';' }, StringSplitOptions.None);
 
-                HistoryCallModel parsed = new HistoryCallModel
-                {
-                    CallerName = data[1],
-                    CallerNumber = data[0],
-                    HiddenCallDuration = int.Parse(data[4]),
-                    CreationDateTime = DateTimeOffset.FromUnixTimeSeconds(long.Parse(data[3])).DateTime.ToLocalTime(),
-                };
-
+                HistoryCallModel parsed = new HistoryCallModel(
+                    callerName: data[1],
+                    callerNumber: data[0],
+                    hiddenCallDuration: int.Parse(data[4]),
+                    creationDateTime: DateTimeOffset.FromUnixTimeSeconds(long.Parse(data[3])).DateTime.ToLocalTime(),
+                    calledDid: "", sipName: "",
                 // "0" means outgoing and "1" means incoming. Any other code, including an empty
                 // one, is recorded as missed.
-                parsed.HiddenType = data[2] switch
+                    hiddenType: data[2] switch
                 {
                     "0" => CallType.outgoing,
                     "1" => CallType.incoming,
                     _ => CallType.missed
-                };
+                });
 
 
                 parsedCalls.Add(parsed);

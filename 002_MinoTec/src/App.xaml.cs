@@ -128,7 +128,7 @@ namespace MinoTec
             ISipUriCoder sipUriCoder = new SipUriCoder();
             Locator.CurrentMutable.RegisterConstant(sipUriCoder, typeof(ISipUriCoder));
 
-            IHttpService httpService = new HttpService("https://api.solnemex.example");
+            IHttpService httpService = new HttpService(System.Configuration.ConfigurationManager.AppSettings["ApiBaseAddress"] ?? "https://api.solnemex.example");
             Locator.CurrentMutable.RegisterConstant(httpService, typeof(IHttpService));
             IAccountService accountService = new AccountServiceImpl();
             Locator.CurrentMutable.RegisterConstant(accountService, typeof(IAccountService));
@@ -142,7 +142,7 @@ namespace MinoTec
             
             _notifyIcon = new Forms.NotifyIcon();
             _notifyIcon.DoubleClick += (s, args) => this.ShowMainWindow();
-            _notifyIcon.Icon = Properties.Resources.solnemex;
+            _notifyIcon.Icon = MinoTec.Properties.Resources.solnemex;
             _notifyIcon.Text = "Solnemex for Windows (" + AppVersion + ")";
             _notifyIcon.Visible = true;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
@@ -10,6 +11,7 @@ using DynamicData;
 using DynamicData.Kernel;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
+using Splat;
 using MinoTec.dto;
 using MinoTec.Extensions;
 using MinoTec.Factories;
@@ -18,6 +20,8 @@ using MinoTec.PjsuaClasses;
 using MinoTec.Services;
 using MinoTec.util;
 using Timer = System.Timers.Timer;
+using AppSettingsEnums = MinoTec.util.AppSettingsEnums;
+using LogLevels = MinoTec.util.LogLevelEnum;
 
 namespace MinoTec.Models
 {
@@ -86,6 +90,37 @@ namespace MinoTec.Models
         [Reactive] public bool IsDtmfEnabled { get; private set; }
         public ToneGenerator Generator => _toneGenerator;
         [Reactive] public ExtraAudioDevice ExtraDevice { get; set; }
+
+        /// <summary>
+        /// Creates and starts the library endpoint with its transports, the tone generator and the
+        /// account, contact and history lists. Services that are not passed in come from the
+        /// locator.
+        /// </summary>
+        public EndpointModel(IApplicationState appState, IAccountService accountService = null,
+            IPersistenceService persistenceService = null, IHistoryCallFactory historyCallFactory = null)
+        {
+            AppState = appState;
+            _accountService = accountService ?? Locator.Current.GetService<IAccountService>();
+            _persistenceService = persistenceService ?? Locator.Current.GetService<IPersistenceService>();
+            _historyCallFactory = historyCallFactory ?? new HistoryCallFactory();
+            _pjsipConnectionService = new CallConnectionServiceImpl();
+            PbxHostName = "pbx.win.voip-provider.example";
+            SipHostName = "sip.win.voip-provider.example";
+
+            _accountList = new SourceCache<AccountModel, string>(account => account.Uid);
+            _contactList = new SourceCache<ContactModel, string>(contact => contact.ContactNumber);
+            _accountCalls = new SourceList<HistoryCallModel>();
+            IsEmptyEndpoint = true;
+
+            TransportsNamesToIds = new Dictionary<string, int>();
+            _endpoint = _pjsipConnectionService.CreateAndInitEndpoint(TransportClass, TransportsNamesToIds);
+            _toneGenerator = new ToneGenerator();
+            _toneGenerator.createToneGenerator();
+            CurrentCameraIndex = FindVideoCaptureDeviceIndex();
+
+            _historyUpdater = Observable.Interval(TimeSpan.FromMinutes(1));
+            _historySubscriber = _historyUpdater.Subscribe(_ => UpdateHistoryCalls());
+        }
         
         /// <summary>
         /// Dispose releases resources in order: the current account first (skipped when it is in a

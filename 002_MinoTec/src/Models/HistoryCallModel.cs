@@ -65,6 +65,15 @@ namespace MinoTec.Models
         [Newtonsoft.Json.JsonIgnore]
         public string TargetAccountName { get; set; } = "";
 
+        /// <summary>
+        /// A call from before today: its time span no longer needs refreshing.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsInPast => CreationDateTime.ToLocalTime().Date < DateTime.Today;
+
+        [DataMember]
+        public bool IsTargetAccountRemoved { get; set; }
+
         [Newtonsoft.Json.JsonConstructor]
         public HistoryCallModel(string callerName, CallType hiddenType, int hiddenCallDuration, string callerNumber, DateTime creationDateTime, string calledDid,
             string sipName, ContactModel contact = null, string targetAccountUid = null, CultureInfo culture = null)

@@ -26,6 +26,23 @@ namespace MinoTec.ViewModels
         private IApplicationState _applicationState;
         private ISipUriCoder _sipUriCoder;
 
+        public AccountCreationViewModel(IApplicationState applicationState, ISipUriCoder sipUriCoder = null)
+        {
+            _applicationState = applicationState;
+            _sipUriCoder = sipUriCoder ?? (ISipUriCoder)Splat.Locator.Current.GetService(typeof(ISipUriCoder));
+            TransportTypes = new List<string> { "UDP", "TCP" };
+            SelectedTransport = "UDP";
+
+            // A blank login counts as not PBX. Each change of IsPBX, the first one included, sets
+            // the server.
+            this.WhenAnyValue(x => x.UserLogin,
+                    userLogin => !string.IsNullOrWhiteSpace(userLogin) && IsNumberPBXType(userLogin))
+                .BindTo(this, x => x.IsPBX);
+            this.WhenAnyValue(x => x.IsPBX).Subscribe(Observer.Create<bool>(ChangePBXViewState));
+
+            Save = ReactiveCommand.Create(HandleSave);
+        }
+
         private void HandleSave()
         {
             var accountManager = _applicationState.AccountManager;

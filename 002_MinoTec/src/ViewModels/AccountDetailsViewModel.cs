@@ -149,6 +149,8 @@ namespace MinoTec.ViewModels
                 AccountServerName = isPBX ? "pbx.win.voip.example" : "sip.win.voip.example";
             });
 
+            _provedNumbersConnection = Account.ProvedNumbers.Connect().ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => AccountProvedNumbers.Load(Account.ProvedNumbers.Items)).DisposeWith(disp);
             this.WhenAnyValue(x => x.Account.RedirectionNumber).ObserveOn(RxApp.MainThreadScheduler).
                 BindTo(this, x => x.AccountRedirectionNumber).DisposeWith(disp);
             this.WhenAnyValue(x => x.Account.RedirectionState).ObserveOn(RxApp.MainThreadScheduler).

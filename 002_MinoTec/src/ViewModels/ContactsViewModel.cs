@@ -212,7 +212,7 @@ namespace MinoTec.ViewModels
 		/// <summary>
 		/// Each read builds a new observable that is true only while a contact is selected.
 		/// </summary>
-		private IObservable<bool> IsSelectedContactPresent => this.WhenAnyValue(x => x.SelectedContact, contact => contact != null);
+		private IObservable<bool> IsSelectedContactPresent => this.WhenAnyValue(x => x.SelectedContact, (ContactModel contact) => contact != null);
 
 		public ReactiveCommand<Unit, Unit> MakeCallToContact { get; set; }
 		public ReactiveCommand<Unit, Unit> DeleteContact { get; set; }

@@ -19,11 +19,11 @@ namespace MinoTec.ViewModels
         public HelpViewModel(IApplicationState appState)
         {
             _appState = appState;
-            // ver must be non-null. The update is offered only when it is strictly newer than the
-            // running assembly's version.
+            // ver is null until an update check answers. The update is offered only when it is
+            // strictly newer than the running assembly's version.
             this.WhenAnyValue(x => x._appState.NewestAppVersion).Subscribe(ver =>
                 {
-                    NewVersion = Localization.Localization.NewVerAvailable + " " + ver.ToString();
+                    NewVersion = Localization.Localization.NewVerAvailable + " " + ver?.ToString();
                     IsNewVersionNewerThanCurrent = ver > Assembly.GetExecutingAssembly().GetName().Version;
                 }
                 );

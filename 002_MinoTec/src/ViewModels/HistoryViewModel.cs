@@ -34,10 +34,32 @@ namespace MinoTec.ViewModels
         [Reactive]
         public int SelectedHistoryCallIndex { get; set; }
 
+        public HistoryViewModel(IApplicationState applicationState, MainWindowViewModel mainViewModel)
+        {
+            _applicationState = applicationState;
+            _mainViewModel = mainViewModel;
+            _calls = new ObservableCollectionExtended<HistoryCallModel>();
+            // -1 means no call is selected.
+            SelectedHistoryCallIndex = -1;
+
+            // The newest call comes first. Changes reach the bound collection on the main thread.
+            _streamDataConnection = _applicationState.HistoryManager.ConnectToHistoryCalls()
+                .Sort(SortExpressionComparer<HistoryCallModel>.Descending(call => call.CreationDateTime))
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Bind(_calls)
+                .Subscribe();
+
+            MakeCall = ReactiveCommand.Create(CallToHistoryCallModel, IsSelectedHistoryCallModelPresent);
+            DeleteCall = ReactiveCommand.Create(DeleteCallFromHistoryCallModel, IsSelectedHistoryCallModelPresent);
+            CopyCall = ReactiveCommand.Create(CopyCallNameToClipboard, IsSelectedHistoryCallModelPresent);
+            SendMessage = ReactiveCommand.Create(SendMessageToContact, IsSelectedHistoryCallModelPresent);
+            MakeReCall = ReactiveCommand.Create(MakeReCallToHistoryCallModel, IsSelectedCallPresentAndContainsCalledDid);
+            CreateContact = ReactiveCommand.Create(CreateNewContact);
+        }
 
         private IObservable<bool> IsSelectedHistoryCallModelPresent => this.WhenAnyValue(
                     x => x.SelectedHistoryCallModel,
-                    historyCall => historyCall != null);
+                    (HistoryCallModel historyCall) => historyCall != null);
 
         /// <summary>
         /// The return call passes CalledDid as the line to call through, so a blank value counts as

@@ -22,7 +22,8 @@ namespace MinoTec.util
         AccountUnknown,
         AccountWrongCredentials,
         AccountOffline,
-        AccountOnline
+        AccountOnline,
+        AccountConnectionError
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using DynamicData;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
+using Splat;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +44,80 @@ namespace MinoTec.Models.ApplicationState
         private bool _isProcessDuplicated;
         private ObservableAsPropertyHelper<bool> _isCameraPresent;
         private ObservableAsPropertyHelper<string> _currentAccountBalance;
+
+        /// <summary>
+        /// Builds the endpoint and the five managers, and follows the endpoint's current account
+        /// for the account, call and balance states. Services that are not passed in come from the
+        /// locator.
+        /// </summary>
+        public ApplicationState(ToolStripItemCollection notifyIconList, IPersistenceService persistenceService = null,
+            ISipUriCoder sipUriCoder = null, IAccountService accountService = null, IHttpService httpService = null,
+            IFileService fileService = null, NotifyIcon notifyIcon = null)
+        {
+            NotifyIconList = notifyIconList;
+            AppNotifyIcon = notifyIcon;
+            PersistenceService = persistenceService ?? Locator.Current.GetService<IPersistenceService>();
+            SipUriCoder = sipUriCoder ?? Locator.Current.GetService<ISipUriCoder>();
+            AccountService = accountService ?? Locator.Current.GetService<IAccountService>();
+            HttpService = httpService ?? Locator.Current.GetService<IHttpService>();
+            FileService = fileService ?? Locator.Current.GetService<IFileService>();
+            EnteredNumbers = new SourceList<string>();
+            ReregistartionTimer = new System.Timers.Timer();
+
+            ApplicationEndpoint = new EndpointModel(this, AccountService, PersistenceService);
+            CallManager = new ApplicationCallManager(this, SipUriCoder);
+            AccountManager = new ApplicationAccountManager(this, PersistenceService);
+            ContactManager = new ApplicationContactManager(this, PersistenceService);
+            HistoryManager = new ApplicationHistoryManager(this, PersistenceService);
+            ChatManager = new ApplicationChatManager(this, SipUriCoder, PersistenceService);
+
+            _currentAccount = this.WhenAnyValue(x => x.ApplicationEndpoint.CurrentAccount)
+                .ToProperty(this, x => x.CurrentAccount);
+            var currentAccount = this.WhenAnyValue(x => x.CurrentAccount);
+            _callState = currentAccount
+                .Select(acc => acc == null
+                    ? Observable.Return<CallModel>(null)
+                    : acc.WhenAnyValue(x => x.CurrentCall))
+                .Switch()
+                .Select(call => call == null
+                    ? Observable.Return(CallStateEnum.CallEnded)
+                    : call.WhenAnyValue(x => x.CallState))
+                .Switch()
+                .ToProperty(this, x => x.CallState, CallStateEnum.CallEnded);
+            _accountState = currentAccount
+                .Select(acc => acc == null
+                    ? Observable.Return(AccountConnectionStatusEnum.AccountUnknown)
+                    : acc.WhenAnyValue(x => x.AccountConnectionStatus))
+                .Switch()
+                .ToProperty(this, x => x.AccountState);
+            _isCallIncoming = currentAccount
+                .Select(acc => acc == null ? Observable.Return(false) : acc.WhenAnyValue(x => x.IsCallIncoming))
+                .Switch()
+                .ToProperty(this, x => x.IsCallIncoming);
+            _currentAccountBalance = currentAccount
+                .Select(acc => acc == null ? Observable.Return<string>(null) : acc.WhenAnyValue(x => x.CurrentBalance))
+                .Switch()
+                .ToProperty(this, x => x.CurrentAccountBalance);
+            _isDtmfEnabled = this.WhenAnyValue(x => x.ApplicationEndpoint.IsDtmfEnabled)
+                .ToProperty(this, x => x.IsDtmfEnabled);
+            _isCameraPresent = this.WhenAnyValue(x => x.ApplicationEndpoint.CurrentCameraIndex)
+                .Select(index => index >= 0)
+                .ToProperty(this, x => x.IsCameraPresent);
+
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetWorkAddressChanged;
+            currentAccount.Subscribe(acc =>
+            {
+                EnableChangeAccountInUI(acc);
+                OnAccountChangedNotifyIcon(acc);
+            });
+            this.WhenAnyValue(x => x.TelBrowserNumber)
+                .Where(number => !string.IsNullOrWhiteSpace(number))
+                .Subscribe(OnCallBrowserWithParams);
+            this.WhenAnyValue(x => x.CallState)
+                .Where(state => state == CallStateEnum.CallEnded)
+                .Subscribe(OnCallEnded);
+            this.WhenAnyValue(x => x.IsSecondAppStarted).Subscribe(OnSecondAppStarted);
+        }
 
         public EndpointModel ApplicationEndpoint { get; private set; }
         public MainWindowViewModel MainWindowViewModel

@@ -11,7 +11,6 @@ namespace MinoTec.Services.impl
     using Newtonsoft.Json;
     using MinoTec.util;
     using MinoTec.util.HttpResponsesClasses;
-    using MinoTec.util.XML;
 
     /// <summary>
     /// The http service.
@@ -63,7 +62,9 @@ namespace MinoTec.Services.impl
                     { "GetRedirectionNumberAsync", "/windows/redirection/info/" },
                     { "SetRedirectionStatusAsync", "/windows/redirection/status/" },
                     { "GetWindowsAuthTokenAsync", "/windows/auth/sip/gettoken/" },
-                    { "GetXmlUpdateDataAsync", "/windows/version/" }
+                    { "GetXmlUpdateDataAsync", "/windows/version/" },
+                    { "SendMessageAsync", "/windows/sms/send/" },
+                    { "GetMessagesAsync", "/windows/sms/get/" }
                 };
 
         /// <inheritdoc />

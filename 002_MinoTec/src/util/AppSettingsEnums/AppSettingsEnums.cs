@@ -4,7 +4,8 @@ namespace MinoTec.util.AppSettingsEnums
     {
         Udp,
         Tcp,
-        Tls
+        Tls,
+        Recomended
     }
 
     /// <summary>

@@ -1,18 +1,27 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Akavache;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MinoTec.dto;
 using MinoTec.Models;
+using MinoTec.util.AppSettingsEnums;
+using MinoTec.util.Localization;
 
-namespace MigrateTool
+namespace MinoTec.Services.impl
 {
-    public class PersistenceService
+    /// <summary>
+    /// The store of accounts, history, contacts, chats and settings. Accounts and the default uid
+    /// go to the secure cache, everything else to the user account cache. Contacts are exported
+    /// to and imported from a JSON file directly; the file service is not needed for that.
+    /// </summary>
+    public class PersistenceService : IPersistenceService
     {
         private const string DefaultAccountUidKey = "default-uid";
 
-        public PersistenceService(string appName = "Solnemex")
+        public PersistenceService(string appName = "Solnemex", IFileService fileService = null)
         {
             // This sets a process-wide static that Akavache uses to locate its cache files, so it
             // must run before any cache is first used. Every instance shares it.
@@ -173,6 +182,88 @@ namespace MigrateTool
             {
                 await BlobCache.UserAccount.InsertObject(GetChatKey(chat), chat);
                 await BlobCache.UserAccount.InsertObject<IEnumerable<ChatMessage>>(GetMessagesKey(chat), chat.Messages);
+            }
+        }
+
+        public async Task<IEnumerable<Chat>> RestoreAllChatsAsync()
+        {
+            return await BlobCache.UserAccount.GetAllObjects<Chat>();
+        }
+
+        public async Task<IEnumerable<Chat>> RestoreChatsAsync(AccountModel account)
+        {
+            var chats = await RestoreAllChatsAsync();
+            return chats.Where(chat => chat.OwnerUid == account.Uid).ToList();
+        }
+
+        public async Task DeleteChatAsync(Chat chat)
+        {
+            await BlobCache.UserAccount.Invalidate(GetChatKey(chat));
+            await BlobCache.UserAccount.Invalidate(GetMessagesKey(chat));
+        }
+
+        public async Task<IEnumerable<ChatMessage>> RestoreMessagesForChat(Chat chat)
+        {
+            try
+            {
+                return await BlobCache.UserAccount.GetObject<IEnumerable<ChatMessage>>(GetMessagesKey(chat));
+            }
+            catch
+            {
+                // A chat with no stored messages restores none.
+                return new List<ChatMessage>();
+            }
+        }
+
+        public async Task PersistApplicationSettings(ApplicationSettingsModel settings, IEnumerable<Codec> codecsSettings)
+        {
+            await BlobCache.UserAccount.InsertObject(CreateAppSettingsKey(), settings);
+            await BlobCache.UserAccount.InsertObject(CreateCodecsKey(), codecsSettings);
+        }
+
+        public async Task<IEnumerable<Codec>> RestoreCodecs()
+        {
+            try
+            {
+                return await BlobCache.UserAccount.GetObject<IEnumerable<Codec>>(CreateCodecsKey());
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public async Task PersistLanguageSetting(Language lang)
+        {
+            await BlobCache.UserAccount.InsertObject(CreateLangOptionKey(), lang);
+        }
+
+        public async Task<Language> RestoreLanguageSetting()
+        {
+            try
+            {
+                return await BlobCache.UserAccount.GetObject<Language>(CreateLangOptionKey());
+            }
+            catch
+            {
+                // With nothing stored, the language reads as the enum's default, English.
+                return default(Language);
+            }
+        }
+
+        public async Task ExportContactsAsync(string fileName, IEnumerable<ContactModel> contacts)
+        {
+            using (var writer = new StreamWriter(fileName))
+            {
+                await writer.WriteAsync(JsonConvert.SerializeObject(contacts, Formatting.Indented));
+            }
+        }
+
+        public async Task<List<ContactModel>> ImportContactsAsync(string fileName)
+        {
+            using (var reader = new StreamReader(fileName))
+            {
+                return JsonConvert.DeserializeObject<List<ContactModel>>(await reader.ReadToEndAsync());
             }
         }
 

@@ -1,0 +1,11 @@
+// Replacement for the AutoUpdater.NET package (not served by the registry): the unit of
+// AutoUpdater.RemindLaterAt.
+namespace AutoUpdaterDotNET
+{
+    public enum RemindLaterFormat
+    {
+        Minutes,
+        Hours,
+        Days
+    }
+}

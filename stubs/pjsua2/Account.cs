@@ -1,0 +1,309 @@
+// Stand-in for the PJSUA2 C# binding's Account (and AccountInfo) and the native account and
+// registration handling, which cannot be had here. It keeps the created account, its config and
+// registration state, and lets a caller play the network's side: answer a registration, deliver
+// an incoming call or an instant message, which reach the overridden callbacks.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+public class Account : IDisposable
+{
+    private readonly List<KeyValuePair<string, string>> _sentMessages = new List<KeyValuePair<string, string>>();
+    private Endpoint _endpoint;
+    private AccountConfig _config;
+    private int _id = pjsua2.INVALID_ID;
+    private uint? _pendingExpires;
+    private bool _isRegActive;
+    private uint _regExpires;
+    private int _regStatus;
+    private string _regStatusText = "";
+
+    public virtual void onRegState(OnRegStateParam prm)
+    {
+    }
+
+    public virtual void onIncomingCall(OnIncomingCallParam prm)
+    {
+    }
+
+    public virtual void onInstantMessage(OnInstantMessageParam prm)
+    {
+    }
+
+    public void create(AccountConfig cfg, bool make_default = false)
+    {
+        var endpoint = Endpoint.instance();
+        if (endpoint == null)
+            throw PjError.Make("create", "Invalid operation", "PJ_EINVALIDOP");
+        endpoint.RequireInitialized("create");
+        if (isValid())
+            throw PjError.Make("create", "Object already exists", "PJ_EEXISTS");
+        if (cfg == null || !cfg.idUri.Contains("sip:"))
+            throw PjError.Make("create", "Invalid URI", "PJSIP_EINVALIDURI");
+        if (cfg.sipConfig.transportId != pjsua2.INVALID_ID && !endpoint.HasTransport(cfg.sipConfig.transportId))
+            throw PjError.Make("create", "Invalid value or argument", "PJ_EINVAL");
+        lock (endpoint.Sync)
+        {
+            _endpoint = endpoint;
+            _config = cfg;
+            _isRegActive = false;
+            _regExpires = 0;
+            _regStatus = 0;
+            _regStatusText = "";
+            _pendingExpires = null;
+            _id = endpoint.AddAccount(this);
+        }
+        if (cfg.regConfig.registerOnAdd)
+            RequestRegistration(true);
+    }
+
+    /// <summary>
+    /// A registered account registers again with the new config, as the library does.
+    /// </summary>
+    public void modify(AccountConfig cfg)
+    {
+        RequireValid("modify");
+        lock (_endpoint.Sync)
+            _config = cfg;
+        RenewRegistrationIfActive();
+    }
+
+    /// <summary>
+    /// Sends a REGISTER (renew) or an un-REGISTER; the answer comes later through onRegState.
+    /// </summary>
+    public void setRegistration(bool renew)
+    {
+        RequireValid("setRegistration");
+        if (string.IsNullOrEmpty(_config.regConfig.registrarUri))
+            throw PjError.Make("setRegistration", "Invalid operation", "PJ_EINVALIDOP");
+        RequestRegistration(renew);
+    }
+
+    /// <summary>
+    /// The account is deleted from the library: its registration ends without a callback.
+    /// </summary>
+    public void shutdown()
+    {
+        var endpoint = _endpoint;
+        if (endpoint == null)
+            return;
+        lock (endpoint.Sync)
+        {
+            if (_id != pjsua2.INVALID_ID)
+                endpoint.Accounts.Remove(_id);
+        }
+        Invalidate();
+    }
+
+    public bool isValid()
+    {
+        var endpoint = _endpoint;
+        if (endpoint == null)
+            return false;
+        lock (endpoint.Sync)
+            return _id != pjsua2.INVALID_ID;
+    }
+
+    public int getId() => _id;
+
+    public AccountInfo getInfo()
+    {
+        RequireValid("getInfo");
+        lock (_endpoint.Sync)
+        {
+            return new AccountInfo
+            {
+                id = _id,
+                uri = _config.idUri,
+                regIsConfigured = !string.IsNullOrEmpty(_config.regConfig.registrarUri),
+                regIsActive = _isRegActive,
+                regExpiresSec = _isRegActive ? (int) _regExpires : 0,
+                regStatus = (pjsip_status_code) _regStatus,
+                regStatusText = _regStatusText
+            };
+        }
+    }
+
+    public virtual void Dispose()
+    {
+        shutdown();
+    }
+
+    #region The network's side and what the stand-in recorded
+
+    /// <summary>
+    /// Answers the account's pending registration request with a SIP code (200 accepts it, 401
+    /// or 403 rejects the credentials, 408 or 503 are other failures) and calls onRegState on
+    /// this thread. Waits up to waitMs for the request to be sent; false when none came.
+    /// </summary>
+    public bool SimulateRegistrationAnswer(int code, string reason = null, int waitMs = 5000)
+    {
+        var endpoint = _endpoint;
+        if (endpoint == null)
+            return false;
+        uint expires;
+        var deadline = DateTime.UtcNow.AddMilliseconds(waitMs);
+        lock (endpoint.Sync)
+        {
+            while (_pendingExpires == null && _id != pjsua2.INVALID_ID)
+            {
+                var left = deadline - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero)
+                    return false;
+                Monitor.Wait(endpoint.Sync, left);
+            }
+            if (_pendingExpires == null)
+                return false;
+            expires = _pendingExpires.Value;
+            _pendingExpires = null;
+            var isSuccess = code / 100 == 2;
+            _isRegActive = isSuccess && expires > 0;
+            _regExpires = isSuccess ? expires : 0;
+            _regStatus = code;
+            _regStatusText = reason ?? DefaultReason(code);
+        }
+        onRegState(new OnRegStateParam
+        {
+            status = code / 100 == 2 ? 0 : 171000 + code,
+            code = (pjsip_status_code) code,
+            reason = reason ?? DefaultReason(code),
+            expiration = code / 100 == 2 ? expires : 0
+        });
+        return true;
+    }
+
+    /// <summary>
+    /// Delivers an INVITE from remoteUri to toUri (the account's own URI when null) and calls
+    /// onIncomingCall on this thread. Returns the new call's id (Call.lookup gives its object).
+    /// </summary>
+    public int SimulateIncomingCall(string remoteUri, string toUri = null)
+    {
+        RequireValid("SimulateIncomingCall");
+        var record = _endpoint.AddCall(this, pjsip_role_e.PJSIP_ROLE_UAS, toUri ?? _config.idUri, remoteUri);
+        record.SetState(pjsip_inv_state.PJSIP_INV_STATE_INCOMING, 0, "");
+        onIncomingCall(new OnIncomingCallParam { callId = record.Id });
+        return record.Id;
+    }
+
+    /// <summary>
+    /// Delivers a MESSAGE from fromUri and calls onInstantMessage on this thread.
+    /// </summary>
+    public void SimulateInstantMessage(string fromUri, string text, string contentType = "text/plain")
+    {
+        RequireValid("SimulateInstantMessage");
+        onInstantMessage(new OnInstantMessageParam
+        {
+            fromUri = fromUri,
+            toUri = _config.idUri,
+            contactUri = fromUri,
+            contentType = contentType,
+            msgBody = text
+        });
+    }
+
+    /// <summary>
+    /// True while a registration request waits for its answer.
+    /// </summary>
+    public bool RecordedRegistrationPending()
+    {
+        var endpoint = _endpoint;
+        if (endpoint == null)
+            return false;
+        lock (endpoint.Sync)
+            return _pendingExpires != null;
+    }
+
+    /// <summary>
+    /// Instant messages sent through buddies of this account: (buddy URI, content).
+    /// </summary>
+    public KeyValuePair<string, string>[] RecordedSentMessages()
+    {
+        lock (_sentMessages)
+            return _sentMessages.ToArray();
+    }
+
+    #endregion
+
+    #region Library internals
+
+    internal Endpoint Owner => _endpoint;
+
+    internal string IdUri => _config?.idUri ?? "";
+
+    internal void RecordSentMessage(string uri, string content)
+    {
+        lock (_sentMessages)
+            _sentMessages.Add(new KeyValuePair<string, string>(uri, content));
+    }
+
+    internal void RequireValid(string title)
+    {
+        if (!isValid())
+            throw PjError.Make(title, "Invalid value or argument", "PJ_EINVAL");
+    }
+
+    internal void Invalidate()
+    {
+        var endpoint = _endpoint;
+        if (endpoint == null)
+            return;
+        lock (endpoint.Sync)
+        {
+            _id = pjsua2.INVALID_ID;
+            _isRegActive = false;
+            _regExpires = 0;
+            _pendingExpires = null;
+            Monitor.PulseAll(endpoint.Sync);
+        }
+    }
+
+    internal void RenewRegistrationIfActive()
+    {
+        bool isActive;
+        lock (_endpoint.Sync)
+            isActive = _isRegActive && _id != pjsua2.INVALID_ID;
+        if (isActive)
+            RequestRegistration(true);
+    }
+
+    private void RequestRegistration(bool renew)
+    {
+        var endpoint = _endpoint;
+        lock (endpoint.Sync)
+        {
+            _pendingExpires = renew ? (_config.regConfig.timeoutSec == 0 ? 300 : _config.regConfig.timeoutSec) : 0;
+            Monitor.PulseAll(endpoint.Sync);
+        }
+        var autoCode = endpoint.SimulatedRegistrarAnswerCode;
+        if (autoCode != 0)
+            ThreadPool.QueueUserWorkItem(_ => SimulateRegistrationAnswer(autoCode, null, 0));
+    }
+
+    private static string DefaultReason(int code)
+    {
+        switch (code)
+        {
+            case 200: return "OK";
+            case 401: return "Unauthorized";
+            case 403: return "Forbidden";
+            case 404: return "Not Found";
+            case 407: return "Proxy Authentication Required";
+            case 408: return "Request Timeout";
+            case 503: return "Service Unavailable";
+            default: return code / 100 == 2 ? "OK" : "Error";
+        }
+    }
+
+    #endregion
+}
+
+public class AccountInfo
+{
+    public int id { get; set; }
+    public string uri { get; set; } = "";
+    public bool regIsConfigured { get; set; }
+    public bool regIsActive { get; set; }
+    public int regExpiresSec { get; set; }
+    public pjsip_status_code regStatus { get; set; }
+    public string regStatusText { get; set; } = "";
+}

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DynamicData;
+using MinoTec.Models;
+using MinoTec.Models.ApplicationState;
+using MinoTec.Models.ApplicationState.UtilServices;
+using MinoTec.Services.impl;
+using MinoTec.util;
+using Xunit;
+
+namespace MinoTec.Tests
+{
+    /// <summary>
+    /// The web API paths through AccountModel and the managers of the application state, against
+    /// the API stand-in and its sample data (accounts 100001 alice-pass, 100002 bob-pass,
+    /// 100003 carol-pass).
+    /// </summary>
+    public class ApiTests
+    {
+        /// <summary>
+        /// The tray menu installs the WinForms synchronization context on this thread, which no
+        /// message loop pumps here: awaits started from the test would never resume on it.
+        /// </summary>
+        private static ApplicationState Start()
+        {
+            var state = TestApp.Start();
+            SynchronizationContext.SetSynchronizationContext(null);
+            return state;
+        }
+
+        private static AccountModel CreateAccount(ApplicationState state, string login, string password, bool isDefault = true)
+        {
+            state.AccountManager.CreateAccount(login, password, "sip.solnemex.com", true, "PJSIP_TRANSPORT_UDP",
+                false, isDefault);
+            return state.ApplicationEndpoint.GetAllAccounts().Single(x => x.SipUserName == login);
+        }
+
+        /// <summary>
+        /// The forwarding info is the last detail an account fetches after its token.
+        /// </summary>
+        private static AccountModel CreateLoadedAccount(ApplicationState state, string login, string password, bool isDefault = true)
+        {
+            var account = CreateAccount(state, login, password, isDefault);
+            Assert.True(TestApp.WaitFor(() => account.RedirectionNumber != null));
+            return account;
+        }
+
+        /// <summary>
+        /// A file being written by the app reads as empty.
+        /// </summary>
+        private static string ReadOrEmpty(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
+        }
+
+        [Fact]
+        public void RefreshFetchesBalanceProvedNumbersCallerIdAndForwarding()
+        {
+            var state = Start();
+            var account = CreateLoadedAccount(state, "100002", "bob-pass");
+            account.LinkedAccount.SimulateRegistrationAnswer(200);
+            Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountOnline));
+            account.CurrentBalance = account.CallerId = account.RedirectionNumber = null;
+            account.ProvedNumbers.Clear();
+
+            state.AccountManager.RefreshAllAccountRemoteDetails(account).Wait();
+
+            Assert.Equal("3.20 EUR", account.CurrentBalance);
+            Assert.Equal(new[] { "4930200002" }, account.ProvedNumbers.Items);
+            Assert.Equal("4930200002", account.CallerId);
+            Assert.Equal(("4930200099", RedirectionStatus.Condition), (account.RedirectionNumber, account.RedirectionState));
+        }
+
+        [Fact]
+        public void WrongPasswordGetsNoTokenSoNothingIsFetched()
+        {
+            var state = Start();
+            var account = CreateAccount(state, "100001", "wrong-pass");
+            account.LinkedAccount.SimulateRegistrationAnswer(403);
+            Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountWrongCredentials));
+
+            state.AccountManager.RefreshAllAccountRemoteDetails(account).Wait();
+
+            Assert.True(string.IsNullOrWhiteSpace(account.CurrentBalance));
+            Assert.Empty(account.ProvedNumbers.Items);
+            Assert.Null(account.CallerId);
+            Assert.Null(account.RedirectionNumber);
+            Assert.Equal("", state.CallManager.GetCallRate("15550100001").Result);
+        }
+
+        [Fact]
+        public void EditedCallerIdAndForwardingAreKeptByServerAndStore()
+        {
+            var state = Start();
+            var account = CreateLoadedAccount(state, "100003", "carol-pass");
+
+            state.AccountManager.EditAccount(account, "100003", "", false, "Carol", account.ServerName, "UDP",
+                "15550100003", "15550100099", RedirectionStatus.Full).Wait();
+
+            Assert.True(TestApp.WaitFor(() => account.CallerId == "15550100003"));
+            var http = new HttpService(TestApp.ApiAddress);
+            var sign = http.GetSign("100003");
+            var token = http.GetParsedTokenAsync(sign, "100003", "carol-pass").Result;
+            Assert.Equal("15550100003", http.GetParsedCallerIdAsync(sign, token, "100003").Result);
+            Assert.True(TestApp.WaitFor(() =>
+                http.GetParsedRedirectionNumberAsync(sign, token, "100003").Result.State == "full"));
+            Assert.Equal("15550100099", http.GetParsedRedirectionNumberAsync(sign, token, "100003").Result.Number);
+            Assert.Equal("Carol", state.PersistenceService.RestoreAccountAsync(account.Uid).Result.Notename);
+        }
+
+        [Fact]
+        public void CallRateIsGivenForDialledNumberByLongestPrefix()
+        {
+            var state = Start();
+            CreateLoadedAccount(state, "100001", "alice-pass");
+
+            Assert.Equal("0.005 USD/min", state.CallManager.GetCallRate("15550123456").Result);
+            Assert.Equal("0.020 USD/min", state.CallManager.GetCallRate("4989123456").Result);
+        }
+
+        [Fact]
+        public void PulledMessageArrivesInSendersChatNotifiedOnceAndWindowMovesOn()
+        {
+            var state = Start();
+            var alice = CreateLoadedAccount(state, "100001", "alice-pass", false);
+            var carol = CreateLoadedAccount(state, "100003", "carol-pass");
+            alice.SendMessage2("100003", ChatMessage.CreateFromString("hi carol", false)).Wait();
+            // The pull window ends now and excludes its end second; a pull needs 2 s since the last.
+            Thread.Sleep(2100);
+            var windowStart = carol.LastPreviousDateTime;
+
+            state.AccountManager.PullMessages(carol);
+
+            Assert.True(TestApp.WaitFor(() => carol.LastPreviousDateTime > windowStart && state.MissedMsgCount == 1));
+            var chat = carol.GetOrCreateChat("", "100001");
+            Assert.True(TestApp.WaitFor(() => chat.Messages.Any()));
+            var message = Assert.Single(chat.Messages);
+            Assert.Equal(("hi carol", true), (message.Message, message.IsIncoming));
+
+            Thread.Sleep(2100);
+            windowStart = carol.LastPreviousDateTime;
+            state.AccountManager.PullMessages(carol);
+            Thread.Sleep(1000);
+            Assert.Equal(windowStart, carol.LastPreviousDateTime);
+            Assert.Equal(1, state.MissedMsgCount);
+            Assert.Single(chat.Messages);
+        }
+
+        [Fact]
+        public void MessageSentFromChatIsCutTo918CharactersAndMarkedSent()
+        {
+            var state = Start();
+            CreateLoadedAccount(state, "100001", "alice-pass");
+            var chat = state.ChatManager.CreateChat("15550109999");
+            var text = new string('x', 1000);
+
+            state.ChatManager.SendMessageToChat2(chat,
+                text.Substring(0, Math.Min(ApplicationChatManager.MaxMessageLength, text.Length))).Wait();
+
+            var message = Assert.Single(chat.Messages);
+            Assert.Equal(918, message.Message.Length);
+            Assert.True(message.IsSent);
+        }
+
+        [Fact]
+        public void CheckForUpdatesWritesAppcastWithServersVersion()
+        {
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            Directory.CreateDirectory(Path.Combine(folder, "Solnemex"));
+            var appcast = Path.Combine(folder, "Solnemex\\SolnemexUpdate.xml");
+            File.Delete(appcast);
+            var state = Start();
+            CreateAccount(state, "100001", "alice-pass");
+            // Making the account current checks for updates once by itself; the tray item checks
+            // again.
+            Assert.True(TestApp.WaitFor(() => ReadOrEmpty(appcast).Contains("</item>")));
+            File.Delete(appcast);
+
+            state.CheckAndInstallUpdates().Wait();
+
+            Assert.Contains("<version>1.0.0.0</version>", File.ReadAllText(appcast));
+            Assert.Equal(new Version(1, 0, 0, 0), state.NewestAppVersion);
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Windows.Forms;
+using MinoTec.Models;
+using MinoTec.Models.ApplicationState;
+using MinoTec.util.SystemNotify;
+using MinoTec.ViewModels;
+using Xunit;
+
+namespace MinoTec.Tests
+{
+    public class ShellTests
+    {
+        private const string SipServer = "sip.win.voip-provider.example";
+
+        private static void CreateDefaultAccount(ApplicationState state)
+        {
+            state.AccountManager.CreateAccount("100001", "alice-pass", SipServer, false, "PJSIP_TRANSPORT_UDP", false, true);
+            Assert.True(TestApp.WaitFor(() => state.CurrentAccount != null));
+        }
+
+        [Fact]
+        public void SaveCreatesTheAccountAndAPbxLoginSwitchesTheServer()
+        {
+            var state = TestApp.Start();
+            var creation = new AccountCreationViewModel(state, null);
+            Assert.Equal(SipServer, creation.ServerName);
+
+            creation.UserLogin = "100001-101";
+            creation.UserPassword = "alice-pass";
+            creation.IsRememberDetails = true;
+            Assert.True(creation.IsPBX);
+            Assert.Equal("pbx.win.voip-provider.example", creation.ServerName);
+            creation.Save.Execute().Wait();
+
+            Assert.True(TestApp.WaitFor(() => state.CurrentAccount?.SipUserName == "100001-101"));
+            Assert.Equal("pbx.win.voip-provider.example", state.CurrentAccount.ServerName);
+            Assert.Contains(state.NotifyIconList.OfType<ToolStripMenuItem>(), item => item.Text == "100001-101");
+            Assert.True(TestApp.WaitFor(() =>
+                state.PersistenceService.RestoreAccountsAsync().Result.Any(dto => dto.Username == "100001-101")));
+        }
+
+        [Fact]
+        public void SharedFileOfALaterLaunchCallsTheNumberOrShowsTheWindow()
+        {
+            var state = TestApp.Start();
+            var mainViewModel = new MainWindowViewModel(state);
+            state.MainWindowViewModel = mainViewModel;
+            var requests = new List<bool>();
+            mainViewModel.ShowWindowRequests.Subscribe(withDialpad => { lock (requests) requests.Add(withDialpad); });
+            CreateDefaultAccount(state);
+
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var watcher = new SharedFilesWatcher(state);
+            watcher.Run(folder);
+
+            File.WriteAllText(Path.Combine(folder, "shared.txt"), "start");
+            Assert.True(TestApp.WaitFor(() => { lock (requests) return requests.Contains(false); }));
+
+            File.WriteAllText(Path.Combine(folder, "shared.txt"), "15550100002");
+            Assert.True(TestApp.WaitFor(() => state.CurrentAccount.CurrentCall != null));
+            Assert.Contains("15550100002", state.CurrentAccount.CurrentCall.ContactNumber);
+            lock (requests) Assert.Contains(true, requests);
+            watcher.Dispose();
+        }
+
+        [Fact]
+        public void SavedSettingsAreRestoredOntoTheEndpoint()
+        {
+            var state = TestApp.Start();
+            CreateDefaultAccount(state);
+            var settings = new ApplicationSettingsViewModel(state);
+            var microphone = settings.Microphones.Last();
+            var speaker = settings.Speakers.Last();
+            settings.SelectedMicrophone = microphone;
+            settings.SelectedSpeaker = speaker;
+            settings.SelectedCallingDevice = speaker;
+            settings.IsEcEnabled = true;
+            settings.AutoAnswer = true;
+            settings.RestrictIncoming = true;
+            settings.IsRandomAnswerWindowPosEnabled = true;
+            settings.Save.Execute().Wait();
+
+            // Other settings in force, then the stored ones restored.
+            state.ApplySettings(new ApplicationSettingsModel
+            {
+                Microphone = settings.Microphones.First().Name, MicrophoneDriver = settings.Microphones.First().Driver,
+                Speaker = settings.Speakers.First().Name, SpeakerDriver = settings.Speakers.First().Driver
+            });
+            Assert.False(state.IsAutoAnswerActive);
+            state.RestoreSettings().Wait();
+
+            var applied = state.ApplicationEndpoint.GetCurrentSettings();
+            Assert.Equal((microphone.Name, speaker.Name), (applied.Microphone, applied.Speaker));
+            Assert.True(applied.IsEcEnabled);
+            Assert.True(state.IsAutoAnswerActive);
+            Assert.True(state.ApplicationEndpoint.IsRestrictingIncomingCalls);
+            Assert.True(state.RestrictedIncoming);
+            Assert.True(state.IsAnswerWindowRandomPos);
+        }
+    }
+}
