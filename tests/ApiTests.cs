@@ -6,6 +6,7 @@ using DynamicData;
 using MinoTec.Models;
 using MinoTec.Models.ApplicationState;
 using MinoTec.Models.ApplicationState.UtilServices;
+using MinoTec.Services;
 using MinoTec.Services.impl;
 using MinoTec.util;
 using Xunit;
@@ -19,17 +20,6 @@ namespace MinoTec.Tests
     /// </summary>
     public class ApiTests
     {
-        /// <summary>
-        /// The tray menu installs the WinForms synchronization context on this thread, which no
-        /// message loop pumps here: awaits started from the test would never resume on it.
-        /// </summary>
-        private static ApplicationState Start()
-        {
-            var state = TestApp.Start();
-            SynchronizationContext.SetSynchronizationContext(null);
-            return state;
-        }
-
         private static AccountModel CreateAccount(ApplicationState state, string login, string password, bool isDefault = true)
         {
             state.AccountManager.CreateAccount(login, password, "sip.solnemex.com", true, "PJSIP_TRANSPORT_UDP",
@@ -65,7 +55,7 @@ namespace MinoTec.Tests
         [Fact]
         public void RefreshFetchesBalanceProvedNumbersCallerIdAndForwarding()
         {
-            var state = Start();
+            var state = TestApp.Start();
             var account = CreateLoadedAccount(state, "100002", "bob-pass");
             account.LinkedAccount.SimulateRegistrationAnswer(200);
             Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountOnline));
@@ -83,7 +73,7 @@ namespace MinoTec.Tests
         [Fact]
         public void WrongPasswordGetsNoTokenSoNothingIsFetched()
         {
-            var state = Start();
+            var state = TestApp.Start();
             var account = CreateAccount(state, "100001", "wrong-pass");
             account.LinkedAccount.SimulateRegistrationAnswer(403);
             Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountWrongCredentials));
@@ -100,7 +90,7 @@ namespace MinoTec.Tests
         [Fact]
         public void EditedCallerIdAndForwardingAreKeptByServerAndStore()
         {
-            var state = Start();
+            var state = TestApp.Start();
             var account = CreateLoadedAccount(state, "100003", "carol-pass");
 
             state.AccountManager.EditAccount(account, "100003", "", false, "Carol", account.ServerName, "UDP",
@@ -120,7 +110,7 @@ namespace MinoTec.Tests
         [Fact]
         public void CallRateIsGivenForDialledNumberByLongestPrefix()
         {
-            var state = Start();
+            var state = TestApp.Start();
             CreateLoadedAccount(state, "100001", "alice-pass");
 
             Assert.Equal("0.005 USD/min", state.CallManager.GetCallRate("15550123456").Result);
@@ -130,7 +120,7 @@ namespace MinoTec.Tests
         [Fact]
         public void PulledMessageArrivesInSendersChatNotifiedOnceAndWindowMovesOn()
         {
-            var state = Start();
+            var state = TestApp.Start();
             var alice = CreateLoadedAccount(state, "100001", "alice-pass", false);
             var carol = CreateLoadedAccount(state, "100003", "carol-pass");
             alice.SendMessage2("100003", ChatMessage.CreateFromString("hi carol", false)).Wait();
@@ -156,19 +146,22 @@ namespace MinoTec.Tests
         }
 
         [Fact]
-        public void MessageSentFromChatIsCutTo918CharactersAndMarkedSent()
+        public void MessageSentFromChatIsMarkedSentAndReachesTheOtherAccount()
         {
-            var state = Start();
+            var state = TestApp.Start();
             CreateLoadedAccount(state, "100001", "alice-pass");
-            var chat = state.ChatManager.CreateChat("15550109999");
-            var text = new string('x', 1000);
+            var chat = state.ChatManager.CreateChat("100002");
 
-            state.ChatManager.SendMessageToChat2(chat,
-                text.Substring(0, Math.Min(ApplicationChatManager.MaxMessageLength, text.Length))).Wait();
+            state.ChatManager.SendMessageToChat2(chat, "hello bob").Wait();
 
             var message = Assert.Single(chat.Messages);
-            Assert.Equal(918, message.Message.Length);
             Assert.True(message.IsSent);
+            var http = new HttpService(TestApp.ApiAddress);
+            var sign = http.GetSign("100002");
+            var token = http.GetParsedTokenAsync(sign, "100002", "bob-pass").Result;
+            var received = new MessageService(http).GetAllMessages(DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds().ToString(), "100002", sign, token,
+                DateTimeOffset.UtcNow.AddMinutes(1).ToUnixTimeSeconds().ToString()).Result;
+            Assert.Contains(received.Messages, m => m.Body == "hello bob" && m.Incoming && m.Number == "100001");
         }
 
         [Fact]
@@ -178,7 +171,7 @@ namespace MinoTec.Tests
             Directory.CreateDirectory(Path.Combine(folder, "Solnemex"));
             var appcast = Path.Combine(folder, "Solnemex\\SolnemexUpdate.xml");
             File.Delete(appcast);
-            var state = Start();
+            var state = TestApp.Start();
             CreateAccount(state, "100001", "alice-pass");
             // Making the account current checks for updates once by itself; the tray item checks
             // again.

@@ -34,10 +34,10 @@ namespace MinoTec.Tests
         public static string ApiAddress => LazyApiAddress.Value;
 
         /// <summary>
-        /// A fresh state over an emptied store, with the services registered in the locator as
-        /// App.OnStartup registers them.
+        /// A fresh state, over an emptied store unless asked to keep it, with the services registered
+        /// in the locator as App.OnStartup registers them.
         /// </summary>
-        public static ApplicationState Start()
+        public static ApplicationState Start(bool isStoreEmptied = true)
         {
             // Nothing pumps a WinForms message loop here, so awaits must not be posted to one.
             WindowsFormsSynchronizationContext.AutoInstall = false;
@@ -46,7 +46,10 @@ namespace MinoTec.Tests
             IFileService fileService = new WindowsFileService();
             Locator.CurrentMutable.RegisterConstant(fileService, typeof(IFileService));
             IPersistenceService persistenceService = new PersistenceService("Solnemex", fileService);
-            persistenceService.DeleteAll();
+            if (isStoreEmptied)
+            {
+                persistenceService.DeleteAll();
+            }
             Locator.CurrentMutable.RegisterConstant(persistenceService, typeof(IPersistenceService));
             ISipUriCoder sipUriCoder = new SipUriCoder();
             Locator.CurrentMutable.RegisterConstant(sipUriCoder, typeof(ISipUriCoder));

@@ -130,20 +130,17 @@ namespace MigrateTool
                 // "100;Bob;1;<secs>;42" gives an incoming call from Bob lasting 42.
                 var data = firstSplit[1].Split(new[] { ';' }, StringSplitOptions.None);
 
-                HistoryCallModel parsed = new HistoryCallModel(
-                    callerName: data[1],
-                    callerNumber: data[0],
-                    hiddenCallDuration: int.Parse(data[4]),
-                    creationDateTime: DateTimeOffset.FromUnixTimeSeconds(long.Parse(data[3])).DateTime.ToLocalTime(),
-                    calledDid: "", sipName: "",
                 // "0" means outgoing and "1" means incoming. Any other code, including an empty
                 // one, is recorded as missed.
-                    hiddenType: data[2] switch
+                var hiddenType = data[2] switch
                 {
                     "0" => CallType.outgoing,
                     "1" => CallType.incoming,
                     _ => CallType.missed
-                });
+                };
+
+                HistoryCallModel parsed = new HistoryCallModel(data[1], hiddenType, int.Parse(data[4]), data[0],
+                    DateTimeOffset.FromUnixTimeSeconds(long.Parse(data[3])).DateTime.ToLocalTime(), "", "");
 
 
                 parsedCalls.Add(parsed);

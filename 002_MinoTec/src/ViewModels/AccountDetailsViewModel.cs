@@ -146,7 +146,7 @@ namespace MinoTec.ViewModels
                 // Any change of IsPBX overwrites the server name, including one typed by the user.
                 // WhenAnyValue also emits the current value on subscribe, so this runs once during
                 // construction.
-                AccountServerName = isPBX ? "pbx.win.voip.example" : "sip.win.voip.example";
+                AccountServerName = isPBX ? _applicationState.ApplicationEndpoint.PbxHostName : _applicationState.ApplicationEndpoint.SipHostName;
             });
 
             _provedNumbersConnection = Account.ProvedNumbers.Connect().ObserveOn(RxApp.MainThreadScheduler)
