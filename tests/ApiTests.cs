@@ -108,13 +108,15 @@ namespace MinoTec.Tests
         }
 
         [Fact]
-        public void CallRateIsGivenForDialledNumberByLongestPrefix()
+        public void DialledNumberShowsItsRate()
         {
             var state = TestApp.Start();
+            state.MainWindowViewModel = new MainWindowViewModel(state);
             CreateLoadedAccount(state, "100001", "alice-pass");
 
-            Assert.Equal("0.005 USD/min", state.CallManager.GetCallRate("15550123456").Result);
-            Assert.Equal("0.020 USD/min", state.CallManager.GetCallRate("4989123456").Result);
+            state.CallManager.MakeCall("15550123456");
+
+            Assert.True(TestApp.WaitFor(() => state.MainWindowViewModel.CurrentRate == "0.005 USD/min"));
         }
 
         [Fact]

@@ -229,7 +229,7 @@ namespace MinoTec.Models
 
         public void ConnectionPullMessages()
         {
-            if ((DateTime.Now - LastPreviousDateTime).Seconds > 1)
+            if ((DateTime.Now - LastPreviousDateTime).TotalSeconds > 1)
             {
                 PullMessages(null, null);
             }
