@@ -7,7 +7,7 @@ runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tool
 data=$(mktemp -d)
 set +e
 XDG_DATA_HOME="$data" XDG_CONFIG_HOME="$data" MONO_IOMAP=all \
-  xvfb-run -a mono "$runner" tests/bin/Debug/net48/MinoTec.Tests.dll -noshadow "$@" | tee "$data/out.txt"
+  timeout 600 xvfb-run -a mono "$runner" tests/bin/Debug/net48/MinoTec.Tests.dll -noshadow "$@" | tee "$data/out.txt"
 code=${PIPESTATUS[0]}
 set -e
 summary=$(grep -Eo 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$data/out.txt" | tail -n 1)

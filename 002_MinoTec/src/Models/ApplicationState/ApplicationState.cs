@@ -71,9 +71,10 @@ namespace MinoTec.Models.ApplicationState
             HistoryManager = new ApplicationHistoryManager(this, PersistenceService);
             ChatManager = new ApplicationChatManager(this, SipUriCoder, PersistenceService);
 
-            _currentAccount = this.WhenAnyValue(x => x.ApplicationEndpoint.CurrentAccount)
-                .ToProperty(this, x => x.CurrentAccount);
-            var currentAccount = this.WhenAnyValue(x => x.CurrentAccount);
+            // The helpers follow the endpoint's account rather than this object's own notifications,
+            // so a change raised here on one thread never waits for one raised on another.
+            var currentAccount = this.WhenAnyValue(x => x.ApplicationEndpoint.CurrentAccount);
+            _currentAccount = currentAccount.ToProperty(this, x => x.CurrentAccount);
             _callState = currentAccount
                 .Select(acc => acc == null
                     ? Observable.Return<CallModel>(null)
