@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
+using AutoUpdaterDotNET;
 using DynamicData;
 using MinoTec.Models;
 using MinoTec.Models.ApplicationState;
@@ -71,7 +73,7 @@ namespace MinoTec.Tests
         }
 
         [Fact]
-        public void WrongPasswordGetsNoTokenSoNothingIsFetched()
+        public void WrongPasswordGetsNoTokenSoNothingIsFetchedUntilCorrected()
         {
             var state = TestApp.Start();
             var account = CreateAccount(state, "100001", "wrong-pass");
@@ -85,6 +87,11 @@ namespace MinoTec.Tests
             Assert.Null(account.CallerId);
             Assert.Null(account.RedirectionNumber);
             Assert.Equal("", state.CallManager.GetCallRate("15550100001").Result);
+
+            state.AccountManager.EditAccount(account, "100001", "alice-pass", false, "", account.ServerName, "UDP",
+                null, null, RedirectionStatus.Off).Wait();
+            Assert.True(account.LinkedAccount.SimulateRegistrationAnswer(200));
+            Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountOnline));
         }
 
         [Fact]
@@ -114,9 +121,12 @@ namespace MinoTec.Tests
             state.MainWindowViewModel = new MainWindowViewModel(state);
             CreateLoadedAccount(state, "100001", "alice-pass");
 
-            state.CallManager.MakeCall("15550123456");
-
+            state.CallManager.MakeCall("+15550123456");
             Assert.True(TestApp.WaitFor(() => state.MainWindowViewModel.CurrentRate == "0.005 USD/min"));
+            state.CallManager.HangupCall();
+
+            state.CallManager.MakeCall("81355550101");
+            Assert.True(TestApp.WaitFor(() => state.MainWindowViewModel.CurrentRate == null));
         }
 
         [Fact]
@@ -167,7 +177,7 @@ namespace MinoTec.Tests
         }
 
         [Fact]
-        public void CheckForUpdatesWritesAppcastWithServersVersion()
+        public void CheckForUpdatesOffersOnlyANewerVersion()
         {
             var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             Directory.CreateDirectory(Path.Combine(folder, "Solnemex"));
@@ -184,6 +194,22 @@ namespace MinoTec.Tests
 
             Assert.Contains("<version>1.0.0.0</version>", File.ReadAllText(appcast));
             Assert.Equal(new Version(1, 0, 0, 0), state.NewestAppVersion);
+            // The offer is a message box titled as App.OnStartup names the updater.
+            AutoUpdater.AppTitle = "Solnemex";
+            Form[] Offers() => Application.OpenForms.Cast<Form>().Where(form => form.Text == AutoUpdater.AppTitle).ToArray();
+            Thread.Sleep(1000);
+            Assert.Empty(Offers());
+
+            // A server with a newer version: the account's own check offers it; declining it
+            // leaves it for later.
+            var data = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+            File.WriteAllText(data, File.ReadAllText(TestApp.DataFile).Replace("1.0.0.0", "1.4.2.0"));
+            state = TestApp.Start(apiAddress: TestApp.StartApiServer(data));
+            CreateAccount(state, "100001", "alice-pass");
+            Assert.True(TestApp.WaitFor(() => Offers().Length == 1));
+            var offer = Offers()[0];
+            offer.Invoke(new Action(offer.Close));
+            Assert.Equal(new Version(1, 4, 2, 0), state.NewestAppVersion);
         }
     }
 }

@@ -5,6 +5,7 @@ using DynamicData;
 using MinoTec.Models;
 using MinoTec.Models.ApplicationState;
 using MinoTec.util;
+using MinoTec.ViewModels;
 using Xunit;
 
 namespace MinoTec.Tests
@@ -76,6 +77,10 @@ namespace MinoTec.Tests
             var account = CreateAccount(state, "100001", false);
             var call = CallAndHangUp(state, "555");
             var chat = state.ChatManager.CreateChat("555");
+            var form = new ContactEditViewModel(state, null, null, "call me");
+            Assert.False(form.Save.CanExecute.FirstAsync().Wait());
+            form.ContactNumber = "call 555";
+            Assert.True(form.Save.CanExecute.FirstAsync().Wait());
 
             state.ContactManager.AddOrSaveContactToAccount("Bob", "555");
             Assert.Equal("Bob", call.CallerName);
@@ -112,6 +117,7 @@ namespace MinoTec.Tests
             Assert.DoesNotContain(state.PersistenceService.RestoreHistoryCallsAsync().Result, call => call.CallerNumber == "556");
             state.HistoryManager.ClearHistory();
             Assert.Empty(history.Calls);
+            Assert.True(TestApp.WaitFor(() => !state.PersistenceService.RestoreHistoryCallsAsync().Result.Any()));
         }
     }
 }

@@ -48,7 +48,7 @@ namespace MinoTec.Tests
             var ini = Write("settings.ini",
                 "[Account1]\r\nguid=g1\r\nusername=100001\r\npassword=secret\r\nprofile=sip.solnemex.com\r\n" +
                 "displayname=Alice\r\ntransport=udp\r\nenableSTUN=0\r\n" +
-                $"[Calls]\r\n1=200;Bob;1;{Time};42\r\n2=300;;0;{Time + 60};5\r\n");
+                $"[Calls]\r\n1=200;Bob;1;{Time};42\r\n2=300;;0;{Time + 60};5\r\n3=200;Bob;1;{Time - 43200};7\r\n");
             var contacts = Write("contacts.xml", "<contacts><contact number=\"200\" name=\"Bob\" /></contacts>");
             Write("Messages/100001/200.xml",
                 $"<chat number=\"200\"><message type=\"1\" time=\"{Time}\">Hi</message>" +
@@ -63,7 +63,10 @@ namespace MinoTec.Tests
             Assert.False(account.IsUsingStun);
 
             var calls = _store.RestoreHistoryCallsAsync().Result.OrderBy(x => x.CreationDateTime).ToList();
-            Assert.Equal(2, calls.Count);
+            // The same number and type twelve hours earlier on the same day is kept apart.
+            Assert.Equal(3, calls.Count);
+            Assert.Equal(7, calls[0].HiddenCallDuration);
+            calls.RemoveAt(0);
             Assert.Equal(("200", "Bob", CallType.incoming, 42), (calls[0].CallerNumber, calls[0].CallerName, calls[0].HiddenType, calls[0].HiddenCallDuration));
             Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(Time).LocalDateTime, calls[0].CreationDateTime);
             Assert.Equal(("300", CallType.outgoing, 5), (calls[1].CallerNumber, calls[1].HiddenType, calls[1].HiddenCallDuration));

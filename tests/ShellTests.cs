@@ -79,10 +79,12 @@ namespace MinoTec.Tests
             settings.SelectedSpeaker = speaker;
             settings.SelectedCallingDevice = speaker;
             settings.IsEcEnabled = true;
+            settings.IsVadEnabled = true;
             settings.AutoAnswer = true;
             settings.RestrictIncoming = true;
             settings.IsRandomAnswerWindowPosEnabled = true;
             settings.Save.Execute().Wait();
+            Assert.True(state.ApplicationEndpoint.GetCurrentSettings().IsVadEnabled);
 
             // Other settings in force, then the stored ones restored.
             state.ApplySettings(new ApplicationSettingsModel

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows.Forms;
 using DynamicData;
 using MinoTec.Models;
@@ -116,11 +117,21 @@ namespace MinoTec.Tests
         public void HoldTransferDtmfAndConferenceReachTheCall()
         {
             var account = CreateOnlineAccount();
+            var main = _state.MainWindowViewModel = new MainWindowViewModel(_state);
             _state.CallManager.MakeCall("200");
             var call = account.CurrentCall;
             call.LinkedCall.SimulateRemoteAnswer();
 
-            _state.CallManager.SendDialDtmfToCurrentCall("12#");
+            // The second number box untouched calls nothing; a digit without DTMF goes to the number.
+            main.AddConferenceMember.Execute().Wait();
+            Assert.Single(Endpoint.instance().RecordedCallIds());
+            main.PressDigit.Execute("5").Wait();
+            Assert.Equal(("2005", ""), (_state.OutgoingNumber, call.LinkedCall.RecordedDtmfDigits()));
+            main.ChangeDtmfStatus.Execute().Wait();
+            foreach (var digit in new[] { "1", "2", "#" })
+            {
+                main.PressDigit.Execute(digit).Wait();
+            }
             Assert.Equal("12#", call.LinkedCall.RecordedDtmfDigits());
             _state.CallManager.SetCallHold();
             Assert.Equal(CallStateEnum.CallOnHold, _state.CallState);

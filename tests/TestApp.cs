@@ -21,23 +21,30 @@ namespace MinoTec.Tests
     /// </summary>
     public static class TestApp
     {
-        private static readonly Lazy<string> LazyApiAddress = new Lazy<string>(() =>
+        private static readonly Lazy<string> LazyApiAddress = new Lazy<string>(() => StartApiServer(DataFile));
+
+        public static string ApiAddress => LazyApiAddress.Value;
+
+        public static string DataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.json");
+
+        /// <summary>
+        /// Starts an API stand-in on a free loopback port with the given data file; gives its address.
+        /// </summary>
+        public static string StartApiServer(string dataFile)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            new ApiServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.json")).Start();
+            new ApiServer(port, dataFile).Start();
             return "http://127.0.0.1:" + port;
-        });
-
-        public static string ApiAddress => LazyApiAddress.Value;
+        }
 
         /// <summary>
         /// A fresh state, over an emptied store unless asked to keep it, with the services registered
-        /// in the locator as App.OnStartup registers them.
+        /// in the locator as App.OnStartup registers them, against the given API (the sample one).
         /// </summary>
-        public static ApplicationState Start(bool isStoreEmptied = true)
+        public static ApplicationState Start(bool isStoreEmptied = true, string apiAddress = null)
         {
             // Nothing pumps a WinForms message loop here, so awaits must not be posted to one.
             WindowsFormsSynchronizationContext.AutoInstall = false;
@@ -53,7 +60,7 @@ namespace MinoTec.Tests
             Locator.CurrentMutable.RegisterConstant(persistenceService, typeof(IPersistenceService));
             ISipUriCoder sipUriCoder = new SipUriCoder();
             Locator.CurrentMutable.RegisterConstant(sipUriCoder, typeof(ISipUriCoder));
-            IHttpService httpService = new HttpService(ApiAddress);
+            IHttpService httpService = new HttpService(apiAddress ?? ApiAddress);
             Locator.CurrentMutable.RegisterConstant(httpService, typeof(IHttpService));
             IAccountService accountService = new AccountServiceImpl();
             Locator.CurrentMutable.RegisterConstant(accountService, typeof(IAccountService));

@@ -670,7 +670,7 @@ namespace MinoTec
             // Unless the app is exiting, closing the main window only hides it. The app keeps
             // running in the tray.
             e.Cancel = true;
-            Observable.Start(MainWindow.Hide).ObserveOn(RxApp.MainThreadScheduler);
+            Observable.Start(MainWindow.Hide, RxApp.MainThreadScheduler);
         }
     }
 }

@@ -238,11 +238,11 @@ namespace MinoTec.Stubs.ApiServer
         }
 
         /// <summary>
-        /// Answers the rate of the longest prefix the dialled number starts with.
+        /// Answers the rate of the longest prefix the dialled number starts with, after a leading '+'.
         /// </summary>
         private Answer GetRate(ApiAccount account, IDictionary<string, string> form)
         {
-            var destination = Field(form, "dst");
+            var destination = Field(form, "dst").TrimStart('+');
             var rate = _data.Rates
                 .Where(r => destination.StartsWith(r.Prefix, StringComparison.Ordinal))
                 .OrderByDescending(r => r.Prefix.Length)

@@ -87,7 +87,9 @@ namespace AutoUpdaterDotNET
                 var document = new XmlDocument();
                 if (appCast.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                 {
-                    document.Load(FilePath(appCast));
+                    // The caller writes the appcast as text whose declaration may name another
+                    // encoding than the file's, so it is read as text.
+                    document.LoadXml(File.ReadAllText(FilePath(appCast)));
                 }
                 else
                 {

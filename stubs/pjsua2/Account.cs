@@ -4,6 +4,7 @@
 // an incoming call or an instant message, which reach the overridden callbacks.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 public class Account : IDisposable
@@ -17,6 +18,7 @@ public class Account : IDisposable
     private uint _regExpires;
     private int _regStatus;
     private string _regStatusText = "";
+    private string _registration;
 
     public virtual void onRegState(OnRegStateParam prm)
     {
@@ -46,6 +48,7 @@ public class Account : IDisposable
         {
             _endpoint = endpoint;
             _config = cfg;
+            _registration = RegistrationOf(cfg);
             _isRegActive = false;
             _regExpires = 0;
             _regStatus = 0;
@@ -58,14 +61,23 @@ public class Account : IDisposable
     }
 
     /// <summary>
-    /// A registered account registers again with the new config, as the library does.
+    /// As the library does, the account registers again when its registrar or credentials change,
+    /// registered or not; otherwise a registered account renews its registration.
     /// </summary>
     public void modify(AccountConfig cfg)
     {
         RequireValid("modify");
+        bool isRegistrationChanged;
         lock (_endpoint.Sync)
+        {
+            isRegistrationChanged = RegistrationOf(cfg) != _registration;
+            _registration = RegistrationOf(cfg);
             _config = cfg;
-        RenewRegistrationIfActive();
+        }
+        if (isRegistrationChanged && !string.IsNullOrEmpty(cfg.regConfig.registrarUri))
+            RequestRegistration(true);
+        else
+            RenewRegistrationIfActive();
     }
 
     /// <summary>
@@ -278,6 +290,12 @@ public class Account : IDisposable
         if (autoCode != 0)
             ThreadPool.QueueUserWorkItem(_ => SimulateRegistrationAnswer(autoCode, null, 0));
     }
+
+    /// <summary>
+    /// The registrar and credentials in force, copied as the library copies a config.
+    /// </summary>
+    private static string RegistrationOf(AccountConfig cfg) => cfg.regConfig.registrarUri + "\n" +
+        string.Join("\n", cfg.sipConfig.authCreds.Select(cred => cred.username + ":" + cred.data));
 
     private static string DefaultReason(int code)
     {

@@ -306,7 +306,12 @@ namespace MinoTec.Models
             
         public void RestoreHistoryState(IEnumerable<HistoryCallModel> calls) => _accountCalls.AddRange(calls);
         
-        public void DeleteAllHistoryCalls() => _accountCalls.Clear();
+        public void DeleteAllHistoryCalls()
+        {
+            foreach (var call in _accountCalls.Items)
+                _persistenceService.DeleteCallAsync(call);
+            _accountCalls.Clear();
+        }
 
         /// <summary>
         /// The value is kept here rather than read back, and it is applied as a fraction of 100;
@@ -679,7 +684,6 @@ namespace MinoTec.Models
         public void ApplySettings(ApplicationSettingsModel settings)
         {
             var audioManager = _endpoint.audDevManager();
-            SwitchVadState(audioManager, settings.IsVadEnabled);
             audioManager.setEcOptions((uint)(settings.IsEcEnabled ? 200 : 0), 0);
             
 
@@ -694,6 +698,8 @@ namespace MinoTec.Models
                 var captureDev = GetDeviceIndex(audioManager, settings.Microphone, settings.MicrophoneDriver);
                 audioManager.setCaptureDev(captureDev);
             }
+            // VAD is switched once the devices are set: it is skipped while playback is the default.
+            SwitchVadState(audioManager, settings.IsVadEnabled);
 
             // An open extra device is closed and released as soon as the selected calling device
             // differs from the one it was opened for.

@@ -26,7 +26,8 @@ namespace MinoTec.ViewModels
             ContactNumber = editedContact?.ContactNumber ?? number ?? string.Empty;
 
             Save = ReactiveCommand.Create(SaveImpl,
-                this.WhenAnyValue(x => x.ContactNumber, contactNumber => !string.IsNullOrWhiteSpace(contactNumber)));
+                this.WhenAnyValue(x => x.ContactNumber, contactNumber =>
+                    TextFilter.FilterNonValidCharsInNumber(contactNumber ?? string.Empty).Length > 0));
             Cancel = ReactiveCommand.Create(() => _contacts.CloseView());
         }
 

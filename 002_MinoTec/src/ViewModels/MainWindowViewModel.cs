@@ -40,6 +40,7 @@ namespace MinoTec.Models.ApplicationState
             Help = new HelpViewModel(applicationState);
             Accounts = new AccountListViewModel(applicationState);
             Chats = new ChatListViewModel(applicationState);
+            SecondNumber = string.Empty;
 
             SetDialpadViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Dialpad; });
             SetContactsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Contacts; });
@@ -199,12 +200,12 @@ namespace MinoTec.Models.ApplicationState
         }
 
         /// <summary>
-        /// While a call goes on, a digit goes to the call as DTMF; otherwise it is added to the
-        /// number to dial.
+        /// While a call goes on and DTMF is enabled, a digit goes to the call as DTMF; otherwise it
+        /// is added to the number to dial.
         /// </summary>
         private void PressDigitImpl(string digit)
         {
-            if (AppState.CallState != CallStateEnum.CallEnded)
+            if (AppState.CallState != CallStateEnum.CallEnded && AppState.IsDtmfEnabled)
             {
                 AppState.CallManager.SendDialDtmfToCurrentCall(digit);
                 return;

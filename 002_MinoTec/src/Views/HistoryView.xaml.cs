@@ -21,7 +21,7 @@ namespace MinoTec.Views
         }
 
         /// <summary>
-        /// Empties the history after confirmation and stores the empty list.
+        /// Empties the history and its store after confirmation.
         /// </summary>
         private void ClearButton_OnClick(object sender, RoutedEventArgs e)
         {
@@ -32,7 +32,6 @@ namespace MinoTec.Views
                 return;
             }
             _applicationState.HistoryManager.ClearHistory();
-            _ = _applicationState.HistoryManager.PersistAllHistoryCalls();
         }
     }
 }

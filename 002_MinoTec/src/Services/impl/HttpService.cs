@@ -309,6 +309,11 @@ namespace MinoTec.Services.impl
                 Console.WriteLine("JSON deserialization error when getting balance " + e.Message);
                 return null;
             }
+            catch (KeyNotFoundException)
+            {
+                // An answer without a cost, such as one for a number with no rate, gives no rate.
+                return null;
+            }
         }
 
         /// <inheritdoc />

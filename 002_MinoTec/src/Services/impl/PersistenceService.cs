@@ -284,7 +284,7 @@ namespace MinoTec.Services.impl
             // The timestamp runs from seconds to minutes to hours, so two calls in the same second
             // with the same hidden type and caller number share a key, and the later insert
             // replaces the earlier one.
-            return CreateCallKey(call.CreationDateTime.ToString("yy-MM-dd:ss-mm-hh"), call.HiddenType.ToString(),
+            return CreateCallKey(call.CreationDateTime.ToString("yy-MM-dd:ss-mm-HH"), call.HiddenType.ToString(),
                 call.CallerNumber);
         }
 

@@ -18,7 +18,12 @@ namespace MinoTec.Views.ApplicationSettings
             InitializeComponent();
             ViewModel = new ApplicationSettingsViewModel(applicationState);
             DataContext = ViewModel;
+            // A failed save is shown by SaveButton_OnClick; observed here, it does not also reach
+            // ReactiveUI's default handler, which would end the application.
+            ViewModel.Save.ThrownExceptions.Subscribe(_ => { });
         }
+
+        private void CancelButton_OnClick(object sender, RoutedEventArgs e) => Close();
 
         /// <summary>
         /// The window closes once the settings are stored and applied; a failure is shown and the

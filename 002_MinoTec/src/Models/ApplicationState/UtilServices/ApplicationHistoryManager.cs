@@ -49,8 +49,7 @@ namespace MinoTec.Models.ApplicationState.UtilServices
         }
 
         /// <summary>
-        /// Removes every history entry on the endpoint. Nothing is persisted here;
-        /// PersistAllHistoryCalls does that.
+        /// Removes every history entry on the endpoint and from the store.
         /// </summary>
         public void ClearHistory(EndpointModel endpoint = null)
         {
