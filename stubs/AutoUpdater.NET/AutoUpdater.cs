@@ -1,7 +1,7 @@
 // Replacement for the AutoUpdater.NET package (not served by the registry): Start reads an
 // appcast <item><version/><url/><changelog/></item>, and when its version is newer than the given
 // assembly's, asks whether to update; on Yes it downloads the url to a temp file, starts it and
-// raises ApplicationExitEvent. "No" postpones the offer by RemindLaterAt RemindLaterTimeSpan units.
+// raises ApplicationExitEvent. "No" postpones the offer by RemindLaterAt days.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -139,7 +139,7 @@ namespace AutoUpdaterDotNET
             text += Environment.NewLine + Environment.NewLine + "Download and install it now?";
             if (MessageBox.Show(text, AppTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes)
             {
-                _remindAfter = DateTime.Now + RemindLaterDelay();
+                _remindAfter = DateTime.Now + TimeSpan.FromDays(RemindLaterAt);
                 return;
             }
             try
@@ -159,19 +159,6 @@ namespace AutoUpdaterDotNET
                 return;
             }
             ApplicationExitEvent?.Invoke();
-        }
-
-        private static TimeSpan RemindLaterDelay()
-        {
-            switch (RemindLaterTimeSpan)
-            {
-                case RemindLaterFormat.Minutes:
-                    return TimeSpan.FromMinutes(RemindLaterAt);
-                case RemindLaterFormat.Hours:
-                    return TimeSpan.FromHours(RemindLaterAt);
-                default:
-                    return TimeSpan.FromDays(RemindLaterAt);
-            }
         }
 
         private sealed class UpdateInfo

@@ -4,8 +4,6 @@ namespace AutoUpdaterDotNET
 {
     public enum RemindLaterFormat
     {
-        Minutes,
-        Hours,
         Days
     }
 }

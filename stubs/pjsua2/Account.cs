@@ -3,20 +3,15 @@
 // registration state, and lets a caller play the network's side: answer a registration, deliver
 // an incoming call or an instant message, which reach the overridden callbacks.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 
 public class Account : IDisposable
 {
-    private readonly List<KeyValuePair<string, string>> _sentMessages = new List<KeyValuePair<string, string>>();
     private Endpoint _endpoint;
     private AccountConfig _config;
     private int _id = pjsua2.INVALID_ID;
     private uint? _pendingExpires;
     private bool _isRegActive;
-    private uint _regExpires;
-    private int _regStatus;
-    private string _regStatusText = "";
 
     public virtual void onRegState(OnRegStateParam prm)
     {
@@ -47,9 +42,6 @@ public class Account : IDisposable
             _endpoint = endpoint;
             _config = cfg;
             _isRegActive = false;
-            _regExpires = 0;
-            _regStatus = 0;
-            _regStatusText = "";
             _pendingExpires = null;
             _id = endpoint.AddAccount(this);
         }
@@ -104,23 +96,12 @@ public class Account : IDisposable
             return _id != pjsua2.INVALID_ID;
     }
 
-    public int getId() => _id;
-
     public AccountInfo getInfo()
     {
         RequireValid("getInfo");
         lock (_endpoint.Sync)
         {
-            return new AccountInfo
-            {
-                id = _id,
-                uri = _config.idUri,
-                regIsConfigured = !string.IsNullOrEmpty(_config.regConfig.registrarUri),
-                regIsActive = _isRegActive,
-                regExpiresSec = _isRegActive ? (int) _regExpires : 0,
-                regStatus = (pjsip_status_code) _regStatus,
-                regStatusText = _regStatusText
-            };
+            return new AccountInfo { regIsActive = _isRegActive };
         }
     }
 
@@ -129,7 +110,7 @@ public class Account : IDisposable
         shutdown();
     }
 
-    #region The network's side and what the stand-in recorded
+    #region The network's side
 
     /// <summary>
     /// Answers the account's pending registration request with a SIP code (200 accepts it, 401
@@ -156,15 +137,10 @@ public class Account : IDisposable
                 return false;
             expires = _pendingExpires.Value;
             _pendingExpires = null;
-            var isSuccess = code / 100 == 2;
-            _isRegActive = isSuccess && expires > 0;
-            _regExpires = isSuccess ? expires : 0;
-            _regStatus = code;
-            _regStatusText = reason ?? DefaultReason(code);
+            _isRegActive = code / 100 == 2 && expires > 0;
         }
         onRegState(new OnRegStateParam
         {
-            status = code / 100 == 2 ? 0 : 171000 + code,
             code = (pjsip_status_code) code,
             reason = reason ?? DefaultReason(code),
             expiration = code / 100 == 2 ? expires : 0
@@ -188,38 +164,10 @@ public class Account : IDisposable
     /// <summary>
     /// Delivers a MESSAGE from fromUri and calls onInstantMessage on this thread.
     /// </summary>
-    public void SimulateInstantMessage(string fromUri, string text, string contentType = "text/plain")
+    public void SimulateInstantMessage(string fromUri, string text)
     {
         RequireValid("SimulateInstantMessage");
-        onInstantMessage(new OnInstantMessageParam
-        {
-            fromUri = fromUri,
-            toUri = _config.idUri,
-            contactUri = fromUri,
-            contentType = contentType,
-            msgBody = text
-        });
-    }
-
-    /// <summary>
-    /// True while a registration request waits for its answer.
-    /// </summary>
-    public bool RecordedRegistrationPending()
-    {
-        var endpoint = _endpoint;
-        if (endpoint == null)
-            return false;
-        lock (endpoint.Sync)
-            return _pendingExpires != null;
-    }
-
-    /// <summary>
-    /// Instant messages sent through buddies of this account: (buddy URI, content).
-    /// </summary>
-    public KeyValuePair<string, string>[] RecordedSentMessages()
-    {
-        lock (_sentMessages)
-            return _sentMessages.ToArray();
+        onInstantMessage(new OnInstantMessageParam { fromUri = fromUri, msgBody = text });
     }
 
     #endregion
@@ -229,12 +177,6 @@ public class Account : IDisposable
     internal Endpoint Owner => _endpoint;
 
     internal string IdUri => _config?.idUri ?? "";
-
-    internal void RecordSentMessage(string uri, string content)
-    {
-        lock (_sentMessages)
-            _sentMessages.Add(new KeyValuePair<string, string>(uri, content));
-    }
 
     internal void RequireValid(string title)
     {
@@ -251,7 +193,6 @@ public class Account : IDisposable
         {
             _id = pjsua2.INVALID_ID;
             _isRegActive = false;
-            _regExpires = 0;
             _pendingExpires = null;
             Monitor.PulseAll(endpoint.Sync);
         }
@@ -299,11 +240,5 @@ public class Account : IDisposable
 
 public class AccountInfo
 {
-    public int id { get; set; }
-    public string uri { get; set; } = "";
-    public bool regIsConfigured { get; set; }
     public bool regIsActive { get; set; }
-    public int regExpiresSec { get; set; }
-    public pjsip_status_code regStatus { get; set; }
-    public string regStatusText { get; set; } = "";
 }

@@ -1,5 +1,5 @@
 // Stand-in for the PJSUA2 C# binding's Call (and CallInfo) and the native call handling, which
-// cannot be had here. A call keeps its state, role, URIs, status code, durations, media (one
+// cannot be had here. A call keeps its state, role, URIs, status code, duration, media (one
 // audio stream with a bridge port while active), hold, the transfer destination and the DTMF
 // digits sent; a caller plays the remote party (ringing, answer, hang-up), which reaches the
 // overridden callbacks.
@@ -49,11 +49,7 @@ public class Call : IDisposable
     {
     }
 
-    public int getId() => _record?.Id ?? pjsua2.INVALID_ID;
-
     public bool isActive() => _record != null && _record.IsAlive;
-
-    public bool hasMedia() => _record != null && _record.IsAlive && _record.PortId != pjsua2.INVALID_ID;
 
     /// <summary>
     /// Sends an INVITE; the call is CALLING when this returns (onCallState has run).
@@ -327,25 +323,20 @@ internal class CallRecord
     {
         Owner = owner;
         Id = id;
-        AccountId = account.getId();
         Role = role;
         LocalUri = localUri;
         RemoteUri = remoteUri;
-        StartTime = DateTime.UtcNow;
     }
 
     public Endpoint Owner { get; }
     public int Id { get; }
-    public int AccountId { get; }
     public pjsip_role_e Role { get; }
     public string LocalUri { get; }
     public string RemoteUri { get; }
-    public DateTime StartTime { get; }
     public Call Wrapper { get; set; }
     public CallSetting Setting { get; set; } = new CallSetting();
     public pjsip_inv_state State { get; private set; } = pjsip_inv_state.PJSIP_INV_STATE_NULL;
     public int LastStatusCode { get; private set; }
-    public string LastReason { get; private set; } = "";
     public DateTime? ConnectTime { get; private set; }
     public DateTime? EndTime { get; private set; }
     public int PortId { get; private set; } = pjsua2.INVALID_ID;
@@ -361,7 +352,6 @@ internal class CallRecord
             State = state;
             if (code != 0)
                 LastStatusCode = code;
-            LastReason = reason ?? "";
             if (state == pjsip_inv_state.PJSIP_INV_STATE_CONFIRMED && ConnectTime == null)
                 ConnectTime = DateTime.UtcNow;
             if (state == pjsip_inv_state.PJSIP_INV_STATE_DISCONNECTED)
@@ -372,7 +362,7 @@ internal class CallRecord
     public void StartMedia()
     {
         if (PortId == pjsua2.INVALID_ID)
-            PortId = Owner.AddPort("Call " + Id + " " + RemoteUri);
+            PortId = Owner.AddPort();
     }
 
     public void StopMedia()
@@ -412,25 +402,19 @@ internal class CallRecord
                     type = pjmedia_type.PJMEDIA_TYPE_AUDIO,
                     status = PortId == pjsua2.INVALID_ID ? pjsua_call_media_status.PJSUA_CALL_MEDIA_NONE
                         : IsOnHold ? pjsua_call_media_status.PJSUA_CALL_MEDIA_LOCAL_HOLD
-                        : pjsua_call_media_status.PJSUA_CALL_MEDIA_ACTIVE,
-                    audioConfSlot = PortId
+                        : pjsua_call_media_status.PJSUA_CALL_MEDIA_ACTIVE
                 });
             }
             return new CallInfo
             {
                 id = Id,
-                role = Role,
-                accId = AccountId,
                 localUri = LocalUri,
                 remoteUri = RemoteUri,
                 state = State,
                 stateText = State.ToString().Replace("PJSIP_INV_STATE_", ""),
                 lastStatusCode = (pjsip_status_code) LastStatusCode,
-                lastReason = LastReason,
                 media = media,
-                setting = Setting.Copy(),
-                connectDuration = TimeVal.From(ConnectTime == null ? TimeSpan.Zero : end - ConnectTime.Value),
-                totalDuration = TimeVal.From(end - StartTime)
+                connectDuration = TimeVal.From(ConnectTime == null ? TimeSpan.Zero : end - ConnectTime.Value)
             };
         }
     }
@@ -439,18 +423,13 @@ internal class CallRecord
 public class CallInfo
 {
     public int id { get; set; }
-    public pjsip_role_e role { get; set; }
-    public int accId { get; set; }
     public string localUri { get; set; } = "";
     public string remoteUri { get; set; } = "";
     public pjsip_inv_state state { get; set; }
     public string stateText { get; set; } = "";
     public pjsip_status_code lastStatusCode { get; set; }
-    public string lastReason { get; set; } = "";
     public CallMediaInfoVector media { get; set; } = new CallMediaInfoVector();
-    public CallSetting setting { get; set; } = new CallSetting();
     public TimeVal connectDuration { get; set; } = new TimeVal();
-    public TimeVal totalDuration { get; set; } = new TimeVal();
 }
 
 public class CallMediaInfo
@@ -458,13 +437,11 @@ public class CallMediaInfo
     public uint index { get; set; }
     public pjmedia_type type { get; set; }
     public pjsua_call_media_status status { get; set; }
-    public int audioConfSlot { get; set; }
 }
 
 public class TimeVal
 {
     public int sec { get; set; }
-    public int msec { get; set; }
 
-    internal static TimeVal From(TimeSpan span) => new TimeVal { sec = (int) span.TotalSeconds, msec = span.Milliseconds };
+    internal static TimeVal From(TimeSpan span) => new TimeVal { sec = (int) span.TotalSeconds };
 }

@@ -38,21 +38,13 @@ public class TransportConfig
 
 public class AuthCredInfo
 {
-    public AuthCredInfo() { }
-
     public AuthCredInfo(string scheme, string realm, string user_name, int data_type, string data)
     {
-        this.scheme = scheme;
-        this.realm = realm;
         username = user_name;
-        dataType = data_type;
         this.data = data;
     }
 
-    public string scheme { get; set; } = "";
-    public string realm { get; set; } = "";
     public string username { get; set; } = "";
-    public int dataType { get; set; }
     public string data { get; set; } = "";
 }
 
@@ -179,7 +171,6 @@ public class BuddyConfig
 
 public class SendInstantMessageParam
 {
-    public string contentType { get; set; } = "text/plain";
     public string content { get; set; } = "";
 }
 
@@ -196,7 +187,6 @@ public class VideoPreviewOpParam
 
 public class OnRegStateParam
 {
-    public int status { get; set; }
     public pjsip_status_code code { get; set; }
     public string reason { get; set; } = "";
     public uint expiration { get; set; }
@@ -210,9 +200,6 @@ public class OnIncomingCallParam
 public class OnInstantMessageParam
 {
     public string fromUri { get; set; } = "";
-    public string toUri { get; set; } = "";
-    public string contactUri { get; set; } = "";
-    public string contentType { get; set; } = "";
     public string msgBody { get; set; } = "";
 }
 

@@ -1,7 +1,7 @@
 // Stand-in for the PJSUA2 C# binding's Endpoint (the library instance) and its native library,
 // which cannot be had here. It keeps the library's state: creation, init and start, registered
 // threads, transports, codecs and their priorities, the audio device manager, the conference
-// bridge ports, created accounts and calls, the resolver's nameservers, and the log.
+// bridge ports, created accounts and calls, and the log.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,14 +16,11 @@ public class Endpoint : IDisposable
 
     internal readonly object Sync = new object();
     private readonly ConcurrentDictionary<int, string> _registeredThreads = new ConcurrentDictionary<int, string>();
-    private readonly List<string> _memoryLog = new List<string>();
-    private readonly List<string> _playedFiles = new List<string>();
     private readonly List<pjsip_transport_type_e> _transports = new List<pjsip_transport_type_e>();
     private readonly List<CodecInfo> _codecs = new List<CodecInfo>();
     private readonly Dictionary<int, ConfPort> _ports = new Dictionary<int, ConfPort>();
     internal readonly Dictionary<int, Account> Accounts = new Dictionary<int, Account>();
     internal readonly Dictionary<int, CallRecord> Calls = new Dictionary<int, CallRecord>();
-    private string[] _nameservers = new string[0];
     private EpConfig _config;
     private AudDevManager _audDevManager;
     private readonly VidDevManager _vidDevManager = new VidDevManager();
@@ -33,7 +30,6 @@ public class Endpoint : IDisposable
     private bool _isCreated;
     private bool _isInitialized;
     private bool _isStarted;
-    private int _ipChangeCount;
 
     /// <summary>
     /// The last created endpoint is the one instance() returns.
@@ -59,16 +55,16 @@ public class Endpoint : IDisposable
             _ports.Clear();
             _nextPortId = 0;
             // Port 0 is the sound device, as in the conference bridge of the real library.
-            AddPort("Sound device");
+            AddPort();
             _audDevManager = new AudDevManager(this);
             // A fresh library starts with its own codec priorities.
             _codecs.Clear();
-            _codecs.Add(new CodecInfo("speex/16000/1", 130, "Speex wideband"));
-            _codecs.Add(new CodecInfo("speex/8000/1", 129, "Speex narrowband"));
-            _codecs.Add(new CodecInfo("speex/32000/1", 128, "Speex ultra-wideband"));
-            _codecs.Add(new CodecInfo("G722/16000/1", 128, "G.722"));
-            _codecs.Add(new CodecInfo("PCMU/8000/1", 128, "G.711 u-law"));
-            _codecs.Add(new CodecInfo("PCMA/8000/1", 128, "G.711 A-law"));
+            _codecs.Add(new CodecInfo("speex/16000/1", 130));
+            _codecs.Add(new CodecInfo("speex/8000/1", 129));
+            _codecs.Add(new CodecInfo("speex/32000/1", 128));
+            _codecs.Add(new CodecInfo("G722/16000/1", 128));
+            _codecs.Add(new CodecInfo("PCMU/8000/1", 128));
+            _codecs.Add(new CodecInfo("PCMA/8000/1", 128));
         }
         // The thread that creates the library is registered with it.
         _registeredThreads[Thread.CurrentThread.ManagedThreadId] = "main";
@@ -88,7 +84,6 @@ public class Endpoint : IDisposable
                     throw PjError.Make("libInit", "Invalid nameserver address " + server, "PJLIB_UTIL_EDNSINNSADDR");
             }
             _config = prmEpConfig;
-            _nameservers = prmEpConfig.uaConfig.nameserver.ToArray();
             _audDevManager.SetVadFromConfig(!prmEpConfig.medConfig.noVad);
             _isInitialized = true;
         }
@@ -150,8 +145,7 @@ public class Endpoint : IDisposable
     public bool libIsThreadRegistered() => _registeredThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId);
 
     /// <summary>
-    /// Written to the log file of the init config when one is set (levels up to its level),
-    /// otherwise kept in memory (RecordedLogLines()).
+    /// Written to the log file of the init config when one is set (levels up to its level).
     /// </summary>
     public void utilLogWrite(int prmLevel, string prmSender, string prmMsg)
     {
@@ -160,10 +154,7 @@ public class Endpoint : IDisposable
         {
             var fileName = _config?.logConfig.filename;
             if (string.IsNullOrEmpty(fileName))
-            {
-                _memoryLog.Add(line);
                 return;
-            }
             if (prmLevel > _config.logConfig.level)
                 return;
             try
@@ -172,7 +163,6 @@ public class Endpoint : IDisposable
             }
             catch (IOException)
             {
-                _memoryLog.Add(line);
             }
         }
     }
@@ -198,7 +188,7 @@ public class Endpoint : IDisposable
         lock (Sync)
         {
             foreach (var codec in _codecs.OrderByDescending(c => c.priority))
-                result.Add(new CodecInfo(codec.codecId, codec.priority, codec.desc));
+                result.Add(new CodecInfo(codec.codecId, codec.priority));
         }
         return result;
     }
@@ -225,8 +215,7 @@ public class Endpoint : IDisposable
     }
 
     /// <summary>
-    /// Recorded (RecordedIpChangeCount()); registered accounts register again, as the library
-    /// does on an IP change.
+    /// Registered accounts register again, as the library does on an IP change.
     /// </summary>
     public void handleIpChange(IpChangeParam param)
     {
@@ -235,7 +224,6 @@ public class Endpoint : IDisposable
         {
             if (!_isStarted)
                 throw PjError.Make("handleIpChange", "Invalid operation", "PJ_EINVALIDOP");
-            _ipChangeCount++;
             accounts = Accounts.Values.ToList();
         }
         foreach (var account in accounts)
@@ -259,27 +247,6 @@ public class Endpoint : IDisposable
     /// </summary>
     public int SimulatedRegistrarAnswerCode { get; set; }
 
-    public string[] RecordedNameservers()
-    {
-        lock (Sync)
-            return _nameservers.ToArray();
-    }
-
-    public string[] RecordedLogLines()
-    {
-        lock (Sync)
-            return _memoryLog.ToArray();
-    }
-
-    /// <summary>
-    /// The files that media players opened, in order.
-    /// </summary>
-    public string[] RecordedPlayerFiles()
-    {
-        lock (Sync)
-            return _playedFiles.ToArray();
-    }
-
     /// <summary>
     /// Ids of the calls that are alive; Call.lookup gives their objects.
     /// </summary>
@@ -287,12 +254,6 @@ public class Endpoint : IDisposable
     {
         lock (Sync)
             return Calls.Keys.OrderBy(id => id).ToArray();
-    }
-
-    public int RecordedIpChangeCount()
-    {
-        lock (Sync)
-            return _ipChangeCount;
     }
 
     #endregion
@@ -339,24 +300,12 @@ public class Endpoint : IDisposable
         }
     }
 
-    internal void SetNameservers(string[] servers)
-    {
-        lock (Sync)
-            _nameservers = servers;
-    }
-
-    internal void RecordPlayerFile(string fileName)
-    {
-        lock (Sync)
-            _playedFiles.Add(fileName);
-    }
-
-    internal int AddPort(string name)
+    internal int AddPort()
     {
         lock (Sync)
         {
             var id = _nextPortId++;
-            _ports[id] = new ConfPort(name);
+            _ports[id] = new ConfPort();
             return id;
         }
     }
@@ -384,14 +333,7 @@ public class Endpoint : IDisposable
 
     internal class ConfPort
     {
-        public ConfPort(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public float RxLevel { get; set; } = 1;
-        public float TxLevel { get; set; } = 1;
         public HashSet<int> Listeners { get; } = new HashSet<int>();
     }
 

@@ -10,23 +10,18 @@ public static class pjsua2
 
     /// <summary>
     /// Stand-in for the native export that hands the system's DNS servers to the running SIP
-    /// stack's resolver. The list is kept on the last created endpoint
-    /// (Endpoint.RecordedNameservers()). An address that is not an IP address fails with
+    /// stack's resolver. An address that is not an IP address fails with
     /// PJLIB_UTIL_EDNSINNSADDR as the resolver does.
     /// </summary>
     public static void setDns(string[] ips, int count)
     {
-        var endpoint = Endpoint.instance();
-        if (endpoint == null)
+        if (Endpoint.instance() == null)
             return;
-        var servers = new string[Math.Min(count, ips?.Length ?? 0)];
-        for (var i = 0; i < servers.Length; i++)
+        for (var i = 0; i < Math.Min(count, ips?.Length ?? 0); i++)
         {
             if (!IPAddress.TryParse(ips[i], out _))
                 throw PjError.Make("setDns", "Invalid nameserver address " + ips[i], "PJLIB_UTIL_EDNSINNSADDR");
-            servers[i] = ips[i];
         }
-        endpoint.SetNameservers(servers);
     }
 }
 
@@ -41,7 +36,6 @@ internal static class PjError
 
 public enum pjsip_transport_type_e
 {
-    PJSIP_TRANSPORT_UNSPECIFIED = 0,
     PJSIP_TRANSPORT_UDP = 1,
     PJSIP_TRANSPORT_TCP = 2
 }
@@ -90,7 +84,6 @@ public enum pjmedia_vid_dev_cap
 
 public enum pjmedia_dir
 {
-    PJMEDIA_DIR_NONE = 0,
     PJMEDIA_DIR_ENCODING = 1,
     PJMEDIA_DIR_DECODING = 2,
     PJMEDIA_DIR_ENCODING_DECODING = 3
@@ -98,9 +91,7 @@ public enum pjmedia_dir
 
 public enum pjmedia_type
 {
-    PJMEDIA_TYPE_NONE = 0,
-    PJMEDIA_TYPE_AUDIO = 1,
-    PJMEDIA_TYPE_VIDEO = 2
+    PJMEDIA_TYPE_AUDIO = 1
 }
 
 public enum pjsip_role_e
@@ -125,19 +116,13 @@ public enum pjsua_call_media_status
     PJSUA_CALL_MEDIA_NONE,
     PJSUA_CALL_MEDIA_ACTIVE,
     PJSUA_CALL_MEDIA_LOCAL_HOLD,
-    PJSUA_CALL_MEDIA_REMOTE_HOLD,
-    PJSUA_CALL_MEDIA_ERROR
+    PJSUA_CALL_MEDIA_REMOTE_HOLD
 }
 
 public enum pjsip_status_code
 {
-    PJSIP_SC_NULL = 0,
     PJSIP_SC_RINGING = 180,
     PJSIP_SC_OK = 200,
-    PJSIP_SC_UNAUTHORIZED = 401,
-    PJSIP_SC_FORBIDDEN = 403,
-    PJSIP_SC_PROXY_AUTHENTICATION_REQUIRED = 407,
     PJSIP_SC_BUSY_HERE = 486,
-    PJSIP_SC_REQUEST_TERMINATED = 487,
     PJSIP_SC_DECLINE = 603
 }

@@ -19,10 +19,8 @@ public class AudioMedia
         PortId = portId;
     }
 
-    public int getPortId() => PortId;
-
     /// <summary>
-    /// The port's name, its level adjustments and the ports it transmits to.
+    /// The port's level adjustment and the ports it transmits to.
     /// </summary>
     public ConfPortInfo getPortInfo()
     {
@@ -32,9 +30,7 @@ public class AudioMedia
             return new ConfPortInfo
             {
                 portId = PortId,
-                name = port.Name,
                 rxLevelAdj = port.RxLevel,
-                txLevelAdj = port.TxLevel,
                 listeners = new IntVector(port.Listeners.OrderBy(id => id))
             };
         }
@@ -66,13 +62,6 @@ public class AudioMedia
             port.RxLevel = level;
     }
 
-    public void adjustTxLevel(float level)
-    {
-        var port = Port("adjustTxLevel");
-        lock (Owner.Sync)
-            port.TxLevel = level;
-    }
-
     internal Endpoint.ConfPort Port(string title)
     {
         if (Owner == null || PortId == pjsua2.INVALID_ID)
@@ -80,13 +69,13 @@ public class AudioMedia
         return Owner.GetPort(PortId, title);
     }
 
-    internal void RegisterPort(string title, string name)
+    internal void RegisterPort(string title)
     {
         Owner = Endpoint.instance();
         if (Owner == null)
             throw PjError.Make(title, "Invalid operation", "PJ_EINVALIDOP");
         Owner.RequireInitialized(title);
-        PortId = Owner.AddPort(name);
+        PortId = Owner.AddPort();
     }
 
     internal void UnregisterPort()
@@ -100,9 +89,7 @@ public class AudioMedia
 public class ConfPortInfo
 {
     public int portId { get; set; }
-    public string name { get; set; } = "";
     public float rxLevelAdj { get; set; }
-    public float txLevelAdj { get; set; }
     public IntVector listeners { get; set; } = new IntVector();
 }
 
@@ -116,25 +103,18 @@ public class AudioDevInfo
 
 public class CodecInfo
 {
-    public CodecInfo() { }
-
-    internal CodecInfo(string codecId, byte priority, string desc)
+    internal CodecInfo(string codecId, byte priority)
     {
         this.codecId = codecId;
         this.priority = priority;
-        this.desc = desc;
     }
 
     public string codecId { get; set; } = "";
     public byte priority { get; set; }
-    public string desc { get; set; } = "";
 }
 
 public class VideoDevInfo
 {
-    public int id { get; set; }
-    public string name { get; set; } = "";
-    public string driver { get; set; } = "";
     public pjmedia_dir dir { get; set; }
 }
 
@@ -327,30 +307,24 @@ public class ToneDesc
 }
 
 /// <summary>
-/// A bridge port of its own once created; the tones it was given are kept (RecordedTones()).
+/// A bridge port of its own once created.
 /// </summary>
 public class ToneGenerator : AudioMedia, IDisposable
 {
-    private readonly ToneDescVector _tones = new ToneDescVector();
-
     public void createToneGenerator(uint clock_rate = 16000, uint channel_count = 1)
     {
-        RegisterPort("createToneGenerator", "tonegen");
+        RegisterPort("createToneGenerator");
     }
 
     public void play(ToneDescVector tones, bool loop = false)
     {
         Port("play");
-        foreach (var tone in tones)
-            _tones.Add(tone);
     }
 
     public void stop()
     {
         Port("stop");
     }
-
-    public ToneDescVector RecordedTones() => _tones;
 
     public virtual void Dispose()
     {
@@ -359,9 +333,8 @@ public class ToneGenerator : AudioMedia, IDisposable
 }
 
 /// <summary>
-/// A file player: a bridge port named after its file. The stand-in plays nothing; it records the
-/// file on the endpoint (Endpoint.RecordedPlayerFiles()). A missing file fails as the library's
-/// player does.
+/// A file player: a bridge port of its own. The stand-in plays nothing. A missing file fails as
+/// the library's player does.
 /// </summary>
 public class AudioMediaPlayer : AudioMedia, IDisposable
 {
@@ -369,8 +342,7 @@ public class AudioMediaPlayer : AudioMedia, IDisposable
     {
         if (string.IsNullOrEmpty(file_name) || !File.Exists(file_name))
             throw PjError.Make("createPlayer", "Not found " + file_name, "PJ_ENOTFOUND");
-        RegisterPort("createPlayer", file_name);
-        Owner.RecordPlayerFile(file_name);
+        RegisterPort("createPlayer");
     }
 
     public virtual void Dispose()
@@ -385,12 +357,10 @@ public class AudioMediaPlayer : AudioMedia, IDisposable
 public class ExtraAudioDevice : AudioMedia, IDisposable
 {
     private readonly int _playbackDev;
-    private readonly int _captureDev;
 
     public ExtraAudioDevice(int playdev, int recdev)
     {
         _playbackDev = playdev;
-        _captureDev = recdev;
     }
 
     public void open()
@@ -403,7 +373,7 @@ public class ExtraAudioDevice : AudioMedia, IDisposable
         var device = endpoint.audDevManager().getDevInfo(_playbackDev);
         if (device.outputCount == 0)
             throw PjError.Make("open", "Invalid audio device", "PJMEDIA_EAUD_INVDEV");
-        RegisterPort("open", "Extra device: " + device.name);
+        RegisterPort("open");
     }
 
     public void close()

@@ -41,12 +41,9 @@ namespace MinoTec.Models.ApplicationState
             Accounts = new AccountListViewModel(applicationState);
             Chats = new ChatListViewModel(applicationState);
 
-            SetDialpadViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Dialpad; });
-            SetContactsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Contacts; });
             SetHistoryViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.History; });
             SetChatsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Chats; });
             SetAccountsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Accounts; });
-            SetHelpViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Help; });
 
             // Opening the history or the chats counts the missed calls or messages as seen.
             this.WhenAnyValue(x => x.CurrentPage).Subscribe(page =>
@@ -156,12 +153,9 @@ namespace MinoTec.Models.ApplicationState
         /// </summary>
         public IObservable<string> ContactCreationRequests => _contactCreationRequests;
 
-        public ReactiveCommand<Unit, Unit> SetDialpadViewCommand { get; }
-        public ReactiveCommand<Unit, Unit> SetContactsViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetHistoryViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetChatsViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetAccountsViewCommand { get; }
-        public ReactiveCommand<Unit, Unit> SetHelpViewCommand { get; }
 
         public ReactiveCommand<Unit, Unit> MakeCall { get; }
         public ReactiveCommand<Unit, Unit> HangupCall { get; }
