@@ -42,12 +42,9 @@ namespace MinoTec.Models.ApplicationState
             Chats = new ChatListViewModel(applicationState);
             SecondNumber = string.Empty;
 
-            SetDialpadViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Dialpad; });
-            SetContactsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Contacts; });
             SetHistoryViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.History; });
             SetChatsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Chats; });
             SetAccountsViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Accounts; });
-            SetHelpViewCommand = ReactiveCommand.Create(() => { CurrentPage = MainWindowPage.Help; });
 
             // Opening the history or the chats counts the missed calls or messages as seen.
             this.WhenAnyValue(x => x.CurrentPage).Subscribe(page =>
@@ -157,12 +154,9 @@ namespace MinoTec.Models.ApplicationState
         /// </summary>
         public IObservable<string> ContactCreationRequests => _contactCreationRequests;
 
-        public ReactiveCommand<Unit, Unit> SetDialpadViewCommand { get; }
-        public ReactiveCommand<Unit, Unit> SetContactsViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetHistoryViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetChatsViewCommand { get; }
         public ReactiveCommand<Unit, Unit> SetAccountsViewCommand { get; }
-        public ReactiveCommand<Unit, Unit> SetHelpViewCommand { get; }
 
         public ReactiveCommand<Unit, Unit> MakeCall { get; }
         public ReactiveCommand<Unit, Unit> HangupCall { get; }
