@@ -61,8 +61,8 @@ namespace MinoTec.Tests
             Assert.True(TestApp.WaitFor(() => { lock (requests) return requests.Contains(false); }));
 
             File.WriteAllText(Path.Combine(folder, "shared.txt"), "15550100002");
-            Assert.True(TestApp.WaitFor(() => state.CurrentAccount.CurrentCall != null));
-            Assert.Contains("15550100002", state.CurrentAccount.CurrentCall.ContactNumber);
+            // The call is made on the watcher's thread: it is current before its number is set.
+            Assert.True(TestApp.WaitFor(() => state.CurrentAccount.CurrentCall?.ContactNumber?.Contains("15550100002") == true));
             lock (requests) Assert.Contains(true, requests);
             watcher.Dispose();
         }
