@@ -62,8 +62,9 @@ public class Account : IDisposable
         bool isRegistrationChanged;
         lock (_endpoint.Sync)
         {
-            isRegistrationChanged = RegistrationOf(cfg) != _registration;
-            _registration = RegistrationOf(cfg);
+            var registration = RegistrationOf(cfg);
+            isRegistrationChanged = registration != _registration;
+            _registration = registration;
             _config = cfg;
         }
         if (isRegistrationChanged && !string.IsNullOrEmpty(cfg.regConfig.registrarUri))
