@@ -88,6 +88,10 @@ namespace MinoTec.Tests
             Assert.Null(account.RedirectionNumber);
             Assert.Equal("", state.CallManager.GetCallRate("15550100001").Result);
 
+            // The balance answered without a token is blank, so it is asked once more 10 s later.
+            Thread.Sleep(TimeSpan.FromSeconds(10));
+            Assert.True(TestApp.WaitFor(() => account.CurrentBalance == Localization.Localization.Unknown));
+
             state.AccountManager.EditAccount(account, "100001", "alice-pass", false, "", account.ServerName, "UDP",
                 null, null, RedirectionStatus.Off).Wait();
             Assert.True(account.LinkedAccount.SimulateRegistrationAnswer(200));

@@ -1087,7 +1087,7 @@ namespace MinoTec.Models
 
         /// <summary>
         /// Tries once more after 10 s if no balance arrived, fetching a token first when none is
-        /// held. If the balance is still empty after that retry, it shows the localized "unknown"
+        /// held. If the balance is still blank after that retry, it shows the localized "unknown"
         /// text.
         /// </summary>
         private async Task GetAllApiInfo()
@@ -1096,7 +1096,7 @@ namespace MinoTec.Models
             {
                 await UpdateAccountRemoteDetails();
 
-                if (string.IsNullOrEmpty(CurrentBalance))
+                if (string.IsNullOrWhiteSpace(CurrentBalance))
                 {
                     Observable.Timer(TimeSpan.FromSeconds(10)).Subscribe(async b =>
                     {
@@ -1107,7 +1107,7 @@ namespace MinoTec.Models
 
                         await UpdateAccountRemoteDetails();
                         
-                        if (string.IsNullOrEmpty(CurrentBalance))
+                        if (string.IsNullOrWhiteSpace(CurrentBalance))
                         {
                             CurrentBalance = Localization.Localization.Unknown;
                         }
