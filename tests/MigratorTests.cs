@@ -97,7 +97,8 @@ namespace MinoTec.Tests
         [Fact]
         public void CallTypeCodesGiveOutgoingIncomingOrMissed()
         {
-            Migrate($"[Calls]\r\n1=100;A;0;{Time};1\r\n2=101;B;1;{Time + 1};1\r\n3=102;C;7;{Time + 2};0\r\n4=103;D;;{Time + 3};0\r\n");
+            // The last two lines end with a newline alone, as a file saved elsewhere has them.
+            Migrate($"[Calls]\r\n1=100;A;0;{Time};1\r\n2=101;B;1;{Time + 1};1\r\n3=102;C;7;{Time + 2};0\n4=103;D;;{Time + 3};0\n");
 
             var calls = _store.RestoreHistoryCallsAsync().Result.OrderBy(x => x.CallerNumber);
             Assert.Equal("outgoing incoming missed missed", string.Join(" ", calls.Select(x => x.HiddenType)));

@@ -38,10 +38,11 @@ namespace MigrateTool
 
             if (!string.IsNullOrWhiteSpace(rawCallsBlock))
             {
-                // Drops the header up to and including ']'. Blank lines are discarded, so every
-                // entry left should be a call record.
+                // Drops the header up to and including ']'. Splitting on both characters handles
+                // either line ending; blank lines are discarded, so every entry left should be a
+                // call record.
                 rawCalls = rawCallsBlock.Remove(0, rawCallsBlock.IndexOf(']') + 1)
-                    .Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    .Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             var foundAccounts = MigrateAccounts(rawAccounts);
