@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using AutoUpdaterDotNET;
@@ -11,6 +12,7 @@ using MinoTec.Models.ApplicationState.UtilServices;
 using MinoTec.Services;
 using MinoTec.Services.impl;
 using MinoTec.util;
+using MinoTec.ViewModels;
 using Xunit;
 
 namespace MinoTec.Tests
@@ -70,6 +72,13 @@ namespace MinoTec.Tests
             Assert.Equal(new[] { "4930200002" }, account.ProvedNumbers.Items);
             Assert.Equal("4930200002", account.CallerId);
             Assert.Equal(("4930200099", RedirectionStatus.Condition), (account.RedirectionNumber, account.RedirectionState));
+
+            // An answer without its fields, as for a token the server no longer knows, gives none.
+            var http = new HttpService(TestApp.ApiAddress);
+            var sign = http.GetSign("100002");
+            Assert.Null(http.GetParsedProvedNumbers(sign, "expired", "100002").Result);
+            Assert.Null(http.GetParsedCallerIdAsync(sign, "expired", "100002").Result);
+            Assert.Null(http.GetParsedRedirectionNumberAsync(sign, "expired", "100002").Result);
         }
 
         [Fact]
@@ -103,6 +112,12 @@ namespace MinoTec.Tests
         {
             var state = TestApp.Start();
             var account = CreateLoadedAccount(state, "100003", "carol-pass");
+            // Edits cancelled in the details view are dropped from its fields.
+            var details = new AccountDetailsViewModel(state, account, null);
+            details.EditOrSaveAccount.Execute().Wait();
+            (details.AccountCallerId, details.AccountNewPassword, details.SelectedTransport) = ("15550100077", "abandoned", "TCP");
+            details.DeleteOrCancelAccount.Execute().Wait();
+            Assert.Equal((account.CallerId, null, "UDP"), (details.AccountCallerId, details.AccountNewPassword, details.SelectedTransport));
 
             state.AccountManager.EditAccount(account, "100003", "", false, "Carol", account.ServerName, "UDP",
                 "15550100003", "15550100099", RedirectionStatus.Full).Wait();

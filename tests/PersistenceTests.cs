@@ -98,5 +98,17 @@ namespace MinoTec.Tests
 
             Assert.Equal(Language.Polish, new PersistenceService("Solnemex").RestoreLanguageSetting().Result);
         }
+
+        [Fact]
+        public void LogEntriesWrittenAtOnceAreAllKept()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var logger = new FileLoggingService(Splat.LogLevel.Debug, file);
+
+            System.Threading.Tasks.Task.WaitAll(Enumerable.Range(0, 20)
+                .Select(i => System.Threading.Tasks.Task.Run(() => logger.Log("entry " + i, Splat.LogLevel.Info))).ToArray());
+
+            Assert.Equal(20, File.ReadAllLines(file).Length);
+        }
     }
 }

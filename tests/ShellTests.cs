@@ -102,6 +102,36 @@ namespace MinoTec.Tests
             Assert.True(state.ApplicationEndpoint.IsRestrictingIncomingCalls);
             Assert.True(state.RestrictedIncoming);
             Assert.True(state.IsAnswerWindowRandomPos);
+
+            // Restored while no account exists, as when the first run's account window is left,
+            // they apply all the same.
+            var fresh = TestApp.Start(false);
+            fresh.RestoreSettings().Wait();
+            Assert.True(fresh.RestrictedIncoming);
+        }
+
+        [Fact]
+        public void CallingDeviceChosenAgainAndTheRingSoundOutlastALibraryRestart()
+        {
+            var state = TestApp.Start();
+            CreateDefaultAccount(state);
+            const string speaker = "Speakers (Stand-in Audio)";
+            const string headset = "Headset Earphone (Stand-in USB Audio)";
+            ApplicationSettingsModel Choose(string callingDevice) => new ApplicationSettingsModel
+            {
+                Speaker = speaker, SpeakerDriver = "WMME", CallingDevice = callingDevice, CallingDeviceDriver = "WMME",
+                SoundNamePath = "ring2.wav"
+            };
+
+            state.ApplySettings(Choose(headset));
+            state.ApplySettings(Choose(speaker));
+            Assert.Null(state.CallingDevice);
+            state.ApplySettings(Choose(headset));
+            Assert.NotNull(state.CallingDevice);
+
+            state.ApplicationEndpoint.RestartPjsip();
+            Assert.NotNull(state.CallingDevice);
+            Assert.Equal("ring2.wav", state.ApplicationEndpoint.CurrentCallingSound);
         }
     }
 }

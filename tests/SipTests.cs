@@ -111,6 +111,15 @@ namespace MinoTec.Tests
             Assert.Equal(CallStateEnum.CallEnded, _state.CallState);
             Assert.Equal("", _state.OutgoingNumber);
             Assert.Contains(History.Items, h => h.HiddenType == CallType.outgoing && h.CallerNumber == "200");
+
+            // Ten more numbers: the oldest, 200, makes room and the newest comes first.
+            for (var i = 0; i < 10; i++)
+            {
+                _state.CallManager.MakeCall("30" + i);
+                _state.CallManager.HangupCall();
+            }
+            Assert.Equal("309", _state.EnteredNumbers.Items.First());
+            Assert.DoesNotContain("200", _state.EnteredNumbers.Items);
         }
 
         [Fact]
@@ -176,11 +185,16 @@ namespace MinoTec.Tests
         public void IncomingCallsAnsweredAndDeclined()
         {
             var account = CreateOnlineAccount();
+            _state.CallManager.MakeCall("200");
+            account.CurrentCall.LinkedCall.SimulateRemoteAnswer();
             var id = account.LinkedAccount.SimulateIncomingCall("\"Bob\" <sip:555@sip.example>");
             Assert.True(_state.IsCallIncoming);
             account.AnswerIncomingCall();
             Assert.Equal(CallStateEnum.CallRunning, _state.CallState);
             Assert.False(_state.IsCallIncoming);
+            // The end timer of the call hung up to answer leaves the answered one running.
+            System.Threading.Thread.Sleep(3500);
+            Assert.Equal(CallStateEnum.CallRunning, _state.CallState);
             Call.lookup(id).SimulateRemoteHangup();
             Assert.Contains(History.Items, h => h.HiddenType == CallType.incoming && h.CallerNumber == "555");
 
@@ -232,6 +246,8 @@ namespace MinoTec.Tests
             var chat = account.GetOrCreateChat("sip:777@sip.example", "777");
             Assert.Contains(chat.Messages, m => m.Message == "hello there" && m.IsIncoming);
             Assert.Equal(BalloonTipType.Message, _state.LastBalloonTipType);
+            // A chat asked for by its URI alone is found again by its number.
+            Assert.Same(account.GetOrCreateChat("<sip:778@sip.example>"), account.GetOrCreateChat("", "778"));
         }
     }
 }

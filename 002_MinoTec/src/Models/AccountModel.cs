@@ -208,6 +208,7 @@ namespace MinoTec.Models
                 LinkedAccount.create(_accountConfig);
                 LinkedAccount.IsCreated = true;
                 DisposeStatus = DisposeStatusEnum.NotDisposed;
+                ClearingListOfCancelledCallsTimer.Start();
             
                 if (!IsOfflineMode)
                 {
@@ -218,7 +219,8 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel:ConnectAccount", $"Error while creating account");
+                AccountConnectionStatus = AccountConnectionStatusEnum.AccountConnectionError;
+                Endpoint.instance()?.utilLogWrite(5, "AccountModel:ConnectAccount", $"Error while creating account: {e.Message}");
             }
         }
 
@@ -413,8 +415,11 @@ namespace MinoTec.Models
 
         public void Dispose()
         {
-            // Only the connection's current account releases its SIP account and calls here. For
-            // other accounts this does nothing.
+            // Every account stops pulling messages and clearing cancelled calls; ConnectAccount
+            // starts both again. Only the connection's current account releases its SIP account
+            // and calls here.
+            StopPullingMessages();
+            ClearingListOfCancelledCallsTimer.Stop();
             if (Connection.CurrentAccount == this)
             {
                 LinkedAccount.IsCreated = false;
@@ -523,17 +528,21 @@ namespace MinoTec.Models
             if (CurrentCall.CallState != CallStateEnum.CallEnded)
             {
                 Connection.LibRegisterThread("");
-                CurrentCall.HangupCall();
+                var call = CurrentCall;
+                call.HangupCall();
                 // If the library has not reported the end within 3 s, the call is marked ended
-                // locally and queued for cleanup. CurrentCall is read when the timer fires, not
-                // when it is set.
-                CurrentCall.CallEndTimerCancellation = Observable.Timer(TimeSpan.FromSeconds(3))
+                // locally and queued for cleanup. The call hung up here is the one checked, even
+                // if another has become current by then.
+                call.CallEndTimerCancellation = Observable.Timer(TimeSpan.FromSeconds(3))
                     .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler).Subscribe(src =>
                     {
-                        if (CurrentCall.CallState != CallStateEnum.CallEnded)
+                        if (call.CallState != CallStateEnum.CallEnded)
                         {
-                            CurrentCall.CallState = CallStateEnum.CallEnded;
-                            _listOfCanceledCalls.Add(CurrentCall);
+                            call.CallState = CallStateEnum.CallEnded;
+                            lock (_listOfCanceledCalls)
+                            {
+                                _listOfCanceledCalls.Add(call);
+                            }
                         }
                     });
             }
@@ -720,7 +729,7 @@ namespace MinoTec.Models
             // The end time is captured before the request starts. Messages that arrive during the
             // request fall into the next window instead of being lost.
             DateTime tempLastDateTime = DateTime.Now;
-            GetMessages(tempLastDateTime).ContinueWith(task =>
+            GetMessages(tempLastDateTime).ContinueWith(async task =>
             {
                 if (task.IsFaulted)
                 {
@@ -745,26 +754,33 @@ namespace MinoTec.Models
                     return;
                 }
 
-                // Only incoming messages are taken, oldest server timestamp first, so each chat
-                // receives them in the order they were sent.
-                msgResponseArray.Messages.Where(message => message.Incoming)
+                // Only incoming messages are taken, oldest server timestamp first, and each is
+                // added after the one before it, so each chat receives them in the order they
+                // were sent and restores its saved history once.
+                foreach (var message in msgResponseArray.Messages.Where(message => message.Incoming)
                     .OrderBy(message => message.ServerTimestamp)
-                    .ToList()
-                    .ForEach(async message =>
+                    .ToList())
+                {
+                    if (message == null)
                     {
-                        if (message == null)
-                        {
-                            return;
-                        }
-                        var parsedMessage = _messageService.ParseServerMessage(message);
-                        var chat = GetOrCreateChat(message.Number + "@" + ServerName, message.Number);
-                        if (chat == null)
-                        {
-                            return;
-                        }
-                        chat.NewMessagesCount += 1;
+                        continue;
+                    }
+                    var parsedMessage = _messageService.ParseServerMessage(message);
+                    var chat = GetOrCreateChat(message.Number + "@" + ServerName, message.Number);
+                    if (chat == null)
+                    {
+                        continue;
+                    }
+                    chat.NewMessagesCount += 1;
+                    try
+                    {
                         var result = await SendMessageToChat2(chat, parsedMessage);
-                    });
+                    }
+                    catch (Exception e)
+                    {
+                        Endpoint.instance()?.utilLogWrite(5, "GetMessagesCallback", $"Cannot add a pulled message: {e.Message}");
+                    }
+                }
                 var newMessagesCount = msgResponseArray.Messages.Count(message => message.Incoming);
                 if (newMessagesCount > 0)
                 {
@@ -846,9 +862,10 @@ namespace MinoTec.Models
         {
             try
             {
-                var optionalChatValue = _accountChats.Lookup(string.IsNullOrWhiteSpace(contactNumber) ? 
+                contactNumber = string.IsNullOrWhiteSpace(contactNumber) ? 
                     _sipUriCoder.GetNumberFromSipUri(contactUri) : 
-                    contactNumber);
+                    contactNumber;
+                var optionalChatValue = _accountChats.Lookup(contactNumber);
                 return optionalChatValue.HasValue ? optionalChatValue.Value : 
                     CreateNewChat(_sipUriCoder.GetUriWithoutBraces(contactUri), Connection.GetContactNameOrNumberByNumber(contactNumber), contactNumber);
             }
@@ -1068,7 +1085,10 @@ namespace MinoTec.Models
             ClearingListOfCancelledCallsTimer.Interval = TimeSpan.FromSeconds(20).TotalMilliseconds;
             ClearingListOfCancelledCallsTimer.Elapsed += (src, e) =>
             {
-                _listOfCanceledCalls.RemoveAll(call => call.IsCallDisposed);
+                lock (_listOfCanceledCalls)
+                {
+                    _listOfCanceledCalls.RemoveAll(call => call.IsCallDisposed);
+                }
             };
             ClearingListOfCancelledCallsTimer.Start();
         }

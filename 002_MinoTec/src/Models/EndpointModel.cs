@@ -169,6 +169,7 @@ namespace MinoTec.Models
             MediaPlayer = null;
             RingbackMediaPlayer = null;
             ExtraDevice = null;
+            _extraDeviceName = null;
             try
             {
                 _endpoint.libCreate();
@@ -178,14 +179,16 @@ namespace MinoTec.Models
             catch (Exception exception)
             {
                 // When init fails with PJLIB_UTIL_EDNSINNSADDR, the map is cleared again and init
-                // is retried once with the last argument false; a second failure is logged and
-                // rethrown. Any other init failure is only logged, and the restart carries on with
-                // codecs, tones and accounts.
+                // is retried once on a library created anew, without the system's name servers; a
+                // second failure is logged and rethrown. Any other init failure is logged and
+                // rethrown.
                 if (exception.Message.Contains("PJLIB_UTIL_EDNSINNSADDR"))
                 {
                     try
                     {
                         TransportsNamesToIds.Clear();
+                        _endpoint.libDestroy();
+                        _endpoint.libCreate();
                         _pjsipConnectionService.InitEndpoint(_endpoint, TransportsNamesToIds, currentSettings, currentSettings.IsLogFileEnabled,
                             false);
                     }
@@ -198,6 +201,7 @@ namespace MinoTec.Models
                 else
                 {
                     Endpoint.instance()?.utilLogWrite((int) LogLevels.Error, "AccountModel", exception.Message);
+                    throw;
                 }
             }
             // A fresh library starts with its own codec priorities, so the two speex entries are
@@ -436,16 +440,18 @@ namespace MinoTec.Models
         
         /// <summary>
         /// A switch is refused while the current account has an incoming call or a call that has
-        /// not ended, and when there is no current account or the target is already current.
+        /// not ended, unless it is being deleted (its calls are already hung up), and when there
+        /// is no current account or the target is already current.
         /// </summary>
         public void ChangeAccount(AccountModel account)
         {
             if (CurrentAccount == null || CurrentAccount == account)
                 return;
             
-            if (CurrentAccount.IsCallIncoming || (CurrentAccount.CurrentCall != null &&
-                                                  CurrentAccount.CurrentCall.CallState !=
-                                                  CallStateEnum.CallEnded))
+            if (CurrentAccount.DisposeStatus != DisposeStatusEnum.InDisposeProcess &&
+                (CurrentAccount.IsCallIncoming || (CurrentAccount.CurrentCall != null &&
+                                                   CurrentAccount.CurrentCall.CallState !=
+                                                   CallStateEnum.CallEnded)))
                 return;
             // The caller may be on a thread pjlib does not know yet, and the account calls below
             // go into the library.
@@ -526,18 +532,18 @@ namespace MinoTec.Models
         /// <summary>
         /// Returns false and creates nothing when the list is empty. If no dto matches
         /// activeAccountUid, the first dto becomes the active one, so when uids are unique exactly
-        /// one account is created as default and connected. Creation runs in parallel, so the order
-        /// of creation is not fixed.
+        /// one account is created as default and connected. Accounts are created one after another,
+        /// on the caller's thread.
         /// </summary>
         public bool RestoreAccountState(IEnumerable<AccountDto> accountDtos, string activeAccountUid)
         {
             var accounts = accountDtos.ToList();
             if (!accounts.Any()) return false;
             var activeAccount = accounts.FirstOrDefault(x => x.Uid == activeAccountUid) ?? accounts.First();
-            accounts.AsParallel().ForAll(dto =>
+            foreach (var dto in accounts)
             {
                 CreateAccount(dto, true, dto.Uid == activeAccount.Uid);
-            });
+            }
             return true;
         }
 
@@ -709,6 +715,7 @@ namespace MinoTec.Models
                     ExtraDevice.close();
                 ExtraDevice.Dispose();
                 ExtraDevice = null;
+                _extraDeviceName = null;
             }
 
             // A new extra device is opened only when the calling device differs from the speaker
@@ -730,7 +737,7 @@ namespace MinoTec.Models
             
             // Stopping and restoring the audio flow makes a live call pick up the devices set
             // above; with no call, or a disposed one, there is nothing to redo.
-            var currentCall = CurrentAccount.CurrentCall;
+            var currentCall = CurrentAccount?.CurrentCall;
             if (currentCall == null)
                 return;
             if (currentCall.IsCallDisposed)
@@ -767,6 +774,7 @@ namespace MinoTec.Models
                 settings.MicrophoneDriver = captureDevice.driver;
             }
 
+            settings.SoundNamePath = CurrentCallingSound;
             settings.IsSoundEventsEnabled = IsSoundEnabled;
             settings.RestrictIncoming = IsRestrictingIncomingCalls;
             settings.AutoAnswer = IsAlwaysAnswer;
@@ -885,8 +893,8 @@ namespace MinoTec.Models
         }
 
         /// <summary>
-        /// Does nothing until StartGeneratorTransmit has succeeded once; each digit is queued as
-        /// one tone.
+        /// Does nothing unless StartGeneratorTransmit has succeeded since the last stop; each digit
+        /// is queued as one tone.
         /// </summary>
         public void PlayDigitToLoopbackDevice(string digit)
         {
@@ -899,6 +907,7 @@ namespace MinoTec.Models
         public void StopGeneratorTransmit()
         {
             if (!_isToneGenTransmitting) return;
+            _isToneGenTransmitting = false;
             _toneGenerator.stop();
             _toneGenerator.stopTransmit(AudDevManager.getPlaybackDevMedia());
         }

@@ -87,9 +87,9 @@ namespace MinoTec.Models
             SipName = sipName ?? "";
             TargetAccountUid = targetAccountUid ?? "";
             HistoryCallName = CallerName + (string.IsNullOrWhiteSpace(SipName) ? "" : $" ({SipName})");
+            UpdateLocalization();
             TypeAndTimeSpanFromCreation = $"{Type}, {CreationDateTime.ToLocalTime():G}";
             Contact = contact;
-            UpdateLocalization();
             _nameBinding = this.WhenAnyValue(x => x.Contact.ContactName).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => ChangeHistoryName(x));
         }
 

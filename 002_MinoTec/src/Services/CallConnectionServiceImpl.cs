@@ -55,6 +55,9 @@ namespace MinoTec.Services
                 {
                     try
                     {
+                        // The failed attempt initialized the library, so it is created anew.
+                        endpoint.libDestroy();
+                        endpoint.libCreate();
                         this.InitEndpoint(endpoint, transportsMapping, settings, logOptions, false);
 
                         return endpoint;
@@ -75,6 +78,7 @@ namespace MinoTec.Services
                         (int)LogLevelEnum.Error,
                         "AccountModel",
                         e.Message);
+                throw;
             }
 
             return endpoint;
@@ -141,7 +145,10 @@ namespace MinoTec.Services
                 dnsIps = dnsIps.Take(14).ToList();
             }
 
-            NetworkHelper.setDns(dnsIps.ToArray(), dnsIps.Count);
+            if (useSrv)
+            {
+                NetworkHelper.setDns(dnsIps.ToArray(), dnsIps.Count);
+            }
 
             var udpTransportConfig = new TransportConfig { port = 0 };
             udpTransportConfig.publicAddress = string.Empty;

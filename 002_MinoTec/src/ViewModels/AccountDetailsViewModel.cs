@@ -167,6 +167,12 @@ namespace MinoTec.ViewModels
                     // This runs after the login reset, which may flip IsPBX and rewrite the server
                     // name. Restoring the server name last lets the stored value win.
                     AccountServerName = Account.ServerName;
+                    AccountCallerId = Account.CallerId;
+                    AccountStunEnabled = Account.IsUsingStun;
+                    SelectedTransport = Account.Transport == "PJSIP_TRANSPORT_UDP" ? "UDP" : "TCP";
+                    AccountRedirectionNumber = Account.RedirectionNumber;
+                    AccountRedirectionStatus = Account.RedirectionState;
+                    AccountNewPassword = null;
                     IsPasswordEditVisible = false;
                     IsAccountEditable = false;
                     SaveButtonText = Localization.Localization.EditText;

@@ -153,7 +153,7 @@ namespace MinoTec.ViewModels
 
 		public void OpenContactDetails(ContactModel contact)
 		{
-			SelectedContactIndex = _contacts.IndexOf(SelectedContact);
+			SelectedContactIndex = _contacts.IndexOf(contact);
 		}
 
 		public void DisplayEditContactView(ContactModel contact)

@@ -24,7 +24,7 @@ namespace MinoTec.Services.impl
                 transportId,
                 defaultVideoCapture,
                 defaultVideoRender,
-                "TCP");
+                "PJSIP_TRANSPORT_TCP");
 
             cfg.sipConfig.authCreds.Add(authCredInfo);
             try
@@ -38,6 +38,7 @@ namespace MinoTec.Services.impl
                         (int) util.LogLevelEnum.Error,
                         "AccountModel",
                         "Account creation error: " + e.Message);
+                throw;
             }
 
             try

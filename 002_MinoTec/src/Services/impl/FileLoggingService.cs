@@ -3,6 +3,7 @@ namespace MinoTec.Services.impl
     using System;
     using System.IO;
     using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
 
     using Splat;
@@ -18,10 +19,12 @@ namespace MinoTec.Services.impl
 
         public LogLevel Level { get; }
 
+        private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
+
         /// <summary>
         /// Creates instance of a service to log data to file
         /// </summary>
-        /// <param name="level">Maximum level of logging</param>
+        /// <param name="level">Lowest level that is written</param>
         /// <param name="filePath">Path to logging file, default log.txt</param>
         public FileLoggingService(LogLevel level = LogLevel.Debug, string filePath = "log.txt")
         {
@@ -109,35 +112,44 @@ namespace MinoTec.Services.impl
         }
 
         /// <summary>
-        /// Opens file stream and writes encoded log entry.
+        /// Opens file stream and writes encoded log entry; one entry is written at a time, since
+        /// the file is opened for this writer alone.
         /// </summary>
         /// <param name="entry">Log entry.</param>
         /// <returns>Task.</returns>
         private async Task WriteLogEntry(string entry)
         {
-            using (var file = File.Open(FilePath, FileMode.Append, FileAccess.Write))
+            await _writeLock.WaitAsync();
+            try
             {
-                byte[] buffer = Encoding.UTF8.GetBytes(entry + Environment.NewLine);
-                if (!file.CanWrite)
+                using (var file = File.Open(FilePath, FileMode.Append, FileAccess.Write))
                 {
-                    return;
-                }
+                    byte[] buffer = Encoding.UTF8.GetBytes(entry + Environment.NewLine);
+                    if (!file.CanWrite)
+                    {
+                        return;
+                    }
 
-                try
-                {
-                    await file.WriteAsync(buffer, 0, buffer.Length);
+                    try
+                    {
+                        await file.WriteAsync(buffer, 0, buffer.Length);
+                    }
+                    catch (InvalidOperationException e)
+                    {
+                        Console.WriteLine("Cannot write log! " + e.Message);
+                    }
                 }
-                catch (InvalidOperationException e)
-                {
-                    Console.WriteLine("Cannot write log! " + e.Message);
-                }
+            }
+            finally
+            {
+                _writeLock.Release();
             }
         }
 
         /// <inheritdoc />
         public async void Write(string message, LogLevel logLevel)
         {
-            if (logLevel > Level)
+            if (logLevel >= Level)
             {
                 await Log(message, logLevel);
             }
@@ -146,7 +158,7 @@ namespace MinoTec.Services.impl
         /// <inheritdoc />
         public async void Write(Exception exception, string message, LogLevel logLevel)
         {
-            if (logLevel > Level)
+            if (logLevel >= Level)
             {
                 await LogException(exception, message, logLevel);
             }
@@ -155,7 +167,7 @@ namespace MinoTec.Services.impl
         /// <inheritdoc />
         public async void Write(string message, Type type, LogLevel logLevel)
         {
-            if (logLevel > Level)
+            if (logLevel >= Level)
             {
                 await LogWithType(message, type, logLevel);
             }
@@ -164,7 +176,7 @@ namespace MinoTec.Services.impl
         /// <inheritdoc />
         public async void Write(Exception exception, string message, Type type, LogLevel logLevel)
         {
-            if (logLevel > Level)
+            if (logLevel >= Level)
             {
                 await LogExceptionWithType(exception, message, type, logLevel);
             }

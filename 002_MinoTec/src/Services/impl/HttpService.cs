@@ -178,7 +178,7 @@ namespace MinoTec.Services.impl
 
             var strResponse = await response.Content.ReadAsStringAsync();
             var resp = JsonConvert.DeserializeObject<Dictionary<string, string>>(strResponse);
-            if (resp.ContainsKey("status"))
+            if (resp != null && resp.ContainsKey("status"))
             {
                 if (!resp["status"].StartsWith("2"))
                 {
@@ -190,7 +190,8 @@ namespace MinoTec.Services.impl
 
             try
             {
-                return resp["auth_token"] ?? string.Empty;
+                // An empty body deserializes to null and gives no token.
+                return resp?["auth_token"] ?? string.Empty;
             }
             catch (KeyNotFoundException e)
             {
@@ -209,7 +210,7 @@ namespace MinoTec.Services.impl
 
             try
             {
-                return resp["auth_token"] ?? string.Empty;
+                return resp?["auth_token"] ?? string.Empty;
             }
             catch (KeyNotFoundException e)
             {
@@ -253,6 +254,11 @@ namespace MinoTec.Services.impl
                 Console.WriteLine("JSON deserialization error when getting balance " + e.Message);
                 return null;
             }
+            catch (KeyNotFoundException)
+            {
+                // An error answer, such as one for an unknown token, has no numbers.
+                return null;
+            }
         }
 
         /// <inheritdoc />
@@ -271,6 +277,11 @@ namespace MinoTec.Services.impl
             catch (JsonException e)
             {
                 Console.WriteLine("JSON deserialization error when getting balance " + e.Message);
+                return null;
+            }
+            catch (KeyNotFoundException)
+            {
+                // An error answer has no info or caller ID.
                 return null;
             }
         }
@@ -346,6 +357,11 @@ namespace MinoTec.Services.impl
             catch (JsonException e)
             {
                 Console.WriteLine("JSON deserialization error when getting balance " + e.Message);
+                return null;
+            }
+            catch (KeyNotFoundException)
+            {
+                // An error answer has no info.
                 return null;
             }
         }

@@ -21,6 +21,8 @@ namespace MinoTec.Models.ApplicationState.UtilServices
 
         private readonly IPersistenceService _persistenceService;
 
+        private System.Timers.ElapsedEventHandler _reregisterTick;
+
         public ApplicationAccountManager(
             ApplicationState applicationState,
             IPersistenceService persistenceService = null)
@@ -120,9 +122,8 @@ namespace MinoTec.Models.ApplicationState.UtilServices
 
         public void DeleteAccount(string accountUid, EndpointModel endpoint = null)
         {
-            // The lookup always uses the application endpoint, even when another endpoint is
-            // passed for the delete.
-            var accountToDelete = _applicationState.ApplicationEndpoint.GetAccountByUid(accountUid);
+            // The account is looked up in the endpoint it is deleted from.
+            var accountToDelete = (endpoint ?? _applicationState.ApplicationEndpoint).GetAccountByUid(accountUid);
             DeleteAccount(accountToDelete, endpoint);
         }
 
@@ -150,9 +151,11 @@ namespace MinoTec.Models.ApplicationState.UtilServices
             AccountModel acc = account ?? _applicationState.CurrentAccount;
 
             // The interval is 15 s, i.e. 15000 ms. The account captured above stays the target
-            // even if the current account changes later.
+            // even if the current account changes later; the target of an earlier loop is dropped.
             _applicationState.ReregistartionTimer.Interval = TimeSpan.FromSeconds(15).TotalMilliseconds;
-            _applicationState.ReregistartionTimer.Elapsed += (sender, e) => ReregisterTick(acc);
+            _applicationState.ReregistartionTimer.Elapsed -= _reregisterTick;
+            _reregisterTick = (sender, e) => ReregisterTick(acc);
+            _applicationState.ReregistartionTimer.Elapsed += _reregisterTick;
             _applicationState.ReregistartionTimer.Start();
         }
 
@@ -278,9 +281,9 @@ namespace MinoTec.Models.ApplicationState.UtilServices
                 var accountDtoRestored = await _persistenceService.RestoreAccountAsync(account.Uid);
                 accountDtoRestored.Username = account.SipUserName;
                 accountDtoRestored.Server = account.ServerName;
-                // A null or empty password keeps the stored one. Any other value, whitespace
-                // included, replaces it.
-                accountDtoRestored.Password = string.IsNullOrEmpty(sipPassword)
+                // A blank password keeps the stored one, as it keeps the account's own. Any other
+                // value replaces it.
+                accountDtoRestored.Password = string.IsNullOrWhiteSpace(sipPassword)
                     ? accountDtoRestored.Password
                     : sipPassword;
                 accountDtoRestored.Transport = account.Transport;

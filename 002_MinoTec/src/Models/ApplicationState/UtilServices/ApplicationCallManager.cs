@@ -45,7 +45,7 @@ namespace MinoTec.Models.ApplicationState.UtilServices
             // waiting for the rate.
             _ = Observable.StartAsync(async () =>
             {
-                var rate = await _applicationState.CallManager.GetCallRate(number);
+                var rate = await _applicationState.CallManager.GetCallRate(number, account);
                 _applicationState.MainWindowViewModel.CurrentRate = rate;
             }).ObserveOn(RxApp.MainThreadScheduler);
 
@@ -191,10 +191,11 @@ namespace MinoTec.Models.ApplicationState.UtilServices
             if (_applicationState.EnteredNumbers.Items.Contains(number))
                 return;
 
-            // At the limit the first item is removed before the insert, so the count stays at ten.
+            // At the limit the last, oldest item is removed before the insert, so the count stays
+            // at ten.
             if (_applicationState.EnteredNumbers.Count >= MaximumRememberNumbers)
             {
-                var numberToRemove = _applicationState.EnteredNumbers.Items.First();
+                var numberToRemove = _applicationState.EnteredNumbers.Items.Last();
                 _applicationState.EnteredNumbers.Remove(numberToRemove);
             }
 
