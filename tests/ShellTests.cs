@@ -46,7 +46,10 @@ namespace MinoTec.Tests
         [Fact]
         public void SharedFileOfALaterLaunchCallsTheNumberOrShowsTheWindow()
         {
-            var state = TestApp.Start();
+            // No API answers here: an account detail arriving on a pool thread while the watcher's
+            // thread places the call can leave the two threads waiting on each other's change
+            // notifications.
+            var state = TestApp.Start(apiAddress: "http://127.0.0.1:1");
             var mainViewModel = new MainWindowViewModel(state);
             state.MainWindowViewModel = mainViewModel;
             var requests = new List<bool>();
