@@ -220,7 +220,7 @@ namespace MinoTec.Models
             catch (Exception e)
             {
                 AccountConnectionStatus = AccountConnectionStatusEnum.AccountConnectionError;
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel:ConnectAccount", $"Error while creating account: {e.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel:ConnectAccount", $"Error while creating account: {e.Message}");
             }
         }
 
@@ -253,7 +253,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Problem occured when trying to receive remote data:\r\n{e.Message}\r\nInner exception: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Problem occured when trying to receive remote data:\r\n{e.Message}\r\nInner exception: {e.InnerException?.Message}");
             }
         }
 
@@ -294,7 +294,7 @@ namespace MinoTec.Models
                 }
                 catch (Exception e)
                 {
-                    Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Something went wrong when changing account config: {e.Message}, inner: {e.InnerException?.Message}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Something went wrong when changing account config: {e.Message}, inner: {e.InnerException?.Message}");
                 }
             }
             
@@ -349,7 +349,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Cannot perform reregistration: {e.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Cannot perform reregistration: {e.Message}");
             }
         }
 
@@ -366,7 +366,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Cannot go offline: {e.Message}, inner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Cannot go offline: {e.Message}, inner: {e.InnerException?.Message}");
             }
         }
 
@@ -380,7 +380,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Cannot go online: {e.Message}, inner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Cannot go online: {e.Message}, inner: {e.InnerException?.Message}");
             }
         }
 
@@ -734,7 +734,7 @@ namespace MinoTec.Models
                 if (task.IsFaulted)
                 {
                     _isMessagePullingBlocked = false;
-                    Endpoint.instance()?.utilLogWrite(5, "GetMessagesCallback", $"Something went wrong with messages {task.Exception?.Message}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Something went wrong with messages {task.Exception?.Message}");
                     return;
                 }
 
@@ -750,7 +750,7 @@ namespace MinoTec.Models
                 if (!_messageService.IsRequestSucceed(msgResponseArray))
                 {
                     _isMessagePullingBlocked = false;
-                    Endpoint.instance()?.utilLogWrite(5, "GetMessagesCallback", $"Unsuccessful pull messages request, status: {msgResponseArray.Status}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Unsuccessful pull messages request, status: {msgResponseArray.Status}");
                     return;
                 }
 
@@ -778,7 +778,7 @@ namespace MinoTec.Models
                     }
                     catch (Exception e)
                     {
-                        Endpoint.instance()?.utilLogWrite(5, "GetMessagesCallback", $"Cannot add a pulled message: {e.Message}");
+                        Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Cannot add a pulled message: {e.Message}");
                     }
                 }
                 var newMessagesCount = msgResponseArray.Messages.Count(message => message.Incoming);
@@ -799,7 +799,7 @@ namespace MinoTec.Models
                 catch (Exception e)
                 {
                     _isMessagePullingBlocked = false;
-                    Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Error saving account after pulling messages: {e.Message}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Error saving account after pulling messages: {e.Message}");
                 }
             });
             // Reschedules right after the request starts, without waiting for the continuation.
@@ -825,7 +825,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Error while restoring messages for chat {e.Message}\r\ninner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Error while restoring messages for chat {e.Message}\r\ninner: {e.InnerException?.Message}");
             }
         }
 
@@ -871,7 +871,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", 
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", 
                     $"Get or create chat exception: {e.Message}, inner message (if exists): {e.InnerException?.Message}");
                 return null;
             }
@@ -945,7 +945,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Cant receive auth token: {e.Message}, inner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Cant receive auth token: {e.Message}, inner: {e.InnerException?.Message}");
             }
         }
 
@@ -959,7 +959,7 @@ namespace MinoTec.Models
                 }
                 catch (Exception e)
                 {
-                    Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Error getting auth token: {e.Message}\r\nInner exception (if exists): {e.InnerException?.Message}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Error getting auth token: {e.Message}\r\nInner exception (if exists): {e.InnerException?.Message}");
                 }
             }
         }
@@ -1136,7 +1136,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Error while receive remote data: {e.Message}, inner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Error while receive remote data: {e.Message}, inner: {e.InnerException?.Message}");
             }
             
         }
@@ -1182,7 +1182,7 @@ namespace MinoTec.Models
             }
             catch (Exception e)
             {
-                Endpoint.instance()?.utilLogWrite(5, "AccountModel", $"Error receiving update info from API: {e.Message}, inner: {e.InnerException?.Message}");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "AccountModel", $"Error receiving update info from API: {e.Message}, inner: {e.InnerException?.Message}");
                 return String.Empty;
             }
         }

@@ -21,7 +21,6 @@ using MinoTec.Services;
 using MinoTec.util;
 using Timer = System.Timers.Timer;
 using AppSettingsEnums = MinoTec.util.AppSettingsEnums;
-using LogLevels = MinoTec.util.LogLevelEnum;
 
 namespace MinoTec.Models
 {
@@ -194,13 +193,13 @@ namespace MinoTec.Models
                     }
                     catch (Exception ex)
                     {
-                        Endpoint.instance()?.utilLogWrite((int) LogLevels.Error, "AccountModel", ex.Message);
+                        Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Error, "AccountModel", ex.Message);
                         throw;
                     }
                 }
                 else
                 {
-                    Endpoint.instance()?.utilLogWrite((int) LogLevels.Error, "AccountModel", exception.Message);
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Error, "AccountModel", exception.Message);
                     throw;
                 }
             }
@@ -245,7 +244,7 @@ namespace MinoTec.Models
             }
             catch (Exception ex)
             {
-                _endpoint.utilLogWrite((int) LogLevels.Debug, "EndpointModel", 
+                _endpoint.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", 
                     "Error stopping tone generator: " + ex.Message + "\r\nInner: " + ex.InnerException?.Message);
             }
         }
@@ -295,7 +294,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                _endpoint.utilLogWrite((int)LogLevels.Error, "EndpointModel", "Something wrong with history call deletion " + exception.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Something wrong with history call deletion " + exception.Message);
             }
         }
 
@@ -332,7 +331,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                _endpoint.utilLogWrite((int)LogLevels.Error, "EndpointModel", "Error changing volume: " + exception.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Error changing volume: " + exception.Message);
             }
         }
 
@@ -349,7 +348,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                _endpoint.utilLogWrite((int) LogLevels.Error, "EndpointModel", "Error changing volume: " + exception.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Error changing volume: " + exception.Message);
             }
         }
 
@@ -366,7 +365,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                _endpoint.utilLogWrite((int) LogLevels.Error, "EndpointModel", "Error getting volume: " + exception.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Error getting volume: " + exception.Message);
                 return 0;
             }
         }
@@ -428,7 +427,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                _endpoint.utilLogWrite((int) LogLevels.Debug, "EndpointModel", "Error while recapturing devices: " + exception.Message + "\r\ninner: " + exception.InnerException?.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", "Error while recapturing devices: " + exception.Message + "\r\ninner: " + exception.InnerException?.Message);
             }
         }
 
@@ -486,7 +485,7 @@ namespace MinoTec.Models
             }
             catch (Exception ex)
             {
-                _endpoint.utilLogWrite((int) LogLevels.Error, "EndpointModel", "Cannot perform unreg " + ex.Message);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Cannot perform unreg " + ex.Message);
             }
         }
 
@@ -588,7 +587,7 @@ namespace MinoTec.Models
             }
             catch
             {
-                _endpoint.utilLogWrite((int) LogLevels.Error, "EndpointModel", "Account is missing" + Environment.NewLine);
+                _endpoint.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Account is missing" + Environment.NewLine);
             }
         }
 
@@ -796,7 +795,7 @@ namespace MinoTec.Models
             }
             catch(Exception)
             {
-                Endpoint.instance()?.utilLogWrite((int)LogLevels.Debug, "EndpointModel", "Cannot start video preview");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", "Cannot start video preview");
             }
             
         }
@@ -811,7 +810,7 @@ namespace MinoTec.Models
             }
             catch (Exception)
             {
-                Endpoint.instance()?.utilLogWrite((int)LogLevels.Debug, "EndpointModel", "Cannot stop video preview");
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", "Cannot stop video preview");
             }
         }
 
@@ -823,7 +822,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                Endpoint.instance()?.utilLogWrite((int)LogLevels.Error, "EndpointModel", "Error getting info " + exception.Message);
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", "Error getting info " + exception.Message);
                 return null;
             }
         }
@@ -836,7 +835,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                Endpoint.instance()?.utilLogWrite((int)LogLevels.Debug, "EndpointModel", "Cannot get VAD state:\r\n" + 
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", "Cannot get VAD state:\r\n" + 
                                                                     exception.Source + ":" + exception.Message + "\r\n" + 
                                                                     exception.InnerException?.Source + ":" + exception.InnerException?.Message);
                 return false;
@@ -856,7 +855,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                Endpoint.instance()?.utilLogWrite((int)LogLevels.Debug, "EndpointModel", "Cannot change VAD state:\r\n" + 
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "EndpointModel", "Cannot change VAD state:\r\n" + 
                                                                     exception.Source + ":" + exception.Message + "\r\n" + 
                                                                     exception.InnerException?.Source + ":" + exception.InnerException?.Message);
             }
@@ -871,7 +870,7 @@ namespace MinoTec.Models
             }
             catch (Exception exception)
             {
-                Endpoint.instance()?.utilLogWrite((int) LogLevels.Error, "EndpointModel", $"Cannot get device {driver}:{name}, thrown: " + exception.Message);
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Error, "EndpointModel", $"Cannot get device {driver}:{name}, thrown: " + exception.Message);
                 return -1;
             }
         }
@@ -886,7 +885,7 @@ namespace MinoTec.Models
             }
             catch (Exception ex)
             {
-                Endpoint.instance()?.utilLogWrite((int) LogLevels.Debug,
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug,
                     "CallModel",
                     "Error creating tone gen, " + ex.Message + ", inner: " + ex.InnerException?.Message);
             }

@@ -468,7 +468,7 @@ namespace MinoTec.Models.ApplicationState
             }
             catch (Exception ex)
             {
-                Endpoint.instance()?.utilLogWrite(5, "NetworkAddressChanged", "Error changing IP: " + ex.Message);
+                Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "NetworkAddressChanged", "Error changing IP: " + ex.Message);
             }
         }
 
