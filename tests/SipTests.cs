@@ -91,7 +91,7 @@ namespace MinoTec.Tests
             account.Reregister();
             Assert.True(account.LinkedAccount.SimulateRegistrationAnswer(503));
             Assert.True(TestApp.WaitFor(() => account.AccountConnectionStatus == AccountConnectionStatusEnum.AccountOffline));
-            Assert.True(_state.ReregistartionTimer.Enabled);
+            Assert.True(_state.ReregistrationTimer.Enabled);
         }
 
         [Fact]
@@ -147,7 +147,7 @@ namespace MinoTec.Tests
             Assert.Equal(pjsua_call_media_status.PJSUA_CALL_MEDIA_LOCAL_HOLD, call.LinkedCall.getInfo().media[0].status);
             _state.CallManager.SetCallHold();
             Assert.Equal(CallStateEnum.CallRunning, _state.CallState);
-            _state.CallManager.TranferCallTo("300");
+            _state.CallManager.TransferCallTo("300");
             Assert.Equal("sip:300@sip.example", call.LinkedCall.RecordedTransferDestination());
 
             _state.CallManager.AddConferenceMember("400");

@@ -74,7 +74,7 @@ namespace MinoTec.Models
             return new Chat(sipUri, ownerUid, contactNumber, contactName, "", "");
         }
 
-        public IObservable<IChangeSet<ChatMessage>> ConnectToCharHistory()
+        public IObservable<IChangeSet<ChatMessage>> ConnectToChatHistory()
         {
             return _chatHistory.Connect();
         }

@@ -433,7 +433,7 @@ namespace MinoTec.Models
 
         public void RefreshDevicesList() => AudDevManager.refreshDevs();
 
-        public void HandleLackOfRecrodingDevices() => AppState.CallManager.NotifyAboutMicrophoneLack();
+        public void HandleLackOfRecordingDevices() => AppState.CallManager.NotifyAboutMicrophoneLack();
 
         public void AddAccountToList(AccountModel account) => _accountList.AddOrUpdate(account);
         

@@ -47,7 +47,7 @@ namespace MinoTec.ViewModels
             _view = view;
             // History changes are moved to the dispatcher before binding. Batches larger than 25
             // changes reset the collection, and removed messages are disposed.
-            SelectedChat.ConnectToCharHistory()
+            SelectedChat.ConnectToChatHistory()
                 .ObserveOnDispatcher()
                 .Bind(out _messages, 25)
                 .DisposeMany()

@@ -72,7 +72,7 @@ namespace MinoTec.Models.ApplicationState
             HangupCall = ReactiveCommand.Create(() => AppState.CallManager.HangupCall(), isCallGoing);
             HoldCall = ReactiveCommand.Create(() => AppState.CallManager.SetCallHold(), isCallGoing);
             TransferCall = ReactiveCommand.Create(
-                () => AppState.CallManager.TranferCallTo(TextFilter.FilterNonValidCharsInNumber(SecondNumber)),
+                () => AppState.CallManager.TransferCallTo(TextFilter.FilterNonValidCharsInNumber(SecondNumber)),
                 isCallGoing);
             AddConferenceMember = ReactiveCommand.Create(
                 () => AppState.CallManager.AddConferenceMember(TextFilter.FilterNonValidCharsInNumber(SecondNumber)),

@@ -180,7 +180,7 @@ namespace MinoTec.Views
         /// </summary>
         /// <param name="sender">Инициатор события</param>
         /// <param name="e">Событие.</param>
-        private void UserLoginLabel_OnTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+        private void UserLogin_OnPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
             // Marking the input handled drops it before it reaches the box. This covers typed text
             // only; pasting is filtered in CommandBinding_OnExecuted.

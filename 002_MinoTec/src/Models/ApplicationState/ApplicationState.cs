@@ -62,7 +62,7 @@ namespace MinoTec.Models.ApplicationState
             HttpService = httpService ?? Locator.Current.GetService<IHttpService>();
             FileService = fileService ?? Locator.Current.GetService<IFileService>();
             EnteredNumbers = new SourceList<string>();
-            ReregistartionTimer = new System.Timers.Timer();
+            ReregistrationTimer = new System.Timers.Timer();
 
             ApplicationEndpoint = new EndpointModel(this, AccountService, PersistenceService);
             CallManager = new ApplicationCallManager(this, SipUriCoder);
@@ -142,7 +142,7 @@ namespace MinoTec.Models.ApplicationState
         public bool IsTransferWindowOpened { get; set; }
         public bool IsConferenceWindowOpened { get; set; }
         public bool IsNewMessageWindowOpened { get; set; }
-        public System.Timers.Timer ReregistartionTimer { get; }
+        public System.Timers.Timer ReregistrationTimer { get; }
         public IAccountService AccountService { get; }
         public IPersistenceService PersistenceService { get; }
         public ISipUriCoder SipUriCoder { get; }

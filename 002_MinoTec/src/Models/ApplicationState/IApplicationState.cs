@@ -24,7 +24,7 @@ namespace MinoTec.Models.ApplicationState
         bool IsTransferWindowOpened { get; set; }
         bool IsConferenceWindowOpened { get; set; }
         bool IsNewMessageWindowOpened { get; set; }
-        System.Timers.Timer ReregistartionTimer { get; }
+        System.Timers.Timer ReregistrationTimer { get; }
         IAccountService AccountService { get; }
         IPersistenceService PersistenceService { get; }
         ISipUriCoder SipUriCoder { get; }

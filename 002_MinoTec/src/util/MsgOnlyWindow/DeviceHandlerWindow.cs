@@ -70,7 +70,7 @@ namespace MinoTec.util.MsgOnlyWindow
 
                 if (!_applicationState.ApplicationEndpoint.GetAudioDevs().Any(dev => dev.inputCount > 0))
                 {
-                    _applicationState.ApplicationEndpoint.HandleLackOfRecrodingDevices();
+                    _applicationState.ApplicationEndpoint.HandleLackOfRecordingDevices();
                 }
             }
             catch (Exception exception)

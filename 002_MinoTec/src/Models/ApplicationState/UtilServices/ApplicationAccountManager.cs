@@ -145,24 +145,24 @@ namespace MinoTec.Models.ApplicationState.UtilServices
         {
             // Only one retry loop runs at a time. A call while the timer is enabled is ignored,
             // even for a different account.
-            if (_applicationState.ReregistartionTimer.Enabled)
+            if (_applicationState.ReregistrationTimer.Enabled)
                 return;
 
             AccountModel acc = account ?? _applicationState.CurrentAccount;
 
             // The interval is 15 s, i.e. 15000 ms. The account captured above stays the target
             // even if the current account changes later; the target of an earlier loop is dropped.
-            _applicationState.ReregistartionTimer.Interval = TimeSpan.FromSeconds(15).TotalMilliseconds;
-            _applicationState.ReregistartionTimer.Elapsed -= _reregisterTick;
+            _applicationState.ReregistrationTimer.Interval = TimeSpan.FromSeconds(15).TotalMilliseconds;
+            _applicationState.ReregistrationTimer.Elapsed -= _reregisterTick;
             _reregisterTick = (sender, e) => ReregisterTick(acc);
-            _applicationState.ReregistartionTimer.Elapsed += _reregisterTick;
-            _applicationState.ReregistartionTimer.Start();
+            _applicationState.ReregistrationTimer.Elapsed += _reregisterTick;
+            _applicationState.ReregistrationTimer.Start();
         }
 
         public void StopTryingReregister()
         {
-            if (_applicationState.ReregistartionTimer.Enabled)
-                _applicationState.ReregistartionTimer.Stop();
+            if (_applicationState.ReregistrationTimer.Enabled)
+                _applicationState.ReregistrationTimer.Stop();
         }
 
         public void ChangeConnectionMode(AccountModel account = null)

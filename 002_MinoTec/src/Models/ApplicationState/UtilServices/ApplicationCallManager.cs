@@ -85,9 +85,9 @@ namespace MinoTec.Models.ApplicationState.UtilServices
         }
 
 
-        public void TranferCallTo(string number, AccountModel account = null)
+        public void TransferCallTo(string number, AccountModel account = null)
         {
-            (account ?? _applicationState.CurrentAccount).TranferCallTo(number);
+            (account ?? _applicationState.CurrentAccount).TransferCallTo(number);
         }
 
         public int GetCurrentCallDuration(AccountModel account = null)
