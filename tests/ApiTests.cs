@@ -157,21 +157,21 @@ namespace MinoTec.Tests
             alice.SendMessage2("100003", ChatMessage.CreateFromString("hi carol", false)).Wait();
             // The pull window ends now and excludes its end second; a pull needs 2 s since the last.
             Thread.Sleep(2100);
-            var windowStart = carol.LastPreviousDateTime;
+            var windowStart = carol.LastPulledMessagesDateTime;
 
             state.AccountManager.PullMessages(carol);
 
-            Assert.True(TestApp.WaitFor(() => carol.LastPreviousDateTime > windowStart && state.MissedMsgCount == 1));
+            Assert.True(TestApp.WaitFor(() => carol.LastPulledMessagesDateTime > windowStart && state.MissedMsgCount == 1));
             var chat = carol.GetOrCreateChat("", "100001");
             Assert.True(TestApp.WaitFor(() => chat.Messages.Any()));
             var message = Assert.Single(chat.Messages);
             Assert.Equal(("hi carol", true), (message.Message, message.IsIncoming));
 
             Thread.Sleep(2100);
-            windowStart = carol.LastPreviousDateTime;
+            windowStart = carol.LastPulledMessagesDateTime;
             state.AccountManager.PullMessages(carol);
             Thread.Sleep(1000);
-            Assert.Equal(windowStart, carol.LastPreviousDateTime);
+            Assert.Equal(windowStart, carol.LastPulledMessagesDateTime);
             Assert.Equal(1, state.MissedMsgCount);
             Assert.Single(chat.Messages);
         }

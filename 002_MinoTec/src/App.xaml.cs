@@ -38,41 +38,41 @@ namespace MinoTec
         private System.Windows.Forms.NotifyIcon _notifyIcon;
         private bool _isExit;
 
-        private readonly string _callToFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solnemex\\shared.txt");
+        private readonly string _sharedFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solnemex\\shared.txt");
 
-        private readonly string _callToFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solnemex");
+        private readonly string _sharedFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solnemex");
 
         private IApplicationState _applicationState;
-        private ApplicationSettingsWindow _appSettings;
+        private ApplicationSettingsWindow _settingsWindow;
         private CultureInfo _chosenCulture;
         private DeviceHandlerWindow _deviceHandler;
         private SharedFilesWatcher _watcher;
         private const string ApplicationGuid = "SOLNEMEX-4E34BA57-DC2F-4C17-9F3F-B92396940F12";
 
-        private static readonly bool IsRunning;
+        private static readonly bool IsFirstInstance;
         /// <summary>
-        /// With initiallyOwned true, IsRunning receives the createdNew flag. It is true only in the
-        /// process that created the named mutex. The static field is set while MainMutex is built,
-        /// before OnStartup runs.
+        /// With initiallyOwned true, IsFirstInstance receives the createdNew flag. It is true only
+        /// in the process that created the named mutex. The static field is set while MainMutex is
+        /// built, before OnStartup runs.
         /// </summary>
-        private static readonly Mutex MainMutex = new Mutex(true, ApplicationGuid, out IsRunning);
+        private static readonly Mutex MainMutex = new Mutex(true, ApplicationGuid, out IsFirstInstance);
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            // When IsRunning is false, another instance already holds the mutex name. This process
-            // hands its request over through shared.txt and quits without building any UI.
-            if (!IsRunning)
+            // When IsFirstInstance is false, another instance already holds the mutex name. This
+            // process hands its request over through shared.txt and quits without building any UI.
+            if (!IsFirstInstance)
             {
                 if (e.Args.Length > 0)
                 {
                     // Only the first argument is forwarded, and the rest are ignored. WriteAllText
                     // does not create folders, so the Solnemex folder under AppData must already
                     // exist.
-                    File.WriteAllText(_callToFileName, e.Args[0]);
+                    File.WriteAllText(_sharedFilePath, e.Args[0]);
                 }
                 else
                 {
-                    File.WriteAllText(_callToFileName, "start");
+                    File.WriteAllText(_sharedFilePath, "start");
                 }
 
                 this._isExit = true;
@@ -99,8 +99,7 @@ namespace MinoTec
                 }
             };
             AutoUpdater.AppTitle = "Solnemex";
-            var asynchRun = false;
-            AutoUpdater.Synchronous = asynchRun;
+            AutoUpdater.Synchronous = false;
             // Together with RemindLaterAt, "remind me later" postpones the update prompt by one
             // day.
             AutoUpdater.RemindLaterTimeSpan = RemindLaterFormat.Days;
@@ -279,24 +278,23 @@ namespace MinoTec
 
             CreateContextMenu();
 
-            var acceptCallCommand = new RoutedCommand();
-            var declineCallCommand = new RoutedCommand();
-            var keypadCommand = new RoutedCommand();
+            var exitCommand = new RoutedCommand();
+            var showAccountsCommand = new RoutedCommand();
+            var showSettingsCommand = new RoutedCommand();
             var refreshCommand = new RoutedCommand();
             var makeScreenshotCommand = new RoutedCommand();
 
-            // Go by the handlers below rather than the command names. Ctrl+Q exits, Ctrl+M opens
-            // accounts, Ctrl+S opens settings, Ctrl+R refreshes accounts. These match the shortcut
-            // keys shown in the tray menu.
-            this.MainWindow.InputBindings.Add(new KeyBinding(acceptCallCommand, Key.Q, ModifierKeys.Control));
-            this.MainWindow.InputBindings.Add(new KeyBinding(declineCallCommand, Key.M, ModifierKeys.Control));
-            this.MainWindow.InputBindings.Add(new KeyBinding(keypadCommand, Key.S, ModifierKeys.Control));
+            // Ctrl+Q exits, Ctrl+M opens accounts, Ctrl+S opens settings, Ctrl+R refreshes
+            // accounts. These match the shortcut keys shown in the tray menu.
+            this.MainWindow.InputBindings.Add(new KeyBinding(exitCommand, Key.Q, ModifierKeys.Control));
+            this.MainWindow.InputBindings.Add(new KeyBinding(showAccountsCommand, Key.M, ModifierKeys.Control));
+            this.MainWindow.InputBindings.Add(new KeyBinding(showSettingsCommand, Key.S, ModifierKeys.Control));
             this.MainWindow.InputBindings.Add(new KeyBinding(refreshCommand, Key.R, ModifierKeys.Control));
             this.MainWindow.InputBindings.Add(new KeyBinding(makeScreenshotCommand, Key.PrintScreen, ModifierKeys.None));
 
             // Sets the command to execute
-            this.MainWindow.CommandBindings.Add(new CommandBinding(acceptCallCommand, (sender, args) => this.ExitApplication()));
-            this.MainWindow.CommandBindings.Add(new CommandBinding(declineCallCommand, (sender, args) =>
+            this.MainWindow.CommandBindings.Add(new CommandBinding(exitCommand, (sender, args) => this.ExitApplication()));
+            this.MainWindow.CommandBindings.Add(new CommandBinding(showAccountsCommand, (sender, args) =>
             {
                 if (MainWindow is MainWindow window)
                 {
@@ -304,37 +302,37 @@ namespace MinoTec
                     model?.SetAccountsViewCommand.Execute().Subscribe();
                 }
             }));
-            this.MainWindow.CommandBindings.Add(new CommandBinding(keypadCommand, (sender, args) => this.ShowSettings()));
+            this.MainWindow.CommandBindings.Add(new CommandBinding(showSettingsCommand, (sender, args) => this.ShowSettings()));
             this.MainWindow.CommandBindings.Add(new CommandBinding(refreshCommand, (sender, args) =>
             {
                 _applicationState.AccountManager.RefreshAllAccountRemoteDetails();
             }));
             this.MainWindow.CommandBindings.Add(new CommandBinding(makeScreenshotCommand, (sender, args) => this.MakeScreenshot()));
 
-            if (MainWindow is MainWindow window1)
+            if (MainWindow is MainWindow mainWindow)
             {
-                window1.ModifyAccount.Click += (sender, args) =>
+                mainWindow.ModifyAccount.Click += (sender, args) =>
                 {
-                    window1.ViewModel.SetAccountsViewCommand.Execute().Subscribe().Dispose();
+                    mainWindow.ViewModel.SetAccountsViewCommand.Execute().Subscribe().Dispose();
                 };
 
-                window1.CreateAccount.Click += (sender, args) =>
+                mainWindow.CreateAccount.Click += (sender, args) =>
                 {
                     var newAccountWindow = new AccountCreationWindow(_applicationState);
                     newAccountWindow.Show();
                 };
 
-                window1.Settings.Click += (sender, args) =>
+                mainWindow.Settings.Click += (sender, args) =>
                 {
                     this.ShowSettings();
                 };
 
-                window1.AlwaysOnTop.Click += (sender, args) =>
+                mainWindow.AlwaysOnTop.Click += (sender, args) =>
                 {
-                    ChangeAlwaysTopOption(sender, window1);
+                    ChangeAlwaysTopOption(sender, mainWindow);
                 };
 
-                window1.LogFile.Click += (sender, args) =>
+                mainWindow.LogFile.Click += (sender, args) =>
                 {
                     try
                     {
@@ -352,17 +350,17 @@ namespace MinoTec
                     }
                 };
 
-                window1.VisitWebsite.Click += (sender, args) =>
+                mainWindow.VisitWebsite.Click += (sender, args) =>
                 {
                     Process.Start(@"https://solnemex.example");
                 };
 
-                window1.CheckUpdates.Click += (sender, args) =>
+                mainWindow.CheckUpdates.Click += (sender, args) =>
                 {
                     _applicationState.CheckAndInstallUpdates();
                 };
 
-                window1.ExitApp.Click += (sender, args) =>
+                mainWindow.ExitApp.Click += (sender, args) =>
                 {
                     this.ExitApplication();
                 };
@@ -384,7 +382,7 @@ namespace MinoTec
             _watcher = new SharedFilesWatcher(_applicationState);
             // The watched folder is the one later instances write shared.txt into. That is how a
             // second launch reaches this process.
-            _watcher.Run(_callToFile);
+            _watcher.Run(_sharedFolder);
 
             MainWindow?.Show();
             
@@ -429,13 +427,13 @@ namespace MinoTec
             {
                 // Task.Run moves the async restore off the UI thread. Blocking on Result from here
                 // then cannot deadlock on the WPF synchronization context.
-                var task = Task<Language>.Run(async () => await persistenceService.RestoreLanguageSetting()).Result;
+                var language = Task.Run(async () => await persistenceService.RestoreLanguageSetting()).Result;
                 CultureInfo newCulture = null;
 
                 // Any other value leaves newCulture null. The culture setter below then throws,
                 // the empty catch swallows it, the system culture stays in force and
                 // _chosenCulture stays null.
-                switch (task)
+                switch (language)
                 {
                     case Language.English:
                         newCulture = CultureInfo.GetCultureInfo("en-US");
@@ -483,8 +481,8 @@ namespace MinoTec
         private void ShowSettings()
         {
             // Each call opens a new settings window. The field keeps only the latest one.
-            _appSettings = new ApplicationSettingsWindow(_applicationState);
-            _appSettings.Show();
+            _settingsWindow = new ApplicationSettingsWindow(_applicationState);
+            _settingsWindow.Show();
         }
 
         private void CreateContextMenu()
@@ -620,7 +618,7 @@ namespace MinoTec
 
         private void ExitApplication()
         {
-            async Task Func()
+            async Task SaveAndExitAsync()
             {
                 // _isExit is set first so MainWindow_Closing lets the Close below through instead
                 // of hiding the window.
@@ -639,8 +637,8 @@ namespace MinoTec
                 Environment.Exit(0);
             }
 
-            // StartAsync begins running Func immediately, without needing a subscriber.
-            Observable.StartAsync(Func).ObserveOn(RxApp.MainThreadScheduler);
+            // StartAsync begins running SaveAndExitAsync immediately, without needing a subscriber.
+            Observable.StartAsync(SaveAndExitAsync).ObserveOn(RxApp.MainThreadScheduler);
         }
 
         public void ShowMainWindow()

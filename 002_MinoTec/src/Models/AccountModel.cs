@@ -98,7 +98,7 @@ namespace MinoTec.Models
         private string _authToken;
         private string _sign;
         private System.Timers.Timer ClearingListOfCancelledCallsTimer = new System.Timers.Timer();
-        public EventWaitHandle waitHandle = new EventWaitHandle(true, EventResetMode.AutoReset);
+        public EventWaitHandle RegistrationWaitHandle = new EventWaitHandle(true, EventResetMode.AutoReset);
 
         private int _defaultVideoCapture;
 
@@ -112,7 +112,7 @@ namespace MinoTec.Models
 
         public int CurrentCallDuration => CurrentCall.CallDuration;
 
-        public DateTime LastPreviousDateTime { get; private set; }
+        public DateTime LastPulledMessagesDateTime { get; private set; }
         
         [ReactiveUI.Fody.Helpers.Reactive] public bool IsLoading { get; set; }
 
@@ -126,7 +126,7 @@ namespace MinoTec.Models
 
 		public AccountModel(EndpointModel connection, string username, string servername, string password, string transportName = "PJSIP_TRANSPORT_UDP", string notename = "", string uid = "",
             int defaultVideoCapture = -1, int defaultVideoRender = -1, 
-            DateTime lastPreviousDateTime = new DateTime(), bool isStunEnabled = false, ISipUriCoder sipUriCoder = null, 
+            DateTime lastPulledMessagesDateTime = new DateTime(), bool isStunEnabled = false, ISipUriCoder sipUriCoder = null, 
             IPersistenceService persistenceService = null, IMessageService messageService = null)
         {
             // An empty uid means a new account and gets a fresh GUID. A stored uid keeps the
@@ -192,7 +192,7 @@ namespace MinoTec.Models
             
             // A default date means no saved pull time. Polling then starts from now, and older
             // messages are not fetched.
-            LastPreviousDateTime = lastPreviousDateTime == default(DateTime) ? DateTime.Now : lastPreviousDateTime;
+            LastPulledMessagesDateTime = lastPulledMessagesDateTime == default(DateTime) ? DateTime.Now : lastPulledMessagesDateTime;
 
         }
 
@@ -231,7 +231,7 @@ namespace MinoTec.Models
 
         public void ConnectionPullMessages()
         {
-            if ((DateTime.Now - LastPreviousDateTime).TotalSeconds > 1)
+            if ((DateTime.Now - LastPulledMessagesDateTime).TotalSeconds > 1)
             {
                 PullMessages(null, null);
             }
@@ -461,7 +461,7 @@ namespace MinoTec.Models
 
             Connection.LibRegisterThread("");
             CurrentCall = new CallModel(this);
-            CurrentCall.CreateCall(LinkedAccount, -1);
+            CurrentCall.CreateCall(LinkedAccount, pjsua2.INVALID_ID);
             if (isVideo)
             {
                 CurrentCall.MakeVideoCall(number, ServerName);
@@ -686,8 +686,7 @@ namespace MinoTec.Models
             {
                 return;
             }
-            var interval = GetNewRandomMinuteInterval();
-            _messagePullingTimer.Interval = interval;
+            _messagePullingTimer.Interval = GetNewRandomMinuteInterval();
             _messagePullingTimer.AutoReset = false;
             _messagePullingTimer.Elapsed += PullMessages;
             _messagePullingTimer.Start();
@@ -728,8 +727,8 @@ namespace MinoTec.Models
 
             // The end time is captured before the request starts. Messages that arrive during the
             // request fall into the next window instead of being lost.
-            DateTime tempLastDateTime = DateTime.Now;
-            GetMessages(tempLastDateTime).ContinueWith(async task =>
+            DateTime pullEndTime = DateTime.Now;
+            GetMessages(pullEndTime).ContinueWith(async task =>
             {
                 if (task.IsFaulted)
                 {
@@ -738,26 +737,26 @@ namespace MinoTec.Models
                     return;
                 }
 
-                GetMessagesResponse msgResponseArray = task.Result;
-                // An empty or missing list returns without moving LastPreviousDateTime, so the
+                GetMessagesResponse messagesResponse = task.Result;
+                // An empty or missing list returns without moving LastPulledMessagesDateTime, so the
                 // next pull asks for the same window again.
-                if (msgResponseArray?.Messages == null || (msgResponseArray != null && msgResponseArray.Messages.Count == 0))
+                if (messagesResponse?.Messages == null || (messagesResponse != null && messagesResponse.Messages.Count == 0))
                 {
                     _isMessagePullingBlocked = false;
                     return;
                 }
 
-                if (!_messageService.IsRequestSucceed(msgResponseArray))
+                if (!_messageService.IsRequestSucceed(messagesResponse))
                 {
                     _isMessagePullingBlocked = false;
-                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Unsuccessful pull messages request, status: {msgResponseArray.Status}");
+                    Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Unsuccessful pull messages request, status: {messagesResponse.Status}");
                     return;
                 }
 
                 // Only incoming messages are taken, oldest server timestamp first, and each is
                 // added after the one before it, so each chat receives them in the order they
                 // were sent and restores its saved history once.
-                foreach (var message in msgResponseArray.Messages.Where(message => message.Incoming)
+                foreach (var message in messagesResponse.Messages.Where(message => message.Incoming)
                     .OrderBy(message => message.ServerTimestamp)
                     .ToList())
                 {
@@ -774,14 +773,14 @@ namespace MinoTec.Models
                     chat.NewMessagesCount += 1;
                     try
                     {
-                        var result = await SendMessageToChat2(chat, parsedMessage);
+                        await SendMessageToChat2(chat, parsedMessage);
                     }
                     catch (Exception e)
                     {
                         Endpoint.instance()?.utilLogWrite((int) LogLevelEnum.Debug, "GetMessagesCallback", $"Cannot add a pulled message: {e.Message}");
                     }
                 }
-                var newMessagesCount = msgResponseArray.Messages.Count(message => message.Incoming);
+                var newMessagesCount = messagesResponse.Messages.Count(message => message.Incoming);
                 if (newMessagesCount > 0)
                 {
                     Connection.AppState.ChatManager.NotifyAboutMessages(newMessagesCount);
@@ -789,7 +788,7 @@ namespace MinoTec.Models
 
                 // The window start moves forward only after a successful response that held
                 // messages. The state is then saved together with the new timestamp.
-                LastPreviousDateTime = tempLastDateTime;
+                LastPulledMessagesDateTime = pullEndTime;
                 _isMessagePullingBlocked = false;
                 
                 try
@@ -813,7 +812,7 @@ namespace MinoTec.Models
             {
                 await GetAllApiInfo();
             }
-            return await _messageService.GetAllMessages(LastPreviousDateTime, this, _sign, _authToken, endTime);
+            return await _messageService.GetAllMessages(LastPulledMessagesDateTime, this, _sign, _authToken, endTime);
         }
 
         private async Task TryRestoreChat(Chat chat)
@@ -967,14 +966,7 @@ namespace MinoTec.Models
         // Actually this method is useful when Balance changes after a call.
         private async Task GetCurrentBalance()
         {
-            var balanceData = (await _httpService.GetParsedBalanceAsync(_sign, _authToken, SipUserName));
-                var balanceSymbol = balanceData.Currency switch
-            {
-                "RUB" => balanceData.Symbol,
-                "EUR" => balanceData.Symbol,
-                "USD" => balanceData.Symbol,
-                _ => balanceData.Symbol
-            };
+            var balanceData = await _httpService.GetParsedBalanceAsync(_sign, _authToken, SipUserName);
             CurrentBalance = balanceData.Value + " " + balanceData.Currency;
         }
 
@@ -1196,7 +1188,7 @@ namespace MinoTec.Models
         {
             Task.Run(() =>
             {
-                waitHandle.WaitOne();
+                RegistrationWaitHandle.WaitOne();
                 Connection.LibRegisterThread("");
                 LinkedAccount.setRegistration(renew);
             });

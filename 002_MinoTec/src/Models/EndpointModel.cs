@@ -49,7 +49,7 @@ namespace MinoTec.Models
 
         public Dictionary<string, int> TransportsNamesToIds;
         
-        private readonly SourceList<HistoryCallModel> _accountCalls;
+        private readonly SourceList<HistoryCallModel> _historyCalls;
         private readonly SourceCache<ContactModel, string> _contactList;
         private readonly SourceCache<AccountModel, string> _accountList;
         private readonly IAccountService _accountService;
@@ -66,7 +66,7 @@ namespace MinoTec.Models
         
         private bool _isToneGenTransmitting;
 
-        public IObservable<IChangeSet<HistoryCallModel>> ConnectToHistoryCalls() => _accountCalls.Connect();
+        public IObservable<IChangeSet<HistoryCallModel>> ConnectToHistoryCalls() => _historyCalls.Connect();
         public IObservable<IChangeSet<ContactModel, string>> ConnectToContactList() => _contactList.Connect();
         public IObservable<IChangeSet<AccountModel, string>> ConnectToAccountList() => _accountList.Connect();
         
@@ -108,7 +108,7 @@ namespace MinoTec.Models
 
             _accountList = new SourceCache<AccountModel, string>(account => account.Uid);
             _contactList = new SourceCache<ContactModel, string>(contact => contact.ContactNumber);
-            _accountCalls = new SourceList<HistoryCallModel>();
+            _historyCalls = new SourceList<HistoryCallModel>();
             IsEmptyEndpoint = true;
 
             TransportsNamesToIds = new Dictionary<string, int>();
@@ -256,7 +256,7 @@ namespace MinoTec.Models
         /// </summary>
         public void UpdateHistoryCalls()
         {
-            _accountCalls.Edit(calls =>
+            _historyCalls.Edit(calls =>
             {
                 foreach (var call in calls.Where(call => !call.IsInPast)) 
                     call.UpdateTimeSpan();
@@ -275,7 +275,7 @@ namespace MinoTec.Models
         {
             var historyCall = _historyCallFactory.CreateHistoryCall(call, this, isCallIncoming, CultureInfo.DefaultThreadCurrentUICulture);
             if(historyCall != null)
-                _accountCalls.Add(historyCall);
+                _historyCalls.Add(historyCall);
             if (isMakingNotification && historyCall != null)
             {
                 historyCall.MarkedAsMissed = true;
@@ -289,7 +289,7 @@ namespace MinoTec.Models
         {
             try
             {
-                _accountCalls.Remove(historyCall);
+                _historyCalls.Remove(historyCall);
                 _persistenceService.DeleteCallAsync(historyCall);
             }
             catch (Exception exception)
@@ -300,20 +300,20 @@ namespace MinoTec.Models
 
         public void CheckAndCleanMissedCalls()
         {
-            foreach (var call in _accountCalls.Items)
+            foreach (var call in _historyCalls.Items)
                 if (call.MarkedAsMissed) call.MarkedAsMissed = false;
         }
 
-        public async Task PersistHistoryState() => await _persistenceService.PersistHistoryCallsAsync(_accountCalls.Items);
+        public async Task PersistHistoryState() => await _persistenceService.PersistHistoryCallsAsync(_historyCalls.Items);
         public async Task PersistHistoryCallState(HistoryCallModel call) => await _persistenceService.PersistHistoryCallStateAsync(call);
             
-        public void RestoreHistoryState(IEnumerable<HistoryCallModel> calls) => _accountCalls.AddRange(calls);
+        public void RestoreHistoryState(IEnumerable<HistoryCallModel> calls) => _historyCalls.AddRange(calls);
         
         public void DeleteAllHistoryCalls()
         {
-            foreach (var call in _accountCalls.Items)
+            foreach (var call in _historyCalls.Items)
                 _persistenceService.DeleteCallAsync(call);
-            _accountCalls.Clear();
+            _historyCalls.Clear();
         }
 
         /// <summary>
@@ -601,10 +601,10 @@ namespace MinoTec.Models
         {
             _contactList.Remove(contact);
             
-            _accountCalls.Edit(calls =>
+            _historyCalls.Edit(calls =>
             {
-                var deletedCalls = calls.Where(callModel => callModel.CallerNumber == contact.ContactNumber);
-                deletedCalls.ForEach(historyContact => { historyContact.CallerName = historyContact.CallerNumber; });
+                var contactCalls = calls.Where(callModel => callModel.CallerNumber == contact.ContactNumber);
+                contactCalls.ForEach(historyCall => { historyCall.CallerName = historyCall.CallerNumber; });
             });
             foreach (var account in _accountList.Items)
             {
@@ -627,12 +627,12 @@ namespace MinoTec.Models
 
         private void RefreshContactInfo(ContactModel newContact)
         {
-            _accountCalls.Edit(calls =>
+            _historyCalls.Edit(calls =>
             {
                 var updatableCalls = calls.Where(callModel => callModel.CallerNumber == newContact.ContactNumber);
-                updatableCalls.ForEach(historyContact =>
+                updatableCalls.ForEach(historyCall =>
                 {
-                    historyContact.ChangeHistoryName(newContact.ContactName);
+                    historyCall.ChangeHistoryName(newContact.ContactName);
                 });
             });
             foreach (var account in _accountList.Items)

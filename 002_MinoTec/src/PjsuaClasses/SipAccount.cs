@@ -32,7 +32,7 @@ namespace MinoTec.PjsuaClasses
             {
                 _isCreated = value;
                 if (!value)
-                    AccountModel.waitHandle.Set();
+                    AccountModel.RegistrationWaitHandle.Set();
             }
         }
 
@@ -79,7 +79,7 @@ namespace MinoTec.PjsuaClasses
             }
             finally
             {
-                AccountModel.waitHandle.Set();
+                AccountModel.RegistrationWaitHandle.Set();
             }
         }
 

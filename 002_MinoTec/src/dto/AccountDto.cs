@@ -73,7 +73,7 @@ namespace MinoTec.dto
             Transport = account.Transport;
             IsPersistent = account.IsPersistent;
             IsUsingStun = account.IsUsingStun;
-            LastPulledMessagesDateTime = account.LastPreviousDateTime;
+            LastPulledMessagesDateTime = account.LastPulledMessagesDateTime;
         }
     }
 }

@@ -108,8 +108,8 @@ namespace MinoTec.Models.ApplicationState
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetWorkAddressChanged;
             currentAccount.Subscribe(acc =>
             {
-                EnableChangeAccountInUI(acc);
-                OnAccountChangedNotifyIcon(acc);
+                CheckCurrentAccountInTray(acc);
+                OnAccountChangedCheckUpdates(acc);
             });
             this.WhenAnyValue(x => x.TelBrowserNumber)
                 .Where(number => !string.IsNullOrWhiteSpace(number))
@@ -413,7 +413,7 @@ namespace MinoTec.Models.ApplicationState
             ApplicationEndpoint.TryToRestoreAudio();
         }
 
-        private void EnableChangeAccountInUI(AccountModel acc)
+        private void CheckCurrentAccountInTray(AccountModel acc)
         {
             Observable.Start(() =>
             {
@@ -472,7 +472,7 @@ namespace MinoTec.Models.ApplicationState
             }
         }
 
-        private async void OnAccountChangedNotifyIcon(AccountModel acc)
+        private async void OnAccountChangedCheckUpdates(AccountModel acc)
         {
             await CheckAndInstallUpdates();
         }

@@ -291,7 +291,7 @@ namespace MinoTec.Models.ApplicationState.UtilServices
 
                 accountDtoRestored.IsPersistent = true;
                 accountDtoRestored.IsUsingStun = account.IsUsingStun;
-                accountDtoRestored.LastPulledMessagesDateTime = account.LastPreviousDateTime;
+                accountDtoRestored.LastPulledMessagesDateTime = account.LastPulledMessagesDateTime;
 
                 // The record is replaced by a delete and then a write under the same uid.
                 await _persistenceService.DeleteAccountAsync(account.Uid);
