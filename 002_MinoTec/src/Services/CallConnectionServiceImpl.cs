@@ -109,8 +109,7 @@ namespace MinoTec.Services
             bool isLogOn,
             bool useSrv = true)
         {
-            var dnsIps = new List<string>();
-            dnsIps = NetworkHelper.GetSystemDnsIps();
+            var dnsIps = NetworkHelper.GetSystemDnsIps();
 
             var epConfig = new EpConfig()
             {
@@ -204,8 +203,7 @@ namespace MinoTec.Services
         /// </returns>
         public EpConfig GetEndpointConfig(ApplicationSettingsModel settings, bool isLogOn)
         {
-            var dnsIps = new List<string>();
-            dnsIps = NetworkHelper.GetSystemDnsIps();
+            var dnsIps = NetworkHelper.GetSystemDnsIps();
 
             var epConfig = new EpConfig
             {

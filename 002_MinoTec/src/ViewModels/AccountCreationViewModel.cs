@@ -46,18 +46,14 @@ namespace MinoTec.ViewModels
         private void HandleSave()
         {
             var accountManager = _applicationState.AccountManager;
-            var userLogin = UserLogin;
-            var userPassword = UserPassword;
-            var serverName = ServerName;
-            var isRememberToken = IsRememberDetails;
             // Only the exact string "UDP" selects UDP; null, any other transport name or different
             // casing falls back to TCP.
             var transport = SelectedTransport == "UDP" ? "PJSIP_TRANSPORT_UDP" : "PJSIP_TRANSPORT_TCP";
-            // True only while the endpoint has no current account, so creating the first account
-            // tells the manager to initialise pjsua2.
-            var isPjsipInit = _applicationState.ApplicationEndpoint.CurrentAccount == null;
-            accountManager.CreateAccount(userLogin, userPassword, serverName, isRememberToken, transport,
-                IsEnableSTUN, isPjsipInit, null);
+            // True only while the endpoint has no current account, so the first account created
+            // becomes the current one and connects.
+            var isDefault = _applicationState.ApplicationEndpoint.CurrentAccount == null;
+            accountManager.CreateAccount(UserLogin, UserPassword, ServerName, IsRememberDetails, transport,
+                IsEnableSTUN, isDefault, null);
         }
 
         private bool IsNumberPBXType(string userLogin)

@@ -33,7 +33,7 @@ namespace MinoTec.ViewModels
         public CompositeDisposable disp = new CompositeDisposable();
         private ISipUriCoder _sipUriCoder;
 
-        private AccountListViewModel _views;
+        private AccountListViewModel _accountList;
         private IDisposable _provedNumbersConnection;
 
         [Reactive] public string AccountNoteName { get; set; }
@@ -66,7 +66,7 @@ namespace MinoTec.ViewModels
         public AccountDetailsViewModel(
             IApplicationState applicationState, 
             AccountModel chosenAccount,
-            AccountListViewModel views,
+            AccountListViewModel accountList,
             ISipUriCoder sipUriCoder = null)
         {
 
@@ -76,7 +76,7 @@ namespace MinoTec.ViewModels
 
             _applicationState = applicationState;
             _persistenceService = Locator.Current.GetService<IPersistenceService>();
-            _views = views;
+            _accountList = accountList;
             _sipUriCoder = sipUriCoder ?? Locator.Current.GetService<ISipUriCoder>();
             IsAccountLast = _applicationState.AccountManager.CheckIfLastAccount();
 
@@ -131,8 +131,7 @@ namespace MinoTec.ViewModels
                 {
                     // Only the exact UDP transport constant maps to "UDP". Any other value,
                     // including null, shows as "TCP".
-                    var property = transport == "PJSIP_TRANSPORT_UDP" ? "UDP" : "TCP";
-                    SelectedTransport = property;
+                    SelectedTransport = transport == "PJSIP_TRANSPORT_UDP" ? "UDP" : "TCP";
                 }).DisposeWith(disp);
 
             // Blank or whitespace logins are filtered out, so IsPBX keeps its last value while the
@@ -210,7 +209,7 @@ namespace MinoTec.ViewModels
                 _applicationState.AccountManager.DeleteAccount(Account);
                 // The view closes only after a confirmed delete, so it never keeps showing a
                 // removed account.
-                _views.CloseView();
+                _accountList.CloseView();
             }
         }
     }

@@ -16,7 +16,7 @@ namespace MinoTec.ViewModels
         public CallModel IncomingCall { get; }
         [Reactive] public bool IsDialogEnded { get; set; }
         
-        private bool _startIncomingFlag = true;
+        private bool _isFirstStateReport = true;
 
         public CallIncomeDialogViewModel(CallModel incomingCall, IApplicationState applicationState = null)
         {
@@ -28,14 +28,14 @@ namespace MinoTec.ViewModels
             // CallIncomeResult false before IsDialogEnded.
             whenCallEnds.Subscribe(x =>
             {
-                if (!_startIncomingFlag)
+                if (!_isFirstStateReport)
                 {
                     CallIncomeResult = false;
                     IsDialogEnded = x;
                 }
                 else
                 {
-                    _startIncomingFlag = false;
+                    _isFirstStateReport = false;
                 }
             });
         }

@@ -10,6 +10,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using MinoTec.Models;
 using MinoTec.Models.ApplicationState;
+using MinoTec.Models.ApplicationState.UtilServices;
 using MinoTec.Views;
 
 namespace MinoTec.ViewModels
@@ -116,7 +117,7 @@ namespace MinoTec.ViewModels
                 var msg = NewMessageText;
                 // Text longer than 918 characters is cut, so 1000 characters send 918. Shorter
                 // text is sent whole.
-                msg = msg.Substring(0, Math.Min(918, msg.Length));
+                msg = msg.Substring(0, Math.Min(ApplicationChatManager.MaxMessageLength, msg.Length));
                 NewMessageText = "";
                 _applicationState.ChatManager.SendMessageToChat2(SelectedChat, msg);
             }, RxApp.MainThreadScheduler);

@@ -158,8 +158,7 @@ namespace MinoTec.ViewModels
 
 		public void DisplayEditContactView(ContactModel contact)
 		{
-			var editView = new EditContactView(_applicationState, contact, this);
-			OpenedView = editView;
+			OpenedView = new EditContactView(_applicationState, contact, this);
 		}
 
 		public void CloseView()

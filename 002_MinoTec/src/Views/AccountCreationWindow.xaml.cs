@@ -112,7 +112,7 @@ namespace MinoTec.Views
             // raised before that finds it null.
             if (ViewModel != null)
             {
-                ((dynamic)ViewModel).UserPassword = ((PasswordBox)sender).Password;
+                ViewModel.UserPassword = ((PasswordBox)sender).Password;
             }
         }
 

@@ -99,14 +99,12 @@ namespace MinoTec.Services.impl
                 idUri = this._sipUriCoder.EncodeSipUri(sipUserName, server),
                 natConfig =
                     {
-                        sipStunUse = (pjsua_stun_use)
-                            (isUsingStun
+                        sipStunUse = isUsingStun
                             ? pjsua_stun_use.PJSUA_STUN_USE_DEFAULT
-                          : pjsua_stun_use.PJSUA_STUN_USE_DISABLED),
-                        mediaStunUse = (pjsua_stun_use)
-                            (isUsingStun
+                            : pjsua_stun_use.PJSUA_STUN_USE_DISABLED,
+                        mediaStunUse = isUsingStun
                             ? pjsua_stun_use.PJSUA_STUN_USE_DEFAULT
-                            : pjsua_stun_use.PJSUA_STUN_USE_DISABLED),
+                            : pjsua_stun_use.PJSUA_STUN_USE_DISABLED,
                         contactRewriteUse = isUsingStun ? 1 : 0,
                         viaRewriteUse = isUsingStun ? 1 : 0,
                         sdpNatRewriteUse = isUsingStun ? 1 : 0,

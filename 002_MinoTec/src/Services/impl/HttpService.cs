@@ -448,9 +448,7 @@ namespace MinoTec.Services.impl
             string currentMethod,
             IDictionary<string, string> parameters)
         {
-            HttpResponseMessage response;
-
-            response = await this.PostAsync(currentMethod, parameters);
+            var response = await this.PostAsync(currentMethod, parameters);
 
             return await response.Content.ReadAsStringAsync();
         }

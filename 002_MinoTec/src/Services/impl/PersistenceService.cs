@@ -308,9 +308,9 @@ namespace MinoTec.Services.impl
             return "contact:" + number;
         }
 
-        private static string CreateCallKey(string dateOfCall, string typeOfCall, string calleeNumber)
+        private static string CreateCallKey(string dateOfCall, string typeOfCall, string callerNumber)
         {
-            return "call:" + dateOfCall + ';' + typeOfCall + '-' + calleeNumber;
+            return "call:" + dateOfCall + ';' + typeOfCall + '-' + callerNumber;
         }
 
         private static string CreateChatKey(string contactSipUri, string ownerUid)

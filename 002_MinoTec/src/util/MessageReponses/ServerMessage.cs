@@ -50,10 +50,10 @@ namespace MinoTec.util.MessageReponses
         public string CallerName { get; set; }
 
         /// <summary>
-        /// Gets or sets the caller did.
+        /// Gets or sets the called DID.
         /// </summary>
         [JsonProperty("called_did")]
-        public string CallerDid { get; set; }
+        public string CalledDid { get; set; }
 
         /// <summary>
         /// Gets or sets a value indicating whether incoming.
