@@ -154,7 +154,7 @@ namespace MinoTec.Tests
             var state = TestApp.Start();
             var alice = CreateLoadedAccount(state, "100001", "alice-pass", false);
             var carol = CreateLoadedAccount(state, "100003", "carol-pass");
-            alice.SendMessage2("100003", ChatMessage.CreateFromString("hi carol", false)).Wait();
+            alice.SendMessageThroughApi("100003", ChatMessage.CreateFromString("hi carol", false)).Wait();
             // The pull window ends now and excludes its end second; a pull needs 2 s since the last.
             Thread.Sleep(2100);
             var windowStart = carol.LastPulledMessagesDateTime;
@@ -183,7 +183,7 @@ namespace MinoTec.Tests
             CreateLoadedAccount(state, "100001", "alice-pass");
             var chat = state.ChatManager.CreateChat("100002");
 
-            state.ChatManager.SendMessageToChat2(chat, "hello bob").Wait();
+            state.ChatManager.SendMessageToChatThroughApi(chat, "hello bob").Wait();
 
             var message = Assert.Single(chat.Messages);
             Assert.True(message.IsSent);

@@ -640,12 +640,12 @@ namespace MinoTec.Models
             }
         }
 
-        public async Task<MessageSendingResponse> SendMessage2(string number, ChatMessage message)
+        public async Task<MessageSendingResponse> SendMessageThroughApi(string number, ChatMessage message)
         {
             return await _messageService.SendMessage(this, message, _sign, _authToken, number);
         }
 
-        public async Task<MessageSendingResponse> SendMessageToChat2(Chat chat, ChatMessage message)
+        public async Task<MessageSendingResponse> SendMessageToChatThroughApi(Chat chat, ChatMessage message)
         {
             IsLoading = true;
 
@@ -665,7 +665,7 @@ namespace MinoTec.Models
                 {
                     player.PlaySoundOnce("messageout.wav");
                 }
-                return await SendMessage2(chat.ContactNumber, message);
+                return await SendMessageThroughApi(chat.ContactNumber, message);
             }
 
             if (Connection.AppState.IsSoundEffectsEnabled)
@@ -673,8 +673,8 @@ namespace MinoTec.Models
                 player.PlaySoundOnce("messagein.wav");
             }
             
-            // Incoming messages return null. GenerateAndSendMessageToChat2 treats null as "no
-            // delivery status to apply".
+            // Incoming messages return null. GenerateAndSendMessageToChatThroughApi treats null as
+            // "no delivery status to apply".
             return null;
         }
         
@@ -773,7 +773,7 @@ namespace MinoTec.Models
                     chat.NewMessagesCount += 1;
                     try
                     {
-                        await SendMessageToChat2(chat, parsedMessage);
+                        await SendMessageToChatThroughApi(chat, parsedMessage);
                     }
                     catch (Exception e)
                     {
@@ -834,10 +834,10 @@ namespace MinoTec.Models
             return SendMessageToChat(chat, message);
         }
 
-        public async Task<MessageSendingResponse> GenerateAndSendMessageToChat2(string text, Chat chat, bool isIncoming = false)
+        public async Task<MessageSendingResponse> GenerateAndSendMessageToChatThroughApi(string text, Chat chat, bool isIncoming = false)
         {
             var message = ChatMessage.CreateFromString(text, isIncoming);
-            var result = await SendMessageToChat2(chat, message);
+            var result = await SendMessageToChatThroughApi(chat, message);
             if (result == null)
             {
                 return null;

@@ -119,7 +119,7 @@ namespace MinoTec.ViewModels
                 // text is sent whole.
                 msg = msg.Substring(0, Math.Min(ApplicationChatManager.MaxMessageLength, msg.Length));
                 NewMessageText = "";
-                _applicationState.ChatManager.SendMessageToChat2(SelectedChat, msg);
+                _applicationState.ChatManager.SendMessageToChatThroughApi(SelectedChat, msg);
             }, RxApp.MainThreadScheduler);
         }
 

@@ -41,21 +41,21 @@ namespace MinoTec.Models.ApplicationState.UtilServices
         }
 
         /// <summary>
-        /// Unlike SendMessageToChat2, this sends without an offline-mode check.
+        /// Unlike SendMessageToChatThroughApi, this sends without an offline-mode check.
         /// </summary>
         public void SendMessageToChat(Chat chat, string message, AccountModel account = null)
         {
             (account ?? _applicationState.CurrentAccount).GenerateAndSendMessageToChat(message, chat, false);
         }
 
-        public async Task SendMessageToChat2(Chat chat, string message, AccountModel account = null)
+        public async Task SendMessageToChatThroughApi(Chat chat, string message, AccountModel account = null)
         {
             var chosenAccount = account ?? _applicationState.CurrentAccount;
             // In offline mode the task completes without sending anything.
             if (chosenAccount.IsOfflineMode)
                 return;
 
-            await chosenAccount.GenerateAndSendMessageToChat2(message, chat, false);
+            await chosenAccount.GenerateAndSendMessageToChatThroughApi(message, chat, false);
         }
 
         public async Task DeleteChat(Chat chat, AccountModel account = null)
