@@ -35,7 +35,7 @@ namespace MinoTec
     {
         public string AppVersion { get; private set; } = "In development";
 
-        private System.Windows.Forms.NotifyIcon _notifyIcon;
+        private Forms.NotifyIcon _notifyIcon;
         private bool _isExit;
 
         private readonly string _sharedFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solnemex\\shared.txt");

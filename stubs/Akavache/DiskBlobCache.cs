@@ -63,7 +63,7 @@ namespace Akavache
                 {
                     return Enumerable.Empty<JToken>();
                 }
-                return (IEnumerable<JToken>)Directory.GetFiles(folder, "*.json")
+                return Directory.GetFiles(folder, "*.json")
                     .Select(ReadEntry)
                     .Where(entry => (string)entry["type"] == typeName)
                     .Select(entry => entry["value"])

@@ -8,8 +8,6 @@ namespace MinoTec.Services.impl
 
     using Splat;
 
-    using File = System.IO.File;
-
     /// <summary>
     /// Service for writing log to file
     /// </summary>
