@@ -723,8 +723,8 @@ namespace MinoTec.Models
             if (!string.IsNullOrWhiteSpace(settings.CallingDevice) && !string.IsNullOrWhiteSpace(settings.CallingDeviceDriver)
                 && settings.CallingDevice != settings.Speaker && settings.CallingDevice != _extraDeviceName)
             {
-                var newDevice = GetDeviceIndex(audioManager, settings.CallingDevice, settings.CallingDeviceDriver);
-                ExtraDevice = new ExtraAudioDevice(newDevice, audioManager.getCaptureDev());
+                var callingDeviceIndex = GetDeviceIndex(audioManager, settings.CallingDevice, settings.CallingDeviceDriver);
+                ExtraDevice = new ExtraAudioDevice(callingDeviceIndex, audioManager.getCaptureDev());
                 _extraDeviceName = settings.CallingDevice;
                 _extraDeviceDriver = settings.CallingDeviceDriver;
             }
@@ -898,9 +898,8 @@ namespace MinoTec.Models
         public void PlayDigitToLoopbackDevice(string digit)
         {
             if (!_isToneGenTransmitting) return;
-                var toneDesc = GenerateToneDescFromDigit(digit);
-                var digits = new ToneDescVector {toneDesc};
-                _toneGenerator.play(digits);
+                var tones = new ToneDescVector {GenerateToneDescFromDigit(digit)};
+                _toneGenerator.play(tones);
         }
         
         public void StopGeneratorTransmit()
