@@ -49,7 +49,7 @@ namespace MinoTec.Tests
             Assert.Equal(account.Uid, state.CurrentAccount.Uid);
             Assert.Equal(state.ApplicationEndpoint.SipHostName, state.CurrentAccount.ServerName);
             Assert.Contains(state.NotifyIconList.OfType<ToolStripMenuItem>(), item => item.Text == "100001");
-            Assert.Equal("Bob", state.ContactManager.FindContactNameByNumber("555"));
+            Assert.Equal("Bob", state.ContactManager.GetContactNameOrNumberByNumber("555"));
             Assert.Contains(state.ApplicationEndpoint.ConnectToHistoryCalls().AsObservableList().Items,
                 call => call.CallerNumber == "555" && call.HiddenType == CallType.outgoing);
         }

@@ -36,18 +36,6 @@ namespace MinoTec.Models.ApplicationState.UtilServices
             (endpoint ?? _applicationState.ApplicationEndpoint).DeleteContact(contact);
         }
 
-        public string FindContactNameByNumber(string number, EndpointModel endpoint = null)
-        {
-            // This makes the same endpoint call as GetContactNameOrNumberByNumber.
-            return (endpoint ?? _applicationState.ApplicationEndpoint).GetContactNameOrNumberByNumber(number);
-        }
-
-        public string FindContactNumberByName(string name, EndpointModel endpoint = null)
-        {
-            // This makes the same endpoint call as GetContactNumberOrNameByName.
-            return (endpoint ?? _applicationState.ApplicationEndpoint).GetContactNumberOrNameByName(name);
-        }
-
         public string GetContactNameOrNumberByNumber(string number, EndpointModel endpoint = null)
         {
             return (endpoint ?? _applicationState.ApplicationEndpoint).GetContactNameOrNumberByNumber(number);
